@@ -1,0 +1,298 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace BELRORIA.Fit.Core.Models
+{
+    /// <summary>
+    /// Components are stored as X, Y, Z, W with W the scalar part. Equality uses exact float
+    /// comparison, so NaN never compares equal and -0 equals 0.
+    /// </summary>
+    [Serializable]
+    public struct Quat
+    {
+        public float X;
+        public float Y;
+        public float Z;
+        public float W;
+
+        public bool Equals(Quat q)
+        {
+            return X == q.X && Y == q.Y && Z == q.Z && W == q.W;
+        }
+
+        public bool IsZero()
+        {
+            return X == 0f && Y == 0f && Z == 0f && W == 0f;
+        }
+
+        public Vector3 ToEuler()
+        {
+            Vector3 result = default;
+            Quat q = this;
+            // Squared norm. The pole tests below scale with it, so they also work when the
+            // quaternion is not unit length.
+            double dbl = q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W;
+            float single = (float)(q.X * q.W - q.Y * q.Z);
+            // Near ±90° pitch the asin form loses accuracy. Past 0.4995 of the norm, pitch is
+            // pinned to ±π/2 and roll is folded into yaw.
+            if (single > 0.49950000643730164 * dbl)
+            {
+                result.X = 1.57079637f;
+                result.Y = (float)(2.0 * Math.Atan2(q.Y, q.X));
+                result.Z = 0f;
+            }
+            else if (single < -0.49950000643730164 * dbl)
+            {
+                result.X = -1.57079637f;
+                result.Y = (float)(-2.0 * Math.Atan2(q.Y, q.X));
+                result.Z = 0f;
+            }
+            else
+            {
+                result.X = (float)Math.Asin((double)(2f * (q.W * q.X - q.Y * q.Z)));
+                result.Y = (float)Math.Atan2(2f * q.W * q.Y + 2f * q.Z * q.X, 1f - 2f * (q.X * q.X + q.Y * q.Y));
+                result.Z = (float)Math.Atan2(2f * q.W * q.Z + 2f * q.X * q.Y, 1f - 2f * (q.Z * q.Z + q.X * q.X));
+            }
+            // 57.29578 is 180/π, which converts radians to degrees.
+            result.X *= 57.29578f;
+            result.Y *= 57.29578f;
+            result.Z *= 57.29578f;
+            // The C# remainder keeps the sign, so results can be negative, for example -90 stays
+            // -90.
+            result.X %= 360f;
+            result.Y %= 360f;
+            result.Z %= 360f;
+            return result;
+        }
+
+        public void ToAngleAxis(out float angle, out Vector3 axis)
+        {
+            ToAxisAngleRad(this, out axis, out angle);
+            angle *= 57.29578f;
+        }
+
+        public Quat Inverse()
+        {
+            Quat q = this;
+            // Inverse is the conjugate divided by the squared norm. For the unit value (0, 0,
+            // 0.7071, 0.7071) it gives (0, 0, -0.7071, 0.7071).
+            float num = q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W;
+            // A zero quaternion has no inverse and is returned unchanged rather than dividing by
+            // zero.
+            if (num == 0f)
+            {
+                return q;
+            }
+            float invNorm = 1f / num;
+            Quat result = default(Quat);
+            result.X = q.X * -invNorm;
+            result.Y = q.Y * -invNorm;
+            result.Z = q.Z * -invNorm;
+            result.W = q.W * invNorm;
+            return result;
+        }
+
+        public Quat MultBy(Quat q)
+        {
+            Quat result = default(Quat);
+            result.X = W * q.X + X * q.W + Y * q.Z - Z * q.Y;
+            result.Y = W * q.Y + Y * q.W + Z * q.X - X * q.Z;
+            result.Z = W * q.Z + Z * q.W + X * q.Y - Y * q.X;
+            result.W = W * q.W - X * q.X - Y * q.Y - Z * q.Z;
+            return result;
+        }
+
+        private static void ToAxisAngleRad(Quat q, out Vector3 axis, out float angle)
+        {
+            // Normalises only when |W| > 1, which keeps Acos in its domain. Other non-unit inputs
+            // are used as they are.
+            if (Math.Abs(q.W) > 1f)
+            {
+                float num = 1f / (float)Math.Sqrt(q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W);
+                q.X *= num;
+                q.Y *= num;
+                q.Z *= num;
+                q.W *= num;
+            }
+            angle = 2f * (float)Math.Acos((double)q.W);
+            // This is sin(angle/2). Near zero the rotation is almost identity and the axis is
+            // undefined, so a fixed X axis is returned.
+            float num2 = (float)Math.Sqrt(1.0 - q.W * q.W);
+            if (num2 > 0.0001f)
+            {
+                axis = new Vector3
+                {
+                    X = q.X / num2,
+                    Y = q.Y / num2,
+                    Z = q.Z / num2
+                };
+            }
+            else
+            {
+                axis = new Vector3
+                {
+                    X = 1f,
+                    Y = 0f,
+                    Z = 0f
+                };
+            }
+        }
+    }
+    [Serializable]
+    public struct TrackingSample
+    {
+        public double Timestamp;
+        public DeviceSample HMD;
+        public DeviceSample LeftController;
+        public DeviceSample RightController;
+        public static TrackingSample Create(bool setTime = true)
+        {
+            TrackingSample result = default(TrackingSample);
+            result.Timestamp = setTime ? AccuTime() : 0.0;
+            return result;
+        }
+
+        private static double AccuTime()
+        {
+            // This reduces to ticks × 100 / 1,000,000. For example, 50,000,000 ticks gives 5000.0.
+            return 10000L * Stopwatch.GetTimestamp() / 10000L * 100L / 1000000.0;
+        }
+        [Serializable]
+        public struct DeviceSample
+        {
+            public Vector3 Position;
+            public Quat Orientation;
+            public Vector3 LinearVelocity;
+            public Vector3 LinearAcceleration;
+            public Vector3 AngularVelocity;
+            public Vector3 AngularAcceleration;
+            public float DistanceTravelled;
+            public bool IsZero()
+            {
+                return Position.IsZero()
+                    && Orientation.IsZero()
+                    && LinearAcceleration.IsZero()
+                    && LinearVelocity.IsZero()
+                    && AngularAcceleration.IsZero()
+                    && AngularVelocity.IsZero()
+                    && DistanceTravelled == 0f;
+            }
+            /// <summary>
+            /// DistanceTravelled is not compared here.
+            /// </summary>
+            public bool MotionEquals(DeviceSample d)
+            {
+                return AngularAcceleration.Equals(d.AngularAcceleration)
+                    && AngularVelocity.Equals(d.AngularVelocity)
+                    && Position.Equals(d.Position)
+                    && Orientation.Equals(d.Orientation)
+                    && LinearVelocity.Equals(d.LinearVelocity)
+                    && LinearAcceleration.Equals(d.LinearAcceleration);
+            }
+            public bool IsValid()
+            {
+                if (IsZero())
+                {
+                    return false;
+                }
+                // A sample is rejected if it is all zero or if any single velocity component
+                // exceeds 15 in magnitude.
+                if (Math.Abs(LinearVelocity.X) > 15f || Math.Abs(LinearVelocity.Y) > 15f || Math.Abs(LinearVelocity.Z) > 15f)
+                {
+                    return false;
+                }
+                return true;
+            }
+        }
+    }
+    [Serializable]
+    public struct Vector3
+    {
+        public float X;
+        public float Y;
+        public float Z;
+        public bool Equals(Vector3 v)
+        {
+            return X == v.X && Y == v.Y && Z == v.Z;
+        }
+
+        public bool IsZero()
+        {
+            return X == 0f && Y == 0f && Z == 0f;
+        }
+
+        /// <summary>
+        /// Returns z multiplied by a one-step-refined estimate of 1/√z, which approximates √z. Zero
+        /// returns early.
+        /// </summary>
+        public static float Sqrt2(float z)
+        {
+            if (z == 0f)
+            {
+                return 0f;
+            }
+            FloatIntUnion floatIntUnion = default;
+            float num = 0.5f * z;
+            floatIntUnion.FloatValue = z;
+            floatIntUnion.IntValue = 1597463174 - (floatIntUnion.IntValue >> 1);
+            floatIntUnion.FloatValue *= 1.5f - num * floatIntUnion.FloatValue * floatIntUnion.FloatValue;
+            return floatIntUnion.FloatValue * z;
+        }
+
+        public float DistanceFrom(Vector3 from)
+        {
+            float num = X - from.X;
+            float num2 = Y - from.Y;
+            float num3 = Z - from.Z;
+            return Sqrt2(num * num + num2 * num2 + num3 * num3);
+        }
+        /// <summary>
+        /// Both fields share offset 0, so writing one reinterprets the same 32 bits as the other
+        /// type.
+        /// </summary>
+        [StructLayout(LayoutKind.Explicit)]
+        private struct FloatIntUnion
+        {
+            [FieldOffset(0)]
+            public float FloatValue;
+
+            [FieldOffset(0)]
+            public int IntValue;
+        }
+    }
+}
+namespace biz.k11i.xgboost.util
+{
+    public class FVec_Transformer
+    {
+        /// <summary>
+        /// These overloads pick which values count as missing: either zero, when the flag is set,
+        /// or the given naValue.
+        /// </summary>
+        public static FVec fromArray(float[] values, bool treatsZeroAsNa)
+        {
+            return new Polices.DescriptorExceptionPolicy.FVecFloatArrayImpl(values, treatsZeroAsNa);
+        }
+
+        public static FVec fromArray(double[] values, bool treatsZeroAsNa)
+        {
+            return new Polices.DescriptorExceptionPolicy.FVecDoubleArrayImpl(values, treatsZeroAsNa);
+        }
+
+        public static FVec fromArray(float[] values, float naValue)
+        {
+            return new Polices.DescriptorExceptionPolicy.FVecFloatArrayImplement(values, naValue);
+        }
+
+        public static FVec fromArray(double[] values, double naValue)
+        {
+            return new Polices.DescriptorExceptionPolicy.FVecDoubleArrayImplement(values, naValue);
+        }
+
+        public FVec_Transformer()
+        {
+            Bridges.ResolverBridge.CollectRole();
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+
+namespace BELRORIA.Fit.Core.Utils
+{
+    public static class Extensions
+    {
+        /// <summary>
+        /// Calls the action once per item, in enumeration order.
+        /// </summary>
+        public static void ForEach<T>(this IList<T> list, Action<T> predicate)
+        {
+            foreach (var item in list)
+            {
+                predicate(item);
+            }
+        }
+    }
+}

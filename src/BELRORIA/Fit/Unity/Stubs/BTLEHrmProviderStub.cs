@@ -1,0 +1,47 @@
+namespace BELRORIA.Fit.Unity.Stubs
+{
+    using System;
+    using System.Threading.Tasks;
+
+    using BELRORIA.Core.Models;
+    using BELRORIA.Fit.Core.Interfaces;
+    using BELRORIA.Fit.Core.Models;
+
+    public class BTLEHrmProviderStub : IBtLeHrmProvider
+    {
+        /// <summary>
+        /// Each read returns a new empty result, so callers never share one sample object.
+        /// </summary>
+        public HrmResult LastSample => new();
+
+        public bool IsConnected => false;
+
+        public string ConnectedDeviceId => "";
+
+        public bool IsScanning => false;
+
+        public event EventHandler<HrmResult>? HeartRateAvailable;
+        public event EventHandler<IBtLeDevice>? DeviceDisconnected;
+        public event EventHandler<IBtLeDevice>? DeviceDiscovered;
+
+        public Task<bool> ConnectDeviceAsync(IBtLeDevice device)
+        {
+            return new Task<bool>(() => { return false; });
+        }
+
+        public Task DisconnectAsync()
+        {
+            return Task.CompletedTask;
+        }
+
+        public Task<bool> StartDeviceScan()
+        {
+            return new Task<bool>(() => { return false; });
+        }
+
+        public Task StopDeviceScan()
+        {
+            return Task.CompletedTask;
+        }
+    }
+}
