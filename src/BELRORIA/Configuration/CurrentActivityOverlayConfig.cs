@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Models;
 using BELRORIA.Interfaces;
 using BELRORIA.ViewControllers;
 

@@ -1,4 +1,4 @@
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Models;
 using BELRORIA.Interfaces;
 using BELRORIA.ViewControllers;
 

@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 namespace BELRORIA.Fit.AppInterface
 {
-    public class TcpMeta : BasicPipeMeta, IDisposable
+    public class TcpMeta : BasicPipeMeta, IPipeMeta, IDisposable
     {
         const int CLIENT_RETRY_DELAY = 5000;
         /// <summary>

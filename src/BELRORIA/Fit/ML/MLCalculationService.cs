@@ -74,7 +74,7 @@ namespace BELRORIA.Fit.ML
             {
                 switch (level)
                 {
-                    case BELRORIA.Core.Models.BELRORIALogLevel.Critical:
+                    case BELRORIA.Fit.Core.Models.BELRORIALogLevel.Critical:
                         if (ex != null)
                         {
                             logger.LogCritical(ex, msg);
@@ -85,13 +85,13 @@ namespace BELRORIA.Fit.ML
                         }
 
                         break;
-                    case BELRORIA.Core.Models.BELRORIALogLevel.Debug:
+                    case BELRORIA.Fit.Core.Models.BELRORIALogLevel.Debug:
                         logger.LogDebug(msg);
                         break;
-                    case BELRORIA.Core.Models.BELRORIALogLevel.Trace:
+                    case BELRORIA.Fit.Core.Models.BELRORIALogLevel.Trace:
                         logger.LogTrace(msg);
                         break;
-                    case BELRORIA.Core.Models.BELRORIALogLevel.Warning:
+                    case BELRORIA.Fit.Core.Models.BELRORIALogLevel.Warning:
                         if (ex != null)
                         {
                             logger.LogWarning(ex, msg);
@@ -102,7 +102,7 @@ namespace BELRORIA.Fit.ML
                         }
 
                         break;
-                    case BELRORIA.Core.Models.BELRORIALogLevel.Error:
+                    case BELRORIA.Fit.Core.Models.BELRORIALogLevel.Error:
                         if (ex != null)
                         {
                             logger.LogError(ex, msg);
@@ -112,7 +112,7 @@ namespace BELRORIA.Fit.ML
                             logger.LogError(msg);
                         }
                         break;
-                    case BELRORIA.Core.Models.BELRORIALogLevel.Information:
+                    case BELRORIA.Fit.Core.Models.BELRORIALogLevel.Information:
                         logger.LogInformation(msg);
                         break;
                 }

@@ -7,7 +7,7 @@ using BELRORIA.Fit.Core;
 using BELRORIA.Fit.Core.Interfaces;
 using BELRORIA.Fit.Core.Models;
 using System.Runtime;
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Models;
 using BELRORIA.Fit.Core.Utils;
 using BELRORIA.Fit.Core.Exceptions;
 using BELRORIA.Fit.Services;
@@ -49,7 +49,7 @@ namespace BELRORIA.Fit.Services
 		private IStateManager _stateManager;
 		private IBtLeHrmProvider _hrmProvider;
 		private HrmDeviceManager _hrmDevices = new HrmDeviceManager();
-		private BELRORIA.Core.Models.HrmResult _lastHR = null;
+		private BELRORIA.Fit.Core.Models.HrmResult _lastHR = null;
 		private bool _isStarted = false;
 		private IDataProvider _dataProvider;
 		private IJsonSerializer _json;
@@ -518,7 +518,7 @@ namespace BELRORIA.Fit.Services
 			}
 		}
 
-		private void _hrmProvider_HeartRateAvailable(object sender, BELRORIA.Core.Models.HrmResult e)
+		private void _hrmProvider_HeartRateAvailable(object sender, BELRORIA.Fit.Core.Models.HrmResult e)
 		{
 			_lastHR = e;
 			_logger.LogInformation($"Got heart rate: {e.HeartRate}");

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BELRORIA.Core;
-using BELRORIA.Core.ML;
-using BELRORIA.Core.Models;
-using BELRORIA.Core.Utils;
+using BELRORIA.Fit.Core;
+using BELRORIA.Fit.Core.ML;
+using BELRORIA.Fit.Core.Models;
+using BELRORIA.Fit.Core.Utils;
 using BELRORIA.ML.Core.GBM;
 using BELRORIA.ML.Core.XGBoost.Util;
 

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using BELRORIA.ML.Core.XGBoost.Util;
-using BELRORIA.Core.Models;
-using BELRORIA.Core.Utils;
-using static BELRORIA.Core.Models.TrackingSample;
+using BELRORIA.Fit.Core.Models;
+using BELRORIA.Fit.Core.Utils;
+using static BELRORIA.Fit.Core.Models.TrackingSample;
 
 namespace BELRORIA.ML.Core
 {

@@ -146,6 +146,21 @@ namespace BELRORIA.Fit.Core.Models
         public DeviceSample HMD;
         public DeviceSample LeftController;
         public DeviceSample RightController;
+
+        /// <summary>
+        /// The devices that reported anything, by type.
+        /// </summary>
+        public System.Collections.Generic.IDictionary<DeviceType, DeviceSample> DeviceSamples
+        {
+            get
+            {
+                var samples = new System.Collections.Generic.Dictionary<DeviceType, DeviceSample>();
+                if (!HMD.IsZero()) samples.Add(DeviceType.HMD, HMD);
+                if (!LeftController.IsZero()) samples.Add(DeviceType.LeftController, LeftController);
+                if (!RightController.IsZero()) samples.Add(DeviceType.RightController, RightController);
+                return samples;
+            }
+        }
         public static TrackingSample Create(bool setTime = true)
         {
             TrackingSample result = default(TrackingSample);
@@ -155,8 +170,8 @@ namespace BELRORIA.Fit.Core.Models
 
         private static double AccuTime()
         {
-            // This reduces to ticks × 100 / 1,000,000. For example, 50,000,000 ticks gives 5000.0.
-            return 10000L * Stopwatch.GetTimestamp() / 10000L * 100L / 1000000.0;
+            // Milliseconds from the stopwatch, whatever its tick frequency.
+            return Stopwatch.GetTimestamp() * 1000.0 / Stopwatch.Frequency;
         }
         [Serializable]
         public struct DeviceSample
@@ -259,40 +274,6 @@ namespace BELRORIA.Fit.Core.Models
 
             [FieldOffset(0)]
             public int IntValue;
-        }
-    }
-}
-namespace biz.k11i.xgboost.util
-{
-    public class FVec_Transformer
-    {
-        /// <summary>
-        /// These overloads pick which values count as missing: either zero, when the flag is set,
-        /// or the given naValue.
-        /// </summary>
-        public static FVec fromArray(float[] values, bool treatsZeroAsNa)
-        {
-            return new Polices.DescriptorExceptionPolicy.FVecFloatArrayImpl(values, treatsZeroAsNa);
-        }
-
-        public static FVec fromArray(double[] values, bool treatsZeroAsNa)
-        {
-            return new Polices.DescriptorExceptionPolicy.FVecDoubleArrayImpl(values, treatsZeroAsNa);
-        }
-
-        public static FVec fromArray(float[] values, float naValue)
-        {
-            return new Polices.DescriptorExceptionPolicy.FVecFloatArrayImplement(values, naValue);
-        }
-
-        public static FVec fromArray(double[] values, double naValue)
-        {
-            return new Polices.DescriptorExceptionPolicy.FVecDoubleArrayImplement(values, naValue);
-        }
-
-        public FVec_Transformer()
-        {
-            Bridges.ResolverBridge.CollectRole();
         }
     }
 }

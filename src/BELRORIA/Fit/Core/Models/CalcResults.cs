@@ -1,4 +1,3 @@
-using UnityEngine;
 
 namespace BELRORIA.Fit.Core.Models
 {

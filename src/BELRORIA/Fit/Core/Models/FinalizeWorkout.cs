@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Models;
 
 namespace BELRORIA.Fit.Core.Models
 {

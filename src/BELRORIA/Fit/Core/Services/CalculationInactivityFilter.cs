@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Logging;
 using System;
-using BELRORIA.Core.Utils;
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Utils;
+using BELRORIA.Fit.Core.Models;
 using System.Linq;
 using BELRORIA.Fit.Core.Interfaces;
 using BELRORIA.Fit.Core.Models;

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Extensions.Logging;
-using BELRORIA.Fit.Core.Extensions;
 using BELRORIA.Fit.Core.Interfaces;
 using BELRORIA.Fit.Core.Models;
 using BELRORIA.Fit.Core.Utils;
@@ -17,6 +16,8 @@ namespace BELRORIA.Fit.Core.Services
         private float _gameCoefficient;
 
         public bool IsInactive => false;
+
+        public event EventHandler<float> CalcHRChanged;
 
         private float _burnRate;
 
@@ -86,14 +87,14 @@ namespace BELRORIA.Fit.Core.Services
 			CalcResults result = default(CalcResults);
 			try
 			{
-				TrackingSample previous = null;
+				TrackingSample previous = default(TrackingSample);
 				if (_samples.Count > 0)
 				{
 					previous = _samples.Newest;
 				}
 				// With no previous sample or a repeated timestamp, the result is all zeros. This
 				// also keeps elapsed above zero, since later code divides by it.
-				if (previous == null || item.Timestamp == previous.Timestamp)
+				if (_samples.Count == 0 || item.Timestamp == previous.Timestamp)
 				{
 					return result;
 				}

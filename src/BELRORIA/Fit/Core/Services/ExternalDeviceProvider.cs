@@ -2,7 +2,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using BELRORIA.Fit.Core.Interfaces;
 using BELRORIA.Fit.Core.Models;
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Models;
 
 namespace BELRORIA.Fit.Core.Services
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using BELRORIA.Fit.Core.Models;
 using BELRORIA.Fit.Core.Models.WebSocketMessages;
 using BELRORIA.Fit.Core.Utils;
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Models;
 using BELRORIA.Fit.Core.Interfaces;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;

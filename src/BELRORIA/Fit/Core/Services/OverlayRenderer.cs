@@ -163,6 +163,10 @@ namespace BELRORIA.Fit.Core.Services
         /// with it or copy it before the next render. Only the canvas is disposed here. The bitmap,
         /// canvas and path are shared fields, so one render at a time per instance.
         /// </summary>
+        public event EventHandler OverlayResourcesUpdated;
+
+        object IOverlayRenderer.RenderOverlay(OverlayStatusUpdate statusUpdate, OverlayNotification notification) => RenderOverlay(statusUpdate, notification);
+
         public SKBitmap RenderOverlay(OverlayStatusUpdate statusUpdate, OverlayNotification notification = null)
         {
             if (_overlayBitmap == null)
@@ -187,7 +191,7 @@ namespace BELRORIA.Fit.Core.Services
             // both.
             if (notification != null && (notification.Type & NotificationType.Header) > 0)
             {
-                using (var paint = new SKPaint { Color = notification.HeaderColor })
+                using (var paint = new SKPaint { Color = SKColor.Parse(notification.HeaderColor) })
                 {
                     DrawHeader(paint, notification.HeaderText);
                 }

@@ -12,7 +12,7 @@ namespace BELRORIA.Fit.Core.Services
 
         public bool IsOverlayEnabled => false;
 
-        public void DisableOverlay()
+        public void DisableOverlay(bool immediately = false)
         {
         }
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Models;
 using BELRORIA.Fit.Core.Interfaces;
 using BELRORIA.Fit.Core.Models;
 using BELRORIA.Fit.Core.Utils;

@@ -44,6 +44,8 @@ namespace BELRORIA.Fit.Core.Services
 
         public bool IsShuttingDown => false;
 
+        public bool? IsHmdInStandby => false;
+
         /// <summary>
         /// One-shot timer that re-arms itself only after a tick finishes, so ticks never overlap.
         /// Once IsRunning is set, later ticks do nothing.

@@ -3,7 +3,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Models;
 using BELRORIA.Fit.Core.Exceptions;
 using BELRORIA.Fit.Core.Interfaces;
 using BELRORIA.Fit.Core.Models;

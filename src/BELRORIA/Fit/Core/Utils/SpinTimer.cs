@@ -63,6 +63,35 @@ namespace BELRORIA.Fit.Core.Utils
             _timerThread.Start();
         }
 
+        /// <summary>
+        /// The timer thread: waits while stopped, ticks once every _delay ms while running, and
+        /// ends when disposed.
+        /// </summary>
+        private void ccs()
+        {
+            Thread.CurrentThread.IsBackground = true;
+            WaitHandle[] waitHandles = new WaitHandle[] { _threadUnblock, _threadStop };
+            while (WaitHandle.WaitAny(waitHandles) != 1)
+            {
+                if (!cct())
+                {
+                    if (_delay - _stopwatch.ElapsedMilliseconds > 2)
+                        Thread.Sleep(1);
+                    else
+                        Thread.Yield();
+                    continue;
+                }
+                _stopwatch.Restart();
+                try
+                {
+                    _tick();
+                }
+                catch
+                {
+                }
+            }
+        }
+
         #region IDisposable Support
         private bool disposedValue = false; // To detect redundant calls
 

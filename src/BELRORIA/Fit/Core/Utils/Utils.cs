@@ -1,8 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
-using IPA.Utilities;
-using UnityEngine;
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Models;
 
 namespace BELRORIA.Fit.Core.Utils
 {

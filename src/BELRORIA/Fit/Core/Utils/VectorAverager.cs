@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Models;
 namespace BELRORIA.Fit.Core.Utils
 {
     /// <summary>

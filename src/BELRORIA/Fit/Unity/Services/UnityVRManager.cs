@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using UnityEngine;
-using BELRORIA.Core.Utilities;
+using BELRORIA.Fit.Core.Utilities;
 using BELRORIA.Fit.Core.Interfaces;
 using BELRORIA.Fit.Core.Models;
 using BELRORIA.Fit.Unity.Interfaces;

@@ -3,7 +3,7 @@ namespace BELRORIA.Fit.Unity.Stubs
     using System;
     using System.Threading.Tasks;
 
-    using BELRORIA.Core.Models;
+    using BELRORIA.Fit.Core.Models;
     using BELRORIA.Fit.Core.Interfaces;
     using BELRORIA.Fit.Core.Models;
 

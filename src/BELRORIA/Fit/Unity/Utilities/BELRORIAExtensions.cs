@@ -7,7 +7,7 @@ namespace BELRORIA.Fit.Unity.Utilities
         /// <summary>
         /// Copies X, Y and Z one to one, with no axis swap or scaling.
         /// </summary>
-        public static Vector3 AsUnityVector3(this BELRORIA.Core.Models.Vector3 BELRORIAVector3)
+        public static Vector3 AsUnityVector3(this BELRORIA.Fit.Core.Models.Vector3 BELRORIAVector3)
         {
 #pragma warning disable RCS1159 // Use EqualityComparer<T>.Default.
             return new Vector3(BELRORIAVector3.X, BELRORIAVector3.Y, BELRORIAVector3.Z);
@@ -17,7 +17,7 @@ namespace BELRORIA.Fit.Unity.Utilities
         /// <summary>
         /// Quaternion.Euler takes the components as degrees and applies them Z, then X, then Y.
         /// </summary>
-        public static Quaternion AsUnityQuaternion(this BELRORIA.Core.Models.Vector3 BELRORIAEulerAngles)
+        public static Quaternion AsUnityQuaternion(this BELRORIA.Fit.Core.Models.Vector3 BELRORIAEulerAngles)
         {
             return Quaternion.Euler(BELRORIAEulerAngles.X, BELRORIAEulerAngles.Y, BELRORIAEulerAngles.Z);
         }

@@ -1,6 +1,6 @@
 using System;
 using UnityEngine.XR;
-using BELRORIA.Core.Models;
+using BELRORIA.Fit.Core.Models;
 
 namespace BELRORIA.Fit.Unity.Utilities
 {
@@ -20,9 +20,9 @@ namespace BELRORIA.Fit.Unity.Utilities
         /// The TryGet results are ignored. A value the node doesn't report is stored as whatever
         /// the failed TryGet left in its out variable.
         /// </summary>
-        public static BELRORIA.Core.Models.TrackingSample.DeviceSample AsBELRORIADeviceSample(this XRNodeState XrNodeState)
+        public static BELRORIA.Fit.Core.Models.TrackingSample.DeviceSample AsBELRORIADeviceSample(this XRNodeState XrNodeState)
         {
-            BELRORIA.Core.Models.TrackingSample.DeviceSample ninePointDeviceSample = new BELRORIA.Core.Models.TrackingSample.DeviceSample();
+            BELRORIA.Fit.Core.Models.TrackingSample.DeviceSample ninePointDeviceSample = new BELRORIA.Fit.Core.Models.TrackingSample.DeviceSample();
 
             XrNodeState.TryGetAngularAcceleration(out UnityEngine.Vector3 angularAcceleration);
             XrNodeState.TryGetAcceleration(out UnityEngine.Vector3 acceleration);

@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using BELRORIA.Fit.Core.Models;
+using BELRORIA.Fit.Core.Models.WebSocketMessages;
+using BELRORIA.Fit.Core.Watch;
+
+namespace BELRORIA.Fit.Core.Interfaces
+{
+    public interface IAppTracker
+    {
+        event EventHandler<AppTrackerEventArgs> AppChanged;
+        bool IsAvailable { get; }
+        void Start();
+        void Stop();
+        void SetLastApp(TrackedAppInfo appInfo);
+    }
+}

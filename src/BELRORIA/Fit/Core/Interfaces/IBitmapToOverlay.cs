@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using BELRORIA.Fit.Core.Models;
+using BELRORIA.Fit.Core.Models.WebSocketMessages;
+using BELRORIA.Fit.Core.Watch;
+
+namespace BELRORIA.Fit.Core.Interfaces
+{
+    public interface IBitmapToOverlay
+    {
+        event EventHandler RequestRedraw;
+        bool AlwaysRenderOverlay { get; }
+        bool IsOverlayShown { get; }
+        void DrawBitmapToOverlay(object bitmap);
+        void ShowOverlay();
+        void HideOverlay();
+        void Stop(bool immediately);
+        void ConfigureOverlay(OverlaySettings settings);
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using BELRORIA.Fit.Core.Models;
+using BELRORIA.Fit.Core.Models.WebSocketMessages;
+using BELRORIA.Fit.Core.Watch;
+
+namespace BELRORIA.Fit.Core.Interfaces
+{
+    public interface IBtLeHrmProvider
+    {
+        event EventHandler<HrmResult> HeartRateAvailable;
+        event EventHandler<IBtLeDevice> DeviceDisconnected;
+        event EventHandler<IBtLeDevice> DeviceDiscovered;
+        HrmResult LastSample { get; }
+        bool IsConnected { get; }
+        string ConnectedDeviceId { get; }
+        bool IsScanning { get; }
+        Task<bool> ConnectDeviceAsync(IBtLeDevice device);
+        Task DisconnectAsync();
+        Task<bool> StartDeviceScan();
+        Task StopDeviceScan();
+    }
+}

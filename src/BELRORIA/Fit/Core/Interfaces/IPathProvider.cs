@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using BELRORIA.Fit.Core.Models;
+using BELRORIA.Fit.Core.Models.WebSocketMessages;
+using BELRORIA.Fit.Core.Watch;
+
+namespace BELRORIA.Fit.Core.Interfaces
+{
+    public interface IPathProvider
+    {
+        string GetCachePath();
+        string GetOfflineWorkoutPath();
+        string GetBrowserCachePath();
+        string GetDatabasePath();
+        string GetRootDataPath();
+        string GetSettingsPath();
+        string GetLogsPath();
+        string GetPluginsPath();
+        string GetOutputDataPath();
+        string GetTempPath();
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using BELRORIA.Fit.Core.Models;
+using BELRORIA.Fit.Core.Models.WebSocketMessages;
+using BELRORIA.Fit.Core.Watch;
+
+namespace BELRORIA.Fit.Core.Interfaces
+{
+    public interface IPluginHooks
+    {
+        Task UserLogin(UserAuth userAuth);
+        Task UserLogout();
+        Task AfterWorkoutStart(Workout workout);
+        Task BeforeWorkoutEnd(Workout workout);
+        Task VRStart(VRSystemType systemType);
+        Task VREnd();
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using BELRORIA.Fit.Core.Models;
+using BELRORIA.Fit.Core.Models.WebSocketMessages;
+using BELRORIA.Fit.Core.Watch;
+
+namespace BELRORIA.Fit.Core.Interfaces
+{
+    public interface IRuntimeManager
+    {
+        event EventHandler<VRSystemType> RuntimeStarted;
+        event EventHandler<VRSystemType> RuntimeStopped;
+        bool AnyRuntimesActive { get; }
+        IVRRuntime FirstActiveRuntimeOrDefault();
+        IVRRuntime GetRuntime(VRSystemType type);
+        ITrackingProvider GetTrackingProvider(VRSystemType type);
+        IButtonStateProvider GetButtonStateProvider(VRSystemType type);
+        void Start();
+        void Stop();
+    }
+}

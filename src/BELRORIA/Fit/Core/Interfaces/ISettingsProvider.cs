@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using BELRORIA.Fit.Core.Models;
+using BELRORIA.Fit.Core.Models.WebSocketMessages;
+using BELRORIA.Fit.Core.Watch;
+
+namespace BELRORIA.Fit.Core.Interfaces
+{
+    public interface ISettingsProvider
+    {
+        event EventHandler<string> SettingChanged;
+        T GetSetting<T>(string key, T defaultValue = default);
+        void SaveSetting<T>(string key, T value);
+        void DeleteSetting(string key);
+        bool SettingExists(string key);
+    }
+}

@@ -1,0 +1,11 @@
+namespace BELRORIA.Fit.Core.Models
+{
+    public enum ActivityLevel
+    {
+        Inactive,
+        Light,
+        Moderate,
+        Intense,
+        Vigorous
+    }
+}

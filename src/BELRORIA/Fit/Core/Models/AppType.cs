@@ -1,0 +1,7 @@
+namespace BELRORIA.Fit.Core.Models
+{
+    public enum AppType
+    {
+        Game
+    }
+}

@@ -1,0 +1,9 @@
+namespace BELRORIA.Fit.Core.Models
+{
+    public enum DeviceType
+    {
+        HMD,
+        LeftController,
+        RightController
+    }
+}

@@ -1,0 +1,8 @@
+namespace BELRORIA.Fit.Core.Models
+{
+    public enum NotificationBodyType
+    {
+        Text,
+        Html
+    }
+}

@@ -1,0 +1,10 @@
+namespace BELRORIA.Fit.Core.Models
+{
+    public enum NotificationIconType
+    {
+        None,
+        Info,
+        Warning,
+        Critical
+    }
+}

@@ -1,0 +1,7 @@
+namespace BELRORIA.Fit.Core.Models
+{
+    public enum UpdateActionType
+    {
+        Install
+    }
+}

@@ -1,0 +1,8 @@
+namespace BELRORIA.Fit.Core.Models
+{
+    public enum UpdateStatus
+    {
+        UpToDate,
+        UpdateAvailable
+    }
+}

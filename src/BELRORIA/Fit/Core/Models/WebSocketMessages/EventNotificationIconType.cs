@@ -1,0 +1,10 @@
+namespace BELRORIA.Fit.Core.Models.WebSocketMessages
+{
+    public enum EventNotificationIconType
+    {
+        None,
+        Info,
+        Warn,
+        Critical
+    }
+}

@@ -1,0 +1,8 @@
+namespace BELRORIA.Fit.Core.Watch
+{
+    public enum WidgetAppFeatureType
+    {
+        Widget,
+        AssetBundle
+    }
+}
