@@ -1,10 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Threading.Tasks;
-using BELRORIA.Fit.Core.Models;
-using BELRORIA.Fit.Core.Models.WebSocketMessages;
-using BELRORIA.Fit.Core.Watch;
 
 namespace BELRORIA.Fit.Core.Interfaces
 {

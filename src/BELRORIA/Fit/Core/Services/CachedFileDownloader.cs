@@ -7,6 +7,7 @@ using BELRORIA.Fit.Core.Exceptions;
 using BELRORIA.Fit.Core.Interfaces;
 using BELRORIA.Fit.Core.Models;
 using BELRORIA.Fit.Core.Utils;
+using BELRORIA.Fit.Core.Watch;
 
 namespace BELRORIA.Fit.Core.Services
 {
@@ -48,6 +49,16 @@ namespace BELRORIA.Fit.Core.Services
 
             LoadCacheMeta();
         }
+        /// <summary>
+        /// Downloads (or finds cached) the app's resource for the feature and returns its local path.
+        /// </summary>
+        public Task<string> TryDownloadAppResource(PlatformFlatWidgetApp flatApp, WidgetAppFeatureType featureType)
+        {
+            if (!flatApp.TryGetResource(featureType, out PlatformFlatWidgetAppResource resource))
+                throw new FileNotFoundException($"Widget app {flatApp.App?.WidgetAppID} has no {featureType} resource");
+            return DownloadFileGet($"{flatApp.App.WidgetAppID}.{flatApp.App.AppVersion}.{resource.WidgetAppResourceID}", resource.Url);
+        }
+
         private void SaveCacheMeta()
         {
             // Monitor locks are reentrant, so callers that already hold _cacheFileLock can call

@@ -1,0 +1,8 @@
+namespace BELRORIA.Fit.Core.Interfaces
+{
+    public interface IDashboardProvider
+    {
+        void ShowDashboard();
+        void CloseDashboard();
+    }
+}

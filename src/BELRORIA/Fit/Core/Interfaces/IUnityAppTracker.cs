@@ -1,0 +1,7 @@
+namespace BELRORIA.Fit.Core.Interfaces
+{
+    public interface IUnityAppTracker
+    {
+        void InvokeAppChange();
+    }
+}
