@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BELRORIA.Fit.Core.Models;
-using BELRORIA.Fit.ML.Models;
 
 namespace BELRORIA.Fit.ML
 {

@@ -14,6 +14,7 @@ namespace BELRORIA.Fit.ML
     public class OverlayRendererML : IOverlayRenderer
     {
         private readonly ISettingsProvider _settings;
+        public event EventHandler OverlayResourcesUpdated;
         private bool _showEstHr = true;
         /// <summary>
         /// Coordinates throughout are fixed numbers for this size, so changing these constants

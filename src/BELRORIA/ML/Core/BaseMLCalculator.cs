@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BELRORIA.Fit.Core;
-using BELRORIA.Fit.Core.ML;
 using BELRORIA.Fit.Core.Models;
 using BELRORIA.Fit.Core.Utils;
 using BELRORIA.ML.Core.GBM;

@@ -1,0 +1,9 @@
+namespace BELRORIA.ML.Core
+{
+    /// <summary>
+    /// Marks a motion-based calculator.
+    /// </summary>
+    public interface ICalculatorBase
+    {
+    }
+}
