@@ -58,7 +58,7 @@ namespace BELRORIA.Fit.ML
         /// Builds from a given ModelConfig; the API, path, runtime and device services are left
         /// unset.
         /// </summary>
-        internal MLCalculationService(ILogger<MLCalculationService> logger, ModelConfig config, IPredictorProvider predictorProvider) : base(config, predictorProvider)
+        internal MLCalculationService(ILogger<MLCalculationService> logger, BELRORIA.ML.Core.ModelConfig config, IPredictorProvider predictorProvider) : base(config, predictorProvider)
         {
             SetBaseLogger(logger);
             LoadPredictor();
@@ -203,7 +203,7 @@ namespace BELRORIA.Fit.ML
                         bool isAssigned = false;
                         try
                         {
-                            Config = ModelConfig.FromStream(model);
+                            Config = BELRORIA.ML.Core.ModelConfig.FromStream(model);
                             _predictor = _predictorProvider.CreateFromRawModelStream(model);
                             Mapper = new MLMapper(Config);
                             isAssigned = true;

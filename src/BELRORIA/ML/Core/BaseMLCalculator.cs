@@ -450,7 +450,7 @@ namespace BELRORIA.ML.Core
                         int totalInserted = 0;
 
                         int maxTotalInserted =
-                            (int)(1000 / delay * _windowAveragers[DeviceType.HMD][_windowAveragers.Count].SampleCount);
+                            (int)(1000 / delay * _windowAveragers[DeviceType.HMD][Config.Windows.Length - 1].SampleCount);
                         LogInfo($"Last sample was too long ago, inserting empty frames to a max of {maxTotalInserted}");
 
                         int numRolls = 0;

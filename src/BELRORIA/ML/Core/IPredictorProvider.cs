@@ -35,7 +35,7 @@ namespace BELRORIA.ML.Core
         public float[] Predict(float[] data)
         {
             // Each output value is converted to float. The caller uses only index 0.
-            return System.Array.ConvertAll(this._predictor.Predict(FloatVector_Transformer.FromArray(data)), x => (float)x);
+            return System.Array.ConvertAll(this._predictor.Predict(FloatVector_Transformer.FromArray(data, false)), x => (float)x);
         }
     }
 }
