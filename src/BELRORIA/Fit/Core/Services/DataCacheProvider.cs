@@ -438,12 +438,16 @@ namespace BELRORIA.Fit.Core.Services
                     try
                     {
                         var result = await _api.FinalizeWorkout(workout);
-                        if (result.BioData != null)
+                        // The server has the workout now, so nothing below may save it again.
+                        saveForOffline = false;
+                        if (result?.BioData != null)
                         {
                             // The finalize response can carry bio data changed by the workout.
-                            _offlineCache.UserBioData.SetItem(result.BioData); //update the biodata that was updated when finalizing
+                            if (_offlineCache.UserBioData == null)
+                                _offlineCache.UserBioData = new CacheItem<BioData>(result.BioData);
+                            else
+                                _offlineCache.UserBioData.SetItem(result.BioData); //update the biodata that was updated when finalizing
                         }
-                        saveForOffline = false;
                     }
                     catch (BelroriaApiNetworkException yax)
                     {
