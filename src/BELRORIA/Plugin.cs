@@ -71,6 +71,7 @@ namespace BELRORIA
             BS_Utils.Utilities.BSEvents.menuSceneActive += BSEvents_menuSceneActive;
             BS_Utils.Utilities.BSEvents.gameSceneActive += BSEvents_gameSceneActive;
             BS_Utils.Utilities.BSEvents.lateMenuSceneLoadedFresh += BSEvents_lateMenuSceneLoadedFresh;
+            SceneManager.activeSceneChanged += OnActiveSceneChanged;
         }
 
         [OnExit]

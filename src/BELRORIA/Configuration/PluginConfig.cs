@@ -118,17 +118,17 @@ namespace BELRORIA.Configuration
             x = CurrentActivityOverlay.InGamePosition.X;
             y = CurrentActivityOverlay.InGamePosition.Y;
             if (CurrentActivityOverlay.InGamePosition.Z == 11.6f && y == 5.4f && x == 0)
-                CurrentActivityOverlay.InGamePosition = new Core.Models.Vector3() { X = x, Y = y, Z = 8.6f };
+                CurrentActivityOverlay.InGamePosition = new Fit.Core.Models.Vector3() { X = x, Y = y, Z = 8.6f };
 
             x = DailyActivityOverlay.InGamePosition.X;
             y = DailyActivityOverlay.InGamePosition.Y;
             if (DailyActivityOverlay.InGamePosition.Z == 11.6f && y == 5.4f && x == 3)
-                DailyActivityOverlay.InGamePosition = new Core.Models.Vector3() { X = x, Y = y, Z = 8.6f };
+                DailyActivityOverlay.InGamePosition = new Fit.Core.Models.Vector3() { X = x, Y = y, Z = 8.6f };
 
             x = LevelOverlay.InGamePosition.X;
             y = LevelOverlay.InGamePosition.Y;
             if (LevelOverlay.InGamePosition.Z == 11.6f && y == 5.4f && x == -3)
-                LevelOverlay.InGamePosition = new Core.Models.Vector3() { X = x, Y = y, Z = 8.6f };
+                LevelOverlay.InGamePosition = new Fit.Core.Models.Vector3() { X = x, Y = y, Z = 8.6f };
         }
     }
 }

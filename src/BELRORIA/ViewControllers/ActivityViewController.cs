@@ -15,6 +15,7 @@ using BELRORIA.Configuration;
 using BELRORIA.Interfaces;
 using Logger = BELRORIA.Logger;
 using BELRORIA.Fit.Core.Models;
+using Vector3 = UnityEngine.Vector3;
 
 namespace BELRORIA.ViewControllers
 {
@@ -26,7 +27,7 @@ namespace BELRORIA.ViewControllers
     {
         #region BSML
 
-        public override string Content => Utilities.GetResourceContent(Assembly.GetExecutingAssembly(), _resourceName);
+        public override string Content => BeatSaberMarkupLanguage.Utilities.GetResourceContent(Assembly.GetExecutingAssembly(), _resourceName);
 
         private const string _resourceName = "BELRORIA.Resources.BSML.Activity.bsml";
 

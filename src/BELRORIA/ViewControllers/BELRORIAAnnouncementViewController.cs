@@ -7,7 +7,7 @@ namespace BELRORIA.ViewControllers
 {
     public class BELRORIAAnnouncementViewController : BSMLViewController
     {
-        public override string Content => Utilities.GetResourceContent(Assembly.GetExecutingAssembly(), "BELRORIA.Resources.BSML.Settings.bsml");
+        public override string Content => BeatSaberMarkupLanguage.Utilities.GetResourceContent(Assembly.GetExecutingAssembly(), "BELRORIA.Resources.BSML.Settings.bsml");
 
         private string _title;
         

@@ -20,6 +20,7 @@ using BELRORIA.Configuration;
 using BELRORIA.FlowCoordinators;
 using BELRORIA.Fit.Core.Interfaces;
 using BELRORIA.Fit.Core.Models;
+using Vector3 = UnityEngine.Vector3;
 using BELRORIA.Fit.Core.Services;
 using BELRORIA.Fit.Unity;
 using BELRORIA.Fit.Unity.Models;
@@ -29,6 +30,8 @@ using FlowCoordinator = HMUI.FlowCoordinator;
 namespace BELRORIA.ViewControllers {
 	public class BELRORIASettingsViewController : BSMLViewController {
 		[UIParams] internal BSMLParserParams parserParams;
+
+		internal static BELRORIASettingsViewController instance => PersistentSingletonWithRaycast<BELRORIASettingsViewController>.instance;
 
 		/// <summary>
 		/// One serializer shared by all instances, used for reset error responses.

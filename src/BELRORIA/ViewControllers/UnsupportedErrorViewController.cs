@@ -11,7 +11,7 @@ namespace BELRORIA.ViewControllers
 {
 	public class UnsupportedErrorViewController : BSMLViewController
 	{
-		public override string Content => Utilities.GetResourceContent(Assembly.GetExecutingAssembly(), _resourceName);
+		public override string Content => BeatSaberMarkupLanguage.Utilities.GetResourceContent(Assembly.GetExecutingAssembly(), _resourceName);
 
 		private const string _resourceName = "BELRORIA.Resources.BSML.UnsupportedError.bsml";
 

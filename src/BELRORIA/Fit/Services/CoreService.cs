@@ -424,7 +424,7 @@ namespace BELRORIA.Fit.Services
 
 			// Yaw is mirrored as 360 minus the Y angle, so Y = 30 gives 330. Pitch is the X angle
 			// unchanged.
-			var euler = VectorUtils.FromQ2(sample.HMD.Orientation);
+			var euler = sample.HMD.Orientation.ToEuler();
 
 			var overlaySettings = new OverlaySettings()
 			{
@@ -1125,7 +1125,7 @@ namespace BELRORIA.Fit.Services
 
 			try
 			{
-				if (e.EventType == AppTrackerAppChangedEventType.Started && _workoutService.IsWorkoutInProgress)
+				if (e.EventType == AppTrackerEventType.AppLaunched && _workoutService.IsWorkoutInProgress)
 				{
 					_logger.LogInformation("App is starting, but there's a current workout in progress that wasn't ended.");
 					var w = _workoutService.UpdateAndGetCurrentWorkout();
@@ -1140,7 +1140,7 @@ namespace BELRORIA.Fit.Services
 					_logger.LogInformation($"Ending current workout for game ID {_workoutService?.CurrentGameDocument?.GameID}");
 					await _workoutService.EndWorkout();
 				}
-				if (e.EventType == AppTrackerAppChangedEventType.Started)
+				if (e.EventType == AppTrackerEventType.AppLaunched)
 				{
 					if(string.IsNullOrEmpty(e.AppInfo.GameID))
 					{

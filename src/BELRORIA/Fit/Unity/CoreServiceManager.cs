@@ -843,7 +843,7 @@ namespace BELRORIA.Fit.Unity
 
                 // Clearing the task and token lets a later RunServices call start a new service
                 // task instead of returning this finished one.
-                CleanupServices();
+                await CleanupServices();
 
                 _unityServiceTask = null;
                 _cancellationToken = null;
@@ -1001,10 +1001,10 @@ namespace BELRORIA.Fit.Unity
         /// <summary>
         /// Order: detach the pipe handler, cancel any pending login, await PreDispose with the
         /// immediately flag from StopServices, cancel the main-thread scheduler, then drop the
-        /// manager and dispose the provider. Because it is async void, callers continue as soon as
-        /// PreDispose yields.
+        /// manager and dispose the provider. The service loop awaits it when it ends; the rebuild
+        /// on a transport switch does not.
         /// </summary>
-        private static async void CleanupServices()
+        private static async Task CleanupServices()
         {
             if (_pipe != null)
             {
@@ -1059,6 +1059,8 @@ namespace BELRORIA.Fit.Unity
                     if (_cancellationToken != null && !_cancellationToken.IsCancellationRequested)
                     {
                         _finalizeImmediately = immediately;
+                        // Ends the service loop, which then disposes the services.
+                        _cancellationToken.Cancel();
                         return _unityServiceTask;
                     }
                 }

@@ -16,6 +16,7 @@ using BELRORIA.Fit.Unity.Services;
 using BELRORIA.Fit.Unity.Stubs;
 using BELRORIA.Fit.WebSockets;
 using BELRORIA.ML.Core;
+using WebSocketMessages = BELRORIA.Fit.Core.Models.WebSocketMessages;
 
 namespace BELRORIA.Fit.Unity;
 
@@ -95,7 +96,7 @@ class DI
         .AddSingletonIfNotExists<IWebSocketMessageReceiver<WebSocketMessages.NotificationUserMessage>>(s => s.GetService<UserWebSocketMessageReceiver>())
         .AddSingletonIfNotExists<IWebSocketMessageReceiver<WebSocketMessages.AppListChange>>(s => s.GetService<UserWebSocketMessageReceiver>())
         .AddSingletonIfNotExists<IList<ILocalNotifier>>(s => {
-            return new List<ILocalNotifier>() {s.GetService<OverlayManager>()};
+            return new List<ILocalNotifier>() {s.GetService<IOverlayManager>() as ILocalNotifier};
         })
         .AddSingletonIfNotExists<ILocalNotifierManager, LocalNotifierManager>()
         .AddSingletonIfNotExists<INSDReceiver, NDSReceiverStub>()

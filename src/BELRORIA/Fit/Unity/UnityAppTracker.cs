@@ -2,7 +2,6 @@ using System;
 using BELRORIA.Fit.Core.Interfaces;
 using BELRORIA.Fit.Core.Models;
 using BELRORIA.Fit.Services;
-using BELRORIA.Fit.Utils;
 using Microsoft.Extensions.Logging;
 
 namespace BELRORIA.Fit.Unity
@@ -42,8 +41,8 @@ namespace BELRORIA.Fit.Unity
             AppChanged?.Invoke(this, new AppTrackerEventArgs()
             {
                 EventType = AppTrackerEventType.AppLaunched,
-                AppInfo = Unity.Core.CurrentTrackedAppInfo,
-                PID = Core.ProcessID
+                AppInfo = CoreServiceManager.TrackedAppInfo,
+                PID = System.Diagnostics.Process.GetCurrentProcess().Id
             });
         }
 
@@ -58,8 +57,8 @@ namespace BELRORIA.Fit.Unity
             AppChanged?.Invoke(this, new AppTrackerEventArgs()
             {
                 EventType = AppTrackerEventType.AppLaunched,
-                AppInfo = Unity.Core.CurrentTrackedAppInfo,
-                PID = Core.ProcessID
+                AppInfo = CoreServiceManager.TrackedAppInfo,
+                PID = System.Diagnostics.Process.GetCurrentProcess().Id
             });
         }
 
@@ -75,6 +74,10 @@ namespace BELRORIA.Fit.Unity
         public void Stop()
         {
             _started = false;
+        }
+
+        public void SetLastApp(TrackedAppInfo appInfo)
+        {
         }
     }
 }

@@ -8,7 +8,6 @@ using BELRORIA.Fit.Core.Models.WebSocketMessages;
 using BELRORIA.Fit.Services;
 using BELRORIA.Fit.Unity.Interfaces;
 using BELRORIA.Fit.Unity.Utilities;
-using BELRORIA.Fit.Unity.VR;
 
 namespace BELRORIA.Fit.Unity.Services
 {

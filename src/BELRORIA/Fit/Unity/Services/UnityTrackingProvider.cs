@@ -13,7 +13,7 @@ namespace BELRORIA.Fit.Unity.Services
 	/// Builds tracking samples from the node states that UnityTrackingBehaviour collects. Button
 	/// input is not read here, so GetButtonState returns a default ButtonState.
 	/// </summary>
-	public class UnityTrackingProvider : ITrackingProvider
+	public class UnityTrackingProvider : ITrackingProvider, IStateProvider, IButtonStateProvider
 	{
 		[Preserve]
 		public UnityTrackingProvider(ILogger<UnityTrackingProvider> logger)
@@ -30,6 +30,7 @@ namespace BELRORIA.Fit.Unity.Services
 		public TrackingSample GetSample()
 		{
 			var sample = TrackingSample.Create(true);
+			if (Plugin.isLevelEditorActive) return sample;
 
 			try
 			{

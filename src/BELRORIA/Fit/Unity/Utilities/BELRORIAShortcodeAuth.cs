@@ -84,13 +84,13 @@ namespace BELRORIA.Fit.Unity.Utilities
                                 // known for the switch event.
                                 User oldUser = CoreServiceManager.CurrentUser!;
 
-                                RaiseLoginAction?.Invoke(nameof(UnityService), switchAccountToken);
+                                RaiseLoginAction?.Invoke("UnityService", switchAccountToken);
 
                                 // The switch event is raised only when someone was signed in
                                 // before.
                                 if (oldUser != User.None)
                                 {
-                                    RaiseSwitchUserAction?.Invoke(nameof(UnityService), oldUser);
+                                    RaiseSwitchUserAction?.Invoke("UnityService", oldUser);
                                 }
 
                                 OnSuccess?.InvokeOnMainThread();

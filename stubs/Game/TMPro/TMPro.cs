@@ -1,0 +1,55 @@
+// Stand-in for TextMeshPro (TMPro): TMP_Text/TextMeshProUGUI/TextMeshPro holding real text, size, colour,
+// alignment and style state, plus TextAlignmentOptions and FontStyles, for the plug-in's panels and views.
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264,
+        Left = 513, Center = 514, Right = 516, Justified = 520,
+        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
+        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052,
+        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
+        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196,
+    }
+
+    [Flags]
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
+
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+
+    public class TMP_FontAsset : UnityEngine.Object { }
+
+    public abstract class TMP_Text : MaskableGraphic
+    {
+        private string _text = "";
+        public virtual string text { get => _text; set => _text = value ?? ""; }
+        public float fontSize { get; set; } = 36f;
+        public bool enableAutoSizing { get; set; }
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public FontStyles fontStyle { get; set; } = FontStyles.Normal;
+        public bool enableWordWrapping { get; set; } = true;
+        public bool richText { get; set; } = true;
+        public TextOverflowModes overflowMode { get; set; }
+        public TMP_FontAsset font { get; set; }
+        public Color faceColor { get => color; set => color = value; }
+        public float characterSpacing { get; set; }
+        public float lineSpacing { get; set; }
+        public bool autoSizeTextContainer { get; set; }
+
+        public void SetText(string value) => text = value;
+        public void SetText(string format, float arg0) => text = string.Format(format.Replace("{0}", "{0:0.##}"), arg0);
+        /// <summary>The text as shown: rich-text tags removed.</summary>
+        public string GetParsedText() => richText ? System.Text.RegularExpressions.Regex.Replace(text, "<[^>]+>", "") : text;
+        public void ForceMeshUpdate() { }
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+
+    public class TextMeshPro : TMP_Text { }
+}
