@@ -77,7 +77,9 @@ namespace BELRORIA
         [OnExit]
         public void OnApplicationQuit()
         {
-            CoreServiceManager.StopServices();
+            // Waits, as the quitting handler StopServices removes would, up to 10 s for the
+            // services to save and stop.
+            CoreServiceManager.StopServices()?.Wait(10000);
         }
 
         private void OnServiceShutdown(CoreServiceManager.ExecutionResult result)

@@ -92,32 +92,32 @@ namespace BELRORIA.ViewControllers {
 
 		[UIAction("steam-click")]
 		void SteamClick() {
-			Process.Start("https://links.example/steam");
+			Application.OpenURL("https://links.example/steam");
 		}
 
 		[UIAction("google-play-click")]
 		void GooglePlayClick() {
-			Process.Start("https://play.google.com/store/apps/details?id=com.example.app");
+			Application.OpenURL("https://play.google.com/store/apps/details?id=com.example.app");
 		}
 
 		[UIAction("app-store-click")]
 		void AppStoreClick() {
-			Process.Start("https://testflight.apple.com/join/TESTFLIGHT_CODE");
+			Application.OpenURL("https://testflight.apple.com/join/TESTFLIGHT_CODE");
 		}
 
 		[UIAction("discord-click")]
 		void DiscordClick() {
-			Process.Start("https://chat.example/");
+			Application.OpenURL("https://chat.example/");
 		}
 
 		[UIAction("sidequest-click")]
 		void SideQuestClick() {
-			Process.Start("https://links.example/quest");
+			Application.OpenURL("https://links.example/quest");
 		}
 
 		[UIAction("webapp-click")]
 		void WebAppClick() {
-			Process.Start("https://app.fitness.example/");
+			Application.OpenURL("https://app.fitness.example/");
 		}
 
 		[UIAction("toggle-overlay-visibility")]
@@ -447,8 +447,8 @@ namespace BELRORIA.ViewControllers {
 			// UnityWebRequest.Put uploads the string as the raw body; the method is switched to
 			// POST afterwards.
 			using (var req = UnityWebRequest.Put(
-				       "https://www.googleapis.com/identitytoolkit/v3/relyingparty/getOobConfirmationCode?" +
-				       "key=API_KEY_PLACEHOLDER",
+				       UnityConfig.Resolve("https://www.googleapis.com/identitytoolkit/v3/relyingparty/getOobConfirmationCode?" +
+				       "key=API_KEY_PLACEHOLDER"),
 				       "{\"requestType\":\"PASSWORD_RESET\",\"email\":\"" + _email + "\"}")) {
 				req.method = "POST";
 				req.SetRequestHeader("Content-Type", "application/json");
@@ -605,7 +605,7 @@ namespace BELRORIA.ViewControllers {
 			                     "Once logged in, return to the game\n\n" +
 			                     $"Waiting for Login...\n{resp.VerificationURL} | Code: {resp.ShortCode}";
 			// Opens the browser with the received code already in the link.
-			Process.Start($"https://app.fitness.example/login?switch=1&code={resp.ShortCode}");
+			Application.OpenURL(UnityConfig.Resolve($"https://app.fitness.example/login?switch=1&code={resp.ShortCode}"));
 		}
 
 		[UIAction("shortcode-login-click")]

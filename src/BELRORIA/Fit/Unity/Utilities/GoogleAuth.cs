@@ -217,8 +217,8 @@ namespace BELRORIA.Fit.Unity.Utilities
             _state = CryptoUtils.RandomDataBase64URL(32);
             string _codeChallenge = CryptoUtils.Base64URLEncodeNoPadding(CryptoUtils.SHA256(_codeVerifier));
 
-            // Process.Start with a URL opens the system default browser.
-            System.Diagnostics.Process.Start("https://accounts.google.com/o/oauth2/v2/auth" +
+            // OpenURL opens the system default browser.
+            UnityEngine.Application.OpenURL(UnityConfig.Resolve("https://accounts.google.com/o/oauth2/v2/auth") +
                 "?client_id=" + "GOOGLE_CLIENT_ID_PLACEHOLDER" +
                 "&access_type=offline" +
                 "&redirect_uri=" + _redirectUri +
@@ -272,7 +272,7 @@ namespace BELRORIA.Fit.Unity.Utilities
         /// </summary>
         private async Task<string> Authenticate(byte[] postData)
         {
-            var googleReq = (HttpWebRequest)WebRequest.Create("https://www.googleapis.com/oauth2/v4/token");
+            var googleReq = (HttpWebRequest)WebRequest.Create(UnityConfig.Resolve("https://www.googleapis.com/oauth2/v4/token"));
             googleReq.Method = "POST";
             googleReq.Host = "www.googleapis.com";
             googleReq.ContentType = "application/x-www-form-urlencoded";
