@@ -69,6 +69,7 @@ namespace BELRORIA.Tests
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         public event EventHandler<string> SettingChanged { add { } remove { } }
+        public bool ReadOnly { get; set; }
         public T GetSetting<T>(string key, T defaultValue = default) => _values.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
         public void SaveSetting<T>(string key, T value) => _values[key] = value;
         public void DeleteSetting(string key) => _values.Remove(key);

@@ -11,6 +11,7 @@ using Xunit;
 
 namespace BELRORIA.Tests
 {
+    [Collection("Port 11010")]
     public class TcpMetaTests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
