@@ -21,6 +21,8 @@ internal readonly partial struct BeatmapLevelSelectionMask : IEquatable<BeatmapL
 
     #region Equality
 
+    public bool Equals(BeatmapLevelSelectionMask other) => this == other;
+
     public override bool Equals(object obj)
     {
         if (obj is BeatmapLevelSelectionMask other)

@@ -70,3 +70,16 @@ internal class QuickStartOneSongGameplayServerFiniteStateMachine : GameplayServe
 		: base(timeProvider, multiplayerSessionManager, ownerUserId, selectionMask, configuration, beatmapProvider)
 	{	}
 }
+
+/// <summary>
+/// Stand-in base: keeps what it is given. The lobby, countdown and gameplay states are not part of this fragment.
+/// </summary>
+internal class GameplayServerFiniteStateMachine(ITimeProvider timeProvider, IMultiplayerSessionManager multiplayerSessionManager, string ownerUserId, BeatmapLevelSelectionMask selectionMask, GameplayServerConfiguration configuration, IServerBeatmapProvider beatmapProvider)
+{
+	public ITimeProvider timeProvider { get; } = timeProvider;
+	public IMultiplayerSessionManager multiplayerSessionManager { get; } = multiplayerSessionManager;
+	public string ownerUserId { get; } = ownerUserId;
+	public BeatmapLevelSelectionMask selectionMask { get; } = selectionMask;
+	public GameplayServerConfiguration configuration { get; } = configuration;
+	public IServerBeatmapProvider beatmapProvider { get; } = beatmapProvider;
+}

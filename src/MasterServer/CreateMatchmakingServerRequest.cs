@@ -21,7 +21,7 @@ namespace MasterServer
         public string userId = null!;
         public string userName = null!;
         public IPEndPoint userEndPoint = null!;
-        public GameplayServerConfiguration configuration = null!;
+        public GameplayServerConfiguration configuration;
 
         public readonly ByteArrayNetSerializable userRandom = new ByteArrayNetSerializable("random", 32);
         public readonly ByteArrayNetSerializable userPublicKey = new ByteArrayNetSerializable("publicKey", 0, 256);

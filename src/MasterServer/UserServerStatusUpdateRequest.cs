@@ -21,7 +21,7 @@ namespace MasterServer
         public string password = null!;
         public int currentPlayerCount;
         public BeatmapLevelSelectionMask selectionMask;
-        public GameplayServerConfiguration configuration = null!;
+        public GameplayServerConfiguration configuration;
 
         public readonly ByteArrayNetSerializable random = new ByteArrayNetSerializable("random", 32);
         public readonly ByteArrayNetSerializable publicKey = new ByteArrayNetSerializable("publicKey", 0, 256);
