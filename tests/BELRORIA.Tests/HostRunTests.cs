@@ -63,6 +63,61 @@ namespace BELRORIA.Tests
         }
     }
 
+    /// <summary>
+    /// stubs/Server, the web and sign-in services' stand-in, in its own process on a free loopback
+    /// port.
+    /// </summary>
+    public sealed class StubServer : IDisposable
+    {
+        private readonly Process _process;
+        public readonly string Url;
+        public readonly System.Net.Http.HttpClient Client;
+
+        public StubServer()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            Url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            // Built beside the tests, in the project's own bin or under an artifacts path.
+            var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+            var dll = new[] {
+                Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/Server/bin", configuration, "net10.0/Server.dll"),
+                Path.Combine(AppContext.BaseDirectory.Replace("BELRORIA.Tests", "Server"), "Server.dll") }.Select(Path.GetFullPath).First(File.Exists);
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(dll);
+            start.ArgumentList.Add("--urls");
+            start.ArgumentList.Add(Url);
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (s, e) => { };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            Client = new System.Net.Http.HttpClient { BaseAddress = new Uri(Url) };
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (true)
+            {
+                try
+                {
+                    if (Client.GetAsync("/status").Result.IsSuccessStatusCode) break;
+                }
+                catch (AggregateException) when (DateTime.UtcNow < deadline)
+                {
+                }
+                System.Threading.Thread.Sleep(200);
+            }
+        }
+
+        public string Get(string path) => Client.GetStringAsync(path).Result;
+
+        public string Post(string path, string json = "{}") => Client.PostAsync(path, new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+
+        public void Dispose()
+        {
+            try { _process.Kill(true); } catch { }
+            Client.Dispose();
+        }
+    }
+
     [Collection("Port 11010")]
     public class PluginStartTests
     {
