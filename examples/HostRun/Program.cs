@@ -18,7 +18,7 @@ namespace HostRun
         const string Usage = @"commands:
   menu | song <name> [difficulty] [360] | tutorial | editor | leave-editor
   swing <seconds> | still <seconds> | wait <seconds>
-  click <action-or-id> | set <value-name> <value> | type <text> | back
+  click <action-or-id> | select <list-id> <index-or-text> | set <value-name> <value> | type <text> | back
   menu-button | mod-settings | drag <panel-text> <x> <y> <z>
   show | quit";
 
@@ -78,6 +78,7 @@ namespace HostRun
                 case "still": Move(Seconds(words), false); break;
                 case "wait": Host.Run(TimeSpan.FromSeconds(Seconds(words))); break;
                 case "click": Host.Click(rest); break;
+                case "select": Host.SelectCell(words[1], int.TryParse(words[2], out var index) ? index : Host.ListItems(words[1]).ToList().FindIndex(t => t.StartsWith(string.Join(" ", words.Skip(2))))); break;
                 case "set": Host.SetValue(words[1], string.Join(" ", words.Skip(2))); break;
                 case "type": Host.TypeText(rest); break;
                 case "back": Host.PressBackButton(); break;

@@ -82,8 +82,8 @@ namespace BELRORIA.Tests
             // Built beside the tests, in the project's own bin or under an artifacts path.
             var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             var dll = new[] {
-                Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/Server/bin", configuration, "net10.0/Server.dll"),
-                Path.Combine(AppContext.BaseDirectory.Replace("BELRORIA.Tests", "Server"), "Server.dll") }.Select(Path.GetFullPath).First(File.Exists);
+                Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/Server/bin", configuration, "net10.0/BelroriaStubServer.dll"),
+                Path.Combine(AppContext.BaseDirectory.Replace("BELRORIA.Tests", "Server"), "BelroriaStubServer.dll") }.Select(Path.GetFullPath).First(File.Exists);
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             start.ArgumentList.Add(dll);
             start.ArgumentList.Add("--urls");

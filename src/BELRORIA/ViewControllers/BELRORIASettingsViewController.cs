@@ -565,7 +565,7 @@ namespace BELRORIA.ViewControllers {
 		void GoogleLoginError(string resp) {
 			Plugin.Log("Error Resp: " + resp);
 			LoginErrorReason = resp;
-			parserParams.EmitEvent("hide-all-modals,show-login");
+			parserParams.EmitEvent("hide-all-modals,open-login-error");
 		}
 
 		[UIAction("google-login-click")]
@@ -594,7 +594,7 @@ namespace BELRORIA.ViewControllers {
 		void ShortcodeLoginError(string resp) {
 			Plugin.Log("Error Resp: " + resp);
 			LoginErrorReason = resp;
-			parserParams.EmitEvent("hide-all-modals,show-login");
+			parserParams.EmitEvent("hide-all-modals,open-login-error");
 			// Restored here too, so a failed attempt does not leave the old code on screen.
 			ShortcodeLoginText = "Requesting BELRORIA login code...";
 		}

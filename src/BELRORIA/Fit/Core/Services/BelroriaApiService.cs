@@ -548,8 +548,8 @@ namespace BELRORIA.Fit.Core.Services
         /// <summary>
         /// Keeps the current id token unless force is set or it expires within 2 minutes. Example:
         /// an expiry at now + 90,000 ms triggers a refresh, while now + 180,000 ms is kept. A null
-        /// expiry reads as 0 and always refreshes. The parsed tokens land on _userAuth, never on
-        /// the userAuth argument: it is assigned outright when null, and mapped onto it otherwise.
+        /// expiry reads as 0 and always refreshes. The parsed tokens are mapped onto the userAuth
+        /// argument.
         /// </summary>
         private async Task UpdateActiveIdTokenOnUserAuth(UserAuth userAuth, bool force)
         {
@@ -629,10 +629,7 @@ namespace BELRORIA.Fit.Core.Services
                     {
                         string string2 = await sreader.ReadToEndAsync();
                         UserAuth resultUA = UserAuth.FromTokenJson(_json, string2);
-                        if (_userAuth == null)
-                            _userAuth = resultUA;
-                        else
-                            resultUA.MapTo(_userAuth);
+                        resultUA.MapTo(userAuth);
                     }
                 }
             }
@@ -844,7 +841,7 @@ namespace BELRORIA.Fit.Core.Services
                 }
 
                 if (!skipped)
-                    await UpdateActiveIdTokenOnUserAuth(userAuth, true); //this sets the active userauth
+                    await UpdateActiveIdTokenOnUserAuth(userAuth, true); //refreshes userAuth, made active below
                 ok = true;
             }
             finally
@@ -891,8 +888,8 @@ namespace BELRORIA.Fit.Core.Services
         }
 
         /// <summary>
-        /// Exchanges a custom token for a token pair, fills _userAuth from the response, then
-        /// finishes through LoginWithRefreshToken with that same object.
+        /// Exchanges a custom token for a token pair, then finishes through LoginWithRefreshToken
+        /// with the account read from the response.
         /// </summary>
         public async Task LoginWithCustomToken(string customToken)
         {
@@ -952,16 +949,9 @@ namespace BELRORIA.Fit.Core.Services
                 using (StreamReader sreader = new StreamReader(respStream))
                 {
                     string string2 = await sreader.ReadToEndAsync();
-                    // When already logged in, the new tokens are mapped onto the existing object
-                    // rather than replacing it.
                     UserAuth resultUA = UserAuth.FromCustomTokenJson(_json, string2);
-                    if (_userAuth == null)
-                        _userAuth = resultUA;
-                    else
-                        resultUA.MapTo(_userAuth);
 
-
-                    await LoginWithRefreshToken(_userAuth);
+                    await LoginWithRefreshToken(resultUA);
                 }
             }
 

@@ -80,18 +80,7 @@ namespace BELRORIA.Fit.Unity.Utilities
                             {
                                 logger.LogInformation("Shortcode was successfully redeemed!");
 
-                                // Read before the login action runs, so the previous user is still
-                                // known for the switch event.
-                                User oldUser = CoreServiceManager.CurrentUser!;
-
                                 RaiseLoginAction?.Invoke("UnityService", switchAccountToken);
-
-                                // The switch event is raised only when someone was signed in
-                                // before.
-                                if (oldUser != User.None)
-                                {
-                                    RaiseSwitchUserAction?.Invoke("UnityService", oldUser);
-                                }
 
                                 OnSuccess?.InvokeOnMainThread();
 

@@ -102,16 +102,7 @@ namespace BELRORIA.Fit.Unity.Utilities
 
                             // Report login
                             logger.LogInformation("Raising login");
-                            // Read before RaiseLoginAction so the switch event receives the user
-                            // who was signed in before this login.
-                            var previousUser = CoreServiceManager.CurrentUser;
-
                             RaiseLoginAction?.Invoke("UnityService", userAuth);
-
-                            if (previousUser != User.None)
-                            {
-                                RaiseSwitchUserAction?.Invoke("UnityService", previousUser);
-                            }
 
                             logger.LogInformation("Login raised");
 
@@ -342,7 +333,7 @@ namespace BELRORIA.Fit.Unity.Utilities
                     }
 
                     // Respond back to browser with a success page
-                    context.Response.Redirect("https://app.example/");
+                    context.Response.Redirect(UnityConfig.Resolve("https://app.example/"));
                     context.Response.OutputStream.Close();
 
                     return _json.DeserializeObject<GoogleTokenResponse>(respJson);
