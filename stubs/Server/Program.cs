@@ -13,6 +13,7 @@
 //   levels 0..60 (required_xp = 225*(n-1)^1.3, level 60 = 90000), game document "beatsaber",
 //   a three-entry game blacklist, default bio data / watch preferences for every new account,
 //   no widget apps, no widget data, no ML model (404, the plug-in then uses its shipped model).
+//   Widget app resources listed without a url are served from GET /widgets/<app>/<version>/<resource>.
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -328,10 +329,24 @@ app.MapGet("/api/v2/secure/user/mlmodel", (HttpContext ctx) =>
     Who(ctx) is null ? Unauthorized() : Results.Json(new { error = "NOT_FOUND", message = "no ML model for this user/game" }, statusCode: 404));
 app.MapGet("/api/v3/platforms/{platform}/client/upgrade", (HttpContext ctx, string platform) =>
     Who(ctx) is null ? Unauthorized() : Results.Json(new { error = "NOT_FOUND", message = $"no client upgrade offered for {platform}" }, statusCode: 404));
+// A resource given without a "url" is served by this server (GET /widgets/<app>/<version>/<resource>).
 app.MapGet("/api/v3/user/me/apps", (HttpContext ctx) =>
 {
     if (Who(ctx) is not { } a) return Unauthorized();
-    lock (Gate) return Results.Json(new JsonArray(GlobalApps.Concat(a.Apps).Select(x => x!.DeepClone()).ToArray()));
+    JsonArray apps;
+    lock (Gate) apps = new JsonArray(GlobalApps.Concat(a.Apps).Select(x => x!.DeepClone()).ToArray());
+    foreach (var x in apps.OfType<JsonObject>())
+        foreach (var r in (x["resources"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+            r["url"] ??= $"{BaseUrl(ctx)}/widgets/{S(x["widgetAppID"])}/{S(x["appVersion"])}/{S(r["widgetAppResourceID"])}";
+    return Results.Json(apps);
+});
+// A widget app's resource file: its path as text, with an ETag (304 when If-None-Match has it).
+app.MapGet("/widgets/{**file}", (HttpContext ctx, string file) =>
+{
+    string etag = "\"" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(file)))[..16] + "\"";
+    if (ctx.Request.Headers.IfNoneMatch == etag) return Results.StatusCode(304);
+    ctx.Response.Headers.ETag = etag;
+    return Results.Bytes(Encoding.UTF8.GetBytes("widget resource " + file), "application/octet-stream");
 });
 app.MapGet("/api/v3/user/me/apps/all/widgetdata", (HttpContext ctx) =>
 {

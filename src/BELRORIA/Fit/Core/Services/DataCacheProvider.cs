@@ -1397,7 +1397,7 @@ namespace BELRORIA.Fit.Core.Services
                                             File.WriteAllText(Path.Combine(Path.GetDirectoryName(file), "split_" + Path.GetFileName(file)), _json.SerializeObject(wo.CreateOfflineWorkoutFromUnsubmittedData()));
                                             didSplitAnyWorkout = true;
                                         }
-                                        else if (apiEx.Code >= 400)
+                                        else if (apiEx.Code >= 400 && apiEx.Code < 500)
                                         {
                                             //any other 400 indicates the workout simply won't be accepted by the server under any circumstances, so delete it
                                             _logger.LogError("Server threw a 400-500 trying to upload this offline workout. It will be destroyed. Some data may be lost.");
