@@ -1000,9 +1000,9 @@ namespace BELRORIA.Fit.Unity
 
         /// <summary>
         /// Order: detach the pipe handler, cancel any pending login, await PreDispose with the
-        /// immediately flag from StopServices, cancel the main-thread scheduler, then drop the
-        /// manager and dispose the provider. The service loop awaits it when it ends; the rebuild
-        /// on a transport switch does not.
+        /// immediately flag from StopServices, then drop the manager and dispose the provider. The
+        /// main-thread scheduler keeps running, as the next services and the shutdown event need
+        /// it. The service loop awaits it when it ends; the rebuild on a transport switch does not.
         /// </summary>
         private static async Task CleanupServices()
         {
@@ -1025,8 +1025,6 @@ namespace BELRORIA.Fit.Unity
                 if (task != null)
                     await task;
 
-                (UnityMainThreadTaskScheduler.Default as UnityMainThreadTaskScheduler).Cancel();
-                
                 _serviceManager = null;
             }
 
