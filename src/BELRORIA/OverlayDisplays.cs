@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using BELRORIA.Fit.Unity.Utils.Helpers;
 using BELRORIA.UI;
 using BELRORIA.UI.BSML;
 
@@ -113,7 +112,7 @@ namespace BELRORIA
             }
             Plugin.Log("MenuDisplay started");
             Plugin.Log("Creating Canvas started");
-            this.canvas = TextMeshPro.CreateCanvas(this.gameObject);
+            this.canvas = this.gameObject.AddComponent<Canvas>(); this.canvas.renderMode = RenderMode.WorldSpace;
             Logger.log.Debug("Creating BELRORIA displays");
             var displayGroups = DisplayGroup.CreateDisplays(canvas, this.transform);
             Logger.log.Debug("Converting to one dimesnion dictionary");
@@ -141,7 +140,7 @@ namespace BELRORIA
                     // Config keys lower only the first letter: "Session_Calories" becomes
                     // "session_Calories".
                     var key = DisplayItem.ToCamelString(keyVal.Key);
-                    if (!Plugin.config.Value.displayTypes.TryGetValue(key, out var visibilityOpt))
+                    if (!Plugin.config.displayTypes.TryGetValue(key, out var visibilityOpt))
                     {
                         // A panel with no visibility entry stays hidden.
                         visibilityOpt = BelroriaMainMenuViewController.eVisibility.Hidden;
@@ -181,12 +180,12 @@ namespace BELRORIA
         {
             // Reloads settings from disk first, so the stored layout is applied rather than values
             // held in memory.
-            Plugin.configProvider.Load();
-            if (Plugin.config.Value == null)
+            Plugin.config.Load();
+            if (Plugin.config == null)
             {
-                Plugin.Save(Plugin.config.Value);
+                Plugin.Save();
             }
-            if (Plugin.config.Value == null)
+            if (Plugin.config == null)
             {
                 throw new System.NullReferenceException("Configuration was null!");
             }
@@ -196,7 +195,7 @@ namespace BELRORIA
                 var key = DisplayItem.ToCamelString(displaySet.Key);
                 // A position is three floats x, y, z. A missing entry keeps the current placement
                 // and only logs a warning.
-                if (Plugin.config.Value.displayPositions.TryGetValue(key, out var positionValues))
+                if (Plugin.config.displayPositions.TryGetValue(key, out var positionValues))
                 {
                     displaySet.Value.SetPosition(new Vector3(positionValues[0], positionValues[1], positionValues[2]));
                 }
@@ -205,7 +204,7 @@ namespace BELRORIA
                     Db.Warning("Could not retrieve Position Data for " + key);
                 }
 
-                if (Plugin.config.Value.displayRotations.TryGetValue(key, out var rotationValues))
+                if (Plugin.config.displayRotations.TryGetValue(key, out var rotationValues))
                 {
                     // A rotation is four floats in x, y, z, w order, the same order
                     // SaveConfiguration writes.
@@ -215,7 +214,7 @@ namespace BELRORIA
                 {
                     Db.Warning("Could not retrieve Rotation Data for " + key);
                 }
-                if (Plugin.config.Value.displayFontSizes.TryGetValue(key, out var fontValues))
+                if (Plugin.config.displayFontSizes.TryGetValue(key, out var fontValues))
                 {
                     // Font sizes are stored label first, then value.
                     displaySet.Value.TMP_Label.fontSize = fontValues[0];
@@ -226,7 +225,7 @@ namespace BELRORIA
                     Db.Warning("Could not retrieve Font Data for " + key);
                 }
 
-                if (!Plugin.config.Value.displayTypes.TryGetValue(key, out var visibilityOpt))
+                if (!Plugin.config.displayTypes.TryGetValue(key, out var visibilityOpt))
                 {
                     visibilityOpt = BelroriaMainMenuViewController.eVisibility.Hidden;
                 }

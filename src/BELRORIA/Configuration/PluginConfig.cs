@@ -1,6 +1,9 @@
 using Newtonsoft.Json;
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using BELRORIA.UI.BSML;
 
 namespace BELRORIA.Configuration
 {
@@ -30,6 +33,30 @@ namespace BELRORIA.Configuration
         public CurrentActivityOverlayConfig CurrentActivityOverlay { get; } = new CurrentActivityOverlayConfig();
         public DailyActivityOverlayConfig DailyActivityOverlay { get; } = new DailyActivityOverlayConfig();
         public LevelOverlayConfig LevelOverlay { get; } = new LevelOverlayConfig();
+
+        /// <summary>
+        /// The older overlay's layout (OverlayDisplays and its settings screens), keyed "group_Type"
+        /// (e.g. "session_Calories"): visibility, position x,y,z, rotation x,y,z,w, font sizes label,
+        /// value, and the in-menu / in-game flags. Positions and rotations start at the overlay's own
+        /// menuPosition (0, 0.45, 1.5) and slantBottom (35 degrees about X).
+        /// </summary>
+        public Dictionary<string, BelroriaMainMenuViewController.eVisibility> displayTypes { get; set; } = new Dictionary<string, BelroriaMainMenuViewController.eVisibility>();
+        public Dictionary<string, float[]> displayPositions { get; set; } = ForEachDisplay(0f, 0.45f, 1.5f);
+        public Dictionary<string, float[]> displayRotations { get; set; } = ForEachDisplay(0.30070580f, 0f, 0f, 0.95371695f);
+        public Dictionary<string, float[]> displayFontSizes { get; set; } = new Dictionary<string, float[]>();
+        public Dictionary<string, bool> displayAtMainMenu { get; set; } = new Dictionary<string, bool>();
+        public Dictionary<string, bool> displayInGame { get; set; } = new Dictionary<string, bool>();
+
+        private static Dictionary<string, float[]> ForEachDisplay(params float[] value) =>
+            new[] { "session_Calories", "daily_Calories", "last_Calories", "song_Calories" }.ToDictionary(k => k, k => (float[])value.Clone());
+
+        /// <summary>Puts the older overlay's layout back to the values above.</summary>
+        public void ResetDisplays()
+        {
+            var defaults = new PluginConfig();
+            displayTypes = defaults.displayTypes; displayPositions = defaults.displayPositions; displayRotations = defaults.displayRotations;
+            displayFontSizes = defaults.displayFontSizes; displayAtMainMenu = defaults.displayAtMainMenu; displayInGame = defaults.displayInGame;
+        }
 
         public PluginConfig()
         {
@@ -62,10 +89,13 @@ namespace BELRORIA.Configuration
                 _watcher.Changed -= _watcher_Changed;
         }
 
+        /// <summary>
+        /// A change to the file is read back in.
+        /// </summary>
         private void _watcher_Changed(object sender, FileSystemEventArgs e)
         {
             if(!_saving)
-                Save();
+                Load();
         }
 
         public void Save()

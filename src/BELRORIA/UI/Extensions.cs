@@ -86,7 +86,7 @@ namespace BELRORIA.UI
             };
             // Every text is created at the overlay transform's position. Offsets are applied
             // afterwards.
-            Func<string, TMP_Text> createTMP_Text = (string txt) => BELRORIA.Fit.Unity.Utils.Helpers.TextMeshPro.CreateTextAddToCanvas(canvas, txt, transform.position);
+            Func<string, TMP_Text> createTMP_Text = (string txt) => { var t = new GameObject("Text").AddComponent<TextMeshProUGUI>(); t.text = txt; t.transform.SetParent(canvas.transform, false); t.transform.position = transform.position; return t; };
 
             Func<string, TMP_Text> createText = (string txt) =>
             {
@@ -239,7 +239,7 @@ namespace BELRORIA.UI
         {
             var dictonaryKey = GetKeyFromEnumCamel();
 
-            PluginConfig config = Plugin.config.Value;
+            Configuration.PluginConfig config = Plugin.config;
             // Label size first, then value size, matching the order LoadPositionsAndRotations
             // reads.
             config.displayFontSizes[dictonaryKey] = new float[] { this.TMP_Label.fontSize, this.TMP_Value.fontSize };
@@ -252,7 +252,7 @@ namespace BELRORIA.UI
             Quaternion r = this.Parent.transform.rotation;
             config.displayRotations[dictonaryKey] = new float[] { r.x, r.y, r.z, r.w };
 
-            Plugin.Save(config);
+            Plugin.Save();
             Db.Info("Finished saving DisplayItem");
         }
 

@@ -12,7 +12,7 @@ namespace BELRORIA.UI
         {
             // Nothing is added when the plugin is disabled. The resource path must match the
             // embedded BSML file name.
-            if (!Plugin.enabled)
+            if (Plugin.servicesDisabled)
             {
                 return;
             }

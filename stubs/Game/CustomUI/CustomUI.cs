@@ -1,5 +1,5 @@
 // Stand-in for CustomUI (the older UI library): CustomViewController with its back-button action, CustomMenu
-// (a flow coordinator presented from the top one), BeatSaberUI helpers (text, hint, keyboard that
+// (a flow coordinator presented from the top one), BeatSaberUI helpers (text, hint, back button, keyboard that
 // StandIn.Host.TypeText types into), SubMenu lists, MenuButtonUI (shares BSML's menu buttons) and ReflectionUtil.
 using System;
 using System.Collections.Generic;
@@ -96,6 +96,19 @@ namespace CustomUI.BeatSaber
 
         public static TextMeshProUGUI CreateText(RectTransform parent, string text, Vector2 anchoredPosition) =>
             BeatSaberMarkupLanguage.BeatSaberUI.CreateText(parent, text, anchoredPosition);
+
+        /// <summary>A "Back" button on the view that runs onClick when pressed.</summary>
+        public static Button CreateBackButton(RectTransform parent, UnityAction onClick = null)
+        {
+            var go = new GameObject("BackButton");
+            go.transform.SetParent(parent, false);
+            var button = go.AddComponent<Button>();
+            var text = new GameObject("Text");
+            text.transform.SetParent(go.transform, false);
+            text.AddComponent<CurvedTextMeshPro>().text = "Back";
+            if (onClick != null) button.onClick.AddListener(onClick);
+            return button;
+        }
 
         public static HoverHint AddHintText(this RectTransform parent, string text)
         {

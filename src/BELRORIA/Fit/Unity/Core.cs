@@ -7,7 +7,8 @@ using BELRORIA.Fit;
 using BELRORIA.Fit.Core.Exceptions;
 using BELRORIA.Fit.Core.Interfaces;
 using BELRORIA.Fit.Core.Models;
-using BELRORIA.UI.DisplayItem;
+using BELRORIA.UI;
+using static BELRORIA.UI.DisplayItem;
 
 namespace BELRORIA.Fit.Unity
 {
@@ -18,9 +19,9 @@ namespace BELRORIA.Fit.Unity
     public class Core
     {
         
-        public static string GameID;
-        public static string ProcessName;
-        public static string ApplicationName;
+        public static string GameID => CoreServiceManager.TrackedAppInfo.GameID;
+        public static string ProcessName => CoreServiceManager.TrackedAppInfo.ProcessName;
+        public static string ApplicationName => CoreServiceManager.TrackedAppInfo.ApplicationName;
         
         /// <summary>
         /// Ends the current workout and starts a new one tagged with newStatus, after first rolling
@@ -29,7 +30,7 @@ namespace BELRORIA.Fit.Unity
         /// </summary>
         public static async Task StartNewWorkout(string newStatus)
         {
-            if(!UnityCore.isSetup) return;
+            if(!Services.UnityCoreService.isSetup) return;
             // A call that arrives while a switch is still awaiting returns at once. It is dropped,
             // not queued.
             if (_startingWorkout)
@@ -55,14 +56,14 @@ namespace BELRORIA.Fit.Unity
                 last.Squats = song.Squats;
                 last.Status = song.Status;
                 
-                await UnityCore.WorkoutService.EndWorkout();
+                await WorkoutService.EndWorkout();
 
                 // Daily.Calories adds live tracking calories on top of these fetched day totals.
-                _dailyStats = await UnityCore.WorkoutService.GetTodayWorkoutStats();
+                _dailyStats = await WorkoutService.GetTodayWorkoutStats();
                 // Set before StartWorkout, because CurrentTrackedAppInfo takes its application
                 // name from song.Status.
                 song.Status = newStatus;
-                await UnityCore.WorkoutService.StartWorkout(Core.CurrentTrackedAppInfo);
+                await WorkoutService.StartWorkout(Core.CurrentTrackedAppInfo);
             }
             catch (Exception ex)
             {                
@@ -109,6 +110,11 @@ namespace BELRORIA.Fit.Unity
         /// </summary>
         private static DayWorkoutStats _dailyStats = null;
 
+        // The workout service CoreServiceManager runs, and its current workout's tracked totals.
+        private static IWorkoutService WorkoutService => (IWorkoutService)CoreServiceManager.Provider?.GetService(typeof(IWorkoutService));
+        private static float CurrentCalories => WorkoutService?.UpdateAndGetCurrentWorkout()?.Calories ?? 0;
+        private static float CurrentSquats => WorkoutService?.UpdateAndGetCurrentWorkout()?.Squats ?? 0;
+
         public class Session : IDisplayInfo
         {
             public const DisplayItem.DisplayGroups DisplayGroup = DisplayItem.DisplayGroups.Session;
@@ -137,11 +143,11 @@ namespace BELRORIA.Fit.Unity
             /// 0 when logged out. Otherwise it is the fetched day total (0 before the first fetch)
             /// plus the current workout's calories, with negative live values counted as 0.
             /// </summary>
-            public float Calories => !UnityCore.IsUserLoggedIn ? 0 : (Core._dailyStats==null ? 0 : Core._dailyStats.DayCalories) + (UnityCore.TrackingManager.CurrentCalories > 0 ? UnityCore.TrackingManager.CurrentCalories : 0);
+            public float Calories => !CoreServiceManager.IsLoggedIn ? 0 : (Core._dailyStats==null ? 0 : Core._dailyStats.DayCalories) + (CurrentCalories > 0 ? CurrentCalories : 0);
             /// <summary>
             /// Only the current workout's squats. Unlike Calories, no fetched day total is added.
             /// </summary>
-            public float Squats => !UnityCore.IsUserLoggedIn ? 0 : UnityCore.TrackingManager.CurrentSquats > 0 ? UnityCore.TrackingManager.CurrentSquats : 0;
+            public float Squats => !CoreServiceManager.IsLoggedIn ? 0 : CurrentSquats > 0 ? CurrentSquats : 0;
             /// <summary>
             /// Whole-number format, unlike the two decimals used by the other groups.
             /// </summary>
@@ -171,8 +177,8 @@ namespace BELRORIA.Fit.Unity
             /// <summary>
             /// 0 when logged out. Negative readings are counted as 0.
             /// </summary>
-            public float Calories => !UnityCore.IsUserLoggedIn ? 0 : UnityCore.TrackingManager.CurrentCalories > 0 ? UnityCore.TrackingManager.CurrentCalories : 0;
-            public float Squats=> !UnityCore.IsUserLoggedIn ? 0 : UnityCore.TrackingManager.CurrentSquats > 0 ? UnityCore.TrackingManager.CurrentSquats : 0;
+            public float Calories => !CoreServiceManager.IsLoggedIn ? 0 : CurrentCalories > 0 ? CurrentCalories : 0;
+            public float Squats=> !CoreServiceManager.IsLoggedIn ? 0 : CurrentSquats > 0 ? CurrentSquats : 0;
             public string GetCalories() => Calories.ToString("0.00");
             public DisplayGroups GetDisplayGroup() => DisplayGroups.Song;
         }
@@ -219,7 +225,7 @@ namespace BELRORIA.Fit.Unity
 
                 // Not awaited. True is returned before the request finishes, and results arrive
                 // only through the callbacks.
-                UnityCore.MakeLoginRequest(new Credentials(Email, Password));
+                CoreServiceManager.EmailLogin(Email, Password, () => LoginSuccess?.Invoke(), reason => LoginFailure?.Invoke(new LoginEvent<string>(LoginEvent<string>.Sources.BadRequest, reason)));
                 return goodToGo;
             }
             
@@ -311,5 +317,12 @@ namespace BELRORIA.Fit.Unity
                 public string displayName { get; set; }
             }
         }
+    }
+
+    /// <summary>One group's figures for the older overlay; "Get" + DisplayTypes name is called by name.</summary>
+    public interface IDisplayInfo
+    {
+        DisplayGroups GetDisplayGroup();
+        string GetCalories();
     }
 }

@@ -16,11 +16,11 @@ using UnityEngine.Networking;
 using UnityEngine.UI;
 using BELRORIA.Fit;
 using BELRORIA.Fit.Core.Models;
-using BELRORIA.Fit.Unity.Common;
-using BELRORIA.Fit.Unity.Common.Helpers;
+using BELRORIA.Fit.Unity;
+using BELRORIA.UI.ViewControllers;
 using static BELRORIA.Fit.Unity.Core;
 using static BELRORIA.Fit.Unity.Core.Auth;
-using BELRORIA.Fit.Unity.Utils.Helpers;
+using Vector3 = UnityEngine.Vector3;
 using TableView = HMUI.TableView;
 using Button = UnityEngine.UI.Button;
 
@@ -207,7 +207,7 @@ namespace BELRORIA.UI.BSML
 
             // Stored under the panel's camel-case key, which is the same key UpdateVisibleButton
             // reads back.
-            Plugin.config.Value.displayTypes[key] = _visibilityType;
+            Plugin.config.displayTypes[key] = _visibilityType;
             // At the main menu the panel shows only for Always or InMenu. In game it shows only
             // for Always or InGame. Hidden never shows.
             DisplayItem.Parent.SetActive((Plugin.atMainMenu && (_visibilityType == eVisibility.Always ||
@@ -228,7 +228,7 @@ namespace BELRORIA.UI.BSML
             DisplayItem displayItem = OverlayDisplays.Displays.GetDisplayItem(SelectedDisplayGroup, SelectedDisplayType);
             // A fresh PluginConfig holds the defaults, so this takes the panel's default position
             // (x, y, z) and ignores the saved one.
-            float[] defaultPosition = new PluginConfig().displayPositions[displayItem.GetKeyFromEnumCamel()];
+            float[] defaultPosition = new Configuration.PluginConfig().displayPositions[displayItem.GetKeyFromEnumCamel()];
             displayItem.SetPosition(new Vector3(defaultPosition[0], defaultPosition[1], defaultPosition[2]));
             displayItem.SaveConfiguration();
             //Reselect this cell to force a reload of the buttons
@@ -241,7 +241,7 @@ namespace BELRORIA.UI.BSML
             if (SelectedDisplayType < 0 || SelectedDisplayGroup < 0 ) return;
 
             DisplayItem displayItem = OverlayDisplays.Displays.GetDisplayItem(SelectedDisplayGroup, SelectedDisplayType);
-            float[] defaultRotation = new PluginConfig().displayRotations[displayItem.GetKeyFromEnumCamel()];
+            float[] defaultRotation = new Configuration.PluginConfig().displayRotations[displayItem.GetKeyFromEnumCamel()];
             // The default rotation holds four floats in Quaternion order x, y, z, w.
             displayItem.SetRotation(new Quaternion(defaultRotation[0], defaultRotation[1], defaultRotation[2], defaultRotation[3]));
             displayItem.SaveConfiguration();
@@ -271,7 +271,7 @@ namespace BELRORIA.UI.BSML
         }
 
         [UIValue("login-text")]
-        public string LoginText => UnityCore.IsUserLoggedIn ? "Logout" : "Login";
+        public string LoginText => CoreServiceManager.IsLoggedIn ? "Logout" : "Login";
 
         private string _email = "";
 
@@ -338,7 +338,7 @@ namespace BELRORIA.UI.BSML
         /// <summary>
         /// Requires UnityCore to be set up as well as a logged-in user.
         /// </summary>
-        [UIValue("is-logged-in")] public bool IsLoggedIn => UnityCore.isSetup && UnityCore.IsUserLoggedIn;
+        [UIValue("is-logged-in")] public bool IsLoggedIn => Fit.Unity.Services.UnityCoreService.isSetup && CoreServiceManager.IsLoggedIn;
 
         /// <summary>
         /// Loads the selected panel's stored visibility into _visibilityType and shows it as the
@@ -359,7 +359,7 @@ namespace BELRORIA.UI.BSML
             Plugin.Log($"DisplayItem: {displayKey}");
 
             // A panel with no stored entry is treated as Hidden.
-            if (!Plugin.config.Value.displayTypes.TryGetValue(displayKey, out _visibilityType))
+            if (!Plugin.config.displayTypes.TryGetValue(displayKey, out _visibilityType))
                 _visibilityType = eVisibility.Hidden;
 
             string visibilityAsString = _visibilityType.ToString();
@@ -395,7 +395,7 @@ namespace BELRORIA.UI.BSML
             }
             else
             {
-                UnityCore.LogoutUser("UI");
+                CoreServiceManager.Logout();
                 // LoginText is computed, so its change must be announced for the label to switch
                 // back to Login.
                 NotifyPropertyChanged("LoginText");
@@ -743,7 +743,7 @@ namespace BELRORIA.UI.BSML
             // The logo texture is loaded once and reused on later runs.
             if (_belroriaTex == null)
             {
-                _belroriaTex = Helpers.UnityUI.LoadTextureFromResources("BELRORIA.Resources.Logo.png");
+                _belroriaTex = Utilities.LoadTextureFromResources("BELRORIA.Resources.Logo.png");
             }
 
             var belroriaLogoAspectRatio = BELRORIALogo.gameObject.AddComponent<AspectRatioFitter>();

@@ -8,10 +8,8 @@ using UnityEngine.UI;
 using BeatSaberMarkupLanguage.Attributes;
 using TMPro;
 using UnityEngine.Networking;
-using BELRORIA.Fit.Unity.Utils.Helpers;
-using BELRORIA.Fit.Unity.Utils;
-using BELRORIA.Fit.Unity.Core;
-using BELRORIA.UI.Keyboard;
+using static BELRORIA.Fit.Unity.Core;
+using CustomKeyboard = CustomUI.BeatSaber.BeatSaberUI;
 using static BELRORIA.Fit.Unity.Core.Auth;
 using UnityEngine.Events;
 
@@ -56,7 +54,7 @@ namespace BELRORIA.UI.ViewControllers
                     
                     // This binds the handler added above, so the subscription must come before
                     // this call.
-                    BackButton = BELRORIA.Fit.Unity.Utils.Helpers.Button.CreateBackButton(rectTransform, DidFinishEvent.Invoke);
+                    BackButton = CustomUI.BeatSaber.BeatSaberUI.CreateBackButton(rectTransform, DidFinishEvent.Invoke);
 
                     BTN_Email.gameObject.GetComponentInChildren<TMP_Text>().fontStyle = FontStyles.Normal;
                     BTN_Email.onClick.AddListener(() =>

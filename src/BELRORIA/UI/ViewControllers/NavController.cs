@@ -2,7 +2,6 @@ using System;
 using HMUI;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using BELRORIA.Fit.Unity.Utils.Helpers;
 
 namespace BELRORIA.UI.ViewControllers
 {
@@ -17,7 +16,7 @@ namespace BELRORIA.UI.ViewControllers
             {
                 // Created once, on first activation. The invocation list is taken at this point,
                 // so handlers must subscribe before then.
-                _backButton = Helpers.Button.CreateBackButton(this.rectTransform, DidFinishEvent.Invoke);
+                _backButton = CustomUI.BeatSaber.BeatSaberUI.CreateBackButton(this.rectTransform, DidFinishEvent.Invoke);
             }
         }
     }

@@ -1,4 +1,3 @@
-using BELRORIA.Fit.Unity.Core.Challenge;
 using BS_Utils.Utilities;
 using System;
 using System.Collections.Generic;
@@ -12,11 +11,8 @@ using BeatSaberMarkupLanguage.ViewControllers;
 using UnityEngine;
 using UnityEngine.UI;
 using Color = UnityEngine.Color;
-using BELRORIA.UI.Keyboard;
 using IPA.Config;
 using UnityEngine.Events;
-using BELRORIA.Fit.Unity.Utils.Helpers;
-using BELRORIA.Fit.Unity.Utils;
 
 namespace BELRORIA.UI.ViewControllers
 {
@@ -31,8 +27,8 @@ namespace BELRORIA.UI.ViewControllers
         private UnityEngine.UI.Button BackButton;
         [UIComponent("list2")] public CustomListTableData list;
 
-        public DisplayItem.DisplayTypes SelectedDisplayType = DisplayItem.DisplayTypes.None;
-        public DisplayItem.DisplayGroups SelectedDisplayGroup = DisplayItem.DisplayGroups.None;
+        public DisplayItem.DisplayTypes SelectedDisplayType = (DisplayItem.DisplayTypes)(-1);
+        public DisplayItem.DisplayGroups SelectedDisplayGroup = (DisplayItem.DisplayGroups)(-1);
 
         /// <summary>
         /// Built once per instance. The table rows come from this list in the same order, so a
@@ -81,9 +77,9 @@ namespace BELRORIA.UI.ViewControllers
             {
                 // Replaces the in-memory config with a fresh one and stores it before the overlays
                 // reload. Reloading first would re-read the old positions.
-                Plugin.configProvider.Store(Plugin.config.Value = new PluginConfig() { regenerateConfig = true });
-                Plugin.configProvider.Save();
-                Plugin.display.LoadPositionsAndRotations();
+                Plugin.config.ResetDisplays();
+                Plugin.Save();
+                OverlayDisplays.Instance.LoadPositionsAndRotations();
                 rusure = false;
                 BTN_Reset.SetButtonText("RESET ALL");
             }
@@ -169,12 +165,12 @@ namespace BELRORIA.UI.ViewControllers
             var disp = OverlayDisplays.Displays.GetDisplayItem(SelectedDisplayGroup, SelectedDisplayType);
             var key = disp.GetKeyFromEnumCamel();
             // A key missing from the map counts as hidden, so the first toggle stores it as shown.
-            if (!Plugin.config.Value.displayAtMainMenu.TryGetValue(key, out var visible))
+            if (!Plugin.config.displayAtMainMenu.TryGetValue(key, out var visible))
             {
                 visible = false;
             }
             // Flips the value and writes it back in one step, so the key exists from now on.
-            Plugin.config.Value.displayAtMainMenu[key] = visible = !visible;
+            Plugin.config.displayAtMainMenu[key] = visible = !visible;
             // Only menu visibility is applied to the overlay at once. The in-game flag is only
             // stored.
             disp.Parent.SetActive(visible);
@@ -192,11 +188,11 @@ namespace BELRORIA.UI.ViewControllers
             Db.Info($"Toggle Visiblity for {SelectedDisplayGroup} {SelectedDisplayType}");
             var disp = OverlayDisplays.Displays.GetDisplayItem(SelectedDisplayGroup, SelectedDisplayType);
             var key = disp.GetKeyFromEnumCamel();
-            if (!Plugin.config.Value.displayInGame.TryGetValue(key, out var visible))
+            if (!Plugin.config.displayInGame.TryGetValue(key, out var visible))
             {
                 visible = false;
             }
-            Plugin.config.Value.displayInGame[key] = visible = !visible;
+            Plugin.config.displayInGame[key] = visible = !visible;
             disp.SaveConfiguration();
             UpdateVisibleButton(disp);
         }
@@ -213,11 +209,11 @@ namespace BELRORIA.UI.ViewControllers
         private void UpdateVisibleButton(DisplayItem disp)
         {
             var key = disp.GetKeyFromEnumCamel();
-            if (!Plugin.config.Value.displayInGame.TryGetValue(key, out var visibleInGame))
+            if (!Plugin.config.displayInGame.TryGetValue(key, out var visibleInGame))
             {
                 visibleInGame = false;
             }
-            if (!Plugin.config.Value.displayAtMainMenu.TryGetValue(key, out var visibleInMenu))
+            if (!Plugin.config.displayAtMainMenu.TryGetValue(key, out var visibleInMenu))
             {
                 visibleInMenu = false;
             }
@@ -285,7 +281,7 @@ namespace BELRORIA.UI.ViewControllers
 
                 // Invoke binds the handlers subscribed so far. That makes this call depend on the
                 // subscription above, which must happen first.
-                BackButton = BELRORIA.Fit.Unity.Utils.Helpers.Button.CreateBackButton(rectTransform, DidFinishEvent.Invoke);
+                BackButton = CustomUI.BeatSaber.BeatSaberUI.CreateBackButton(rectTransform, DidFinishEvent.Invoke);
             }
         }
     }
