@@ -20,8 +20,11 @@ namespace BELRORIA.Fit.Unity
 
         private void Update()
         {
-            // Refills the shared list in place every frame. GetSample reads it from here.
-            InputTracking.GetNodeStates(NodeStates);
+            // Fills a new list and then swaps it in, because GetSample reads the shared one from
+            // the tracking thread while this runs.
+            var nodeStates = new List<XRNodeState>();
+            InputTracking.GetNodeStates(nodeStates);
+            NodeStates = nodeStates;
         }
 
         
