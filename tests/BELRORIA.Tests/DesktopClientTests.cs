@@ -19,11 +19,7 @@ namespace BELRORIA.Tests
 
         public DesktopClient(string server)
         {
-            // Built beside the tests, in the project's own bin or under an artifacts path.
-            var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            var dll = new[] {
-                Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/Desktop/bin", configuration, "net10.0/Desktop.dll"),
-                Path.Combine(AppContext.BaseDirectory.Replace("BELRORIA.Tests", "Desktop"), "Desktop.dll") }.Select(Path.GetFullPath).First(File.Exists);
+            var dll = StandIns.Assembly("Desktop", "Desktop.dll");
             // The port is fixed, so wait out another run still holding it.
             for (var deadline = DateTime.UtcNow.AddSeconds(60); ; Thread.Sleep(500))
             {
@@ -42,14 +38,7 @@ namespace BELRORIA.Tests
             }
         }
 
-        public string Log => Logs(Path.Combine(Folder, "logs"));
-
-        /// <summary>The log files in a folder, read while they may still be written.</summary>
-        public static string Logs(string folder) => !Directory.Exists(folder) ? "" : string.Concat(Directory.GetFiles(folder).Select(f =>
-        {
-            using (var reader = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
-                return reader.ReadToEnd();
-        }));
+        public string Log => StandIns.Logs(Path.Combine(Folder, "logs"));
 
         private void Stop()
         {
@@ -66,27 +55,20 @@ namespace BELRORIA.Tests
     [Collection("Port 11010")]
     public class DesktopClientTests
     {
-        private static bool WaitFor(Func<bool> condition, TimeSpan timeout)
-        {
-            for (var deadline = DateTime.UtcNow + timeout; !condition(); Thread.Sleep(200))
-                if (DateTime.UtcNow > deadline) return false;
-            return true;
-        }
-
         [Fact]
         public void The_plugin_relays_to_a_desktop_client_that_starts_listening_and_runs_in_process_again_when_it_stops()
         {
             using (var server = new StubServer())
             using (var host = new HostRun())
             {
-                var logs = Path.Combine(host.Folder, "data", ".yurfit", "logs");
+                var logs = Path.Combine(host.ServiceData, "logs");
                 // The desktop client starts once the plug-in has built its in-process services and
                 // stops once the plug-in has switched to it (the plug-in checks every 15 s).
                 var desktop = Task.Run(() =>
                 {
-                    if (!WaitFor(() => Directory.Exists(logs), TimeSpan.FromSeconds(30))) return false;
+                    if (!StandIns.WaitFor(() => Directory.Exists(logs), TimeSpan.FromSeconds(30))) return false;
                     using (new DesktopClient(server.Url))
-                        return WaitFor(() => DesktopClient.Logs(logs).Contains("running with the Desktop Client"), TimeSpan.FromSeconds(40));
+                        return StandIns.WaitFor(() => StandIns.Logs(logs).Contains("running with the Desktop Client"), TimeSpan.FromSeconds(40));
                 });
                 host.Play("menu\nwait 45\nquit\n", server.Url);
                 Assert.True(desktop.Result, host.Output);
@@ -102,8 +84,7 @@ namespace BELRORIA.Tests
         {
             using (var server = new StubServer())
             using (var desktop = new DesktopClient(server.Url))
-            using (var host = new HostRun().Play("menu\nwait 2\nmenu-button\nwait 1\nclick login-button-click\nclick Email\nclick Email\n" +
-                "type test@belroria.example\nclick Password\ntype password123\nclick email-login-click\nwait 5\nshow\nquit\n", server.Url))
+            using (var host = new HostRun().Play("menu\nwait 2\nmenu-button\nwait 1\nclick login-button-click\n" + LoginTests.EmailLogin("password123") + "wait 1\nshow\nquit\n", server.Url))
             {
                 Assert.Contains("UseIPC: True, FirstRun: True", host.Output);
                 Assert.Contains("text \"Logged in\"", host.Output);

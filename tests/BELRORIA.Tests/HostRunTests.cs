@@ -7,6 +7,39 @@ using Xunit;
 namespace BELRORIA.Tests
 {
     /// <summary>
+    /// What the tests that run the stand-ins in their own processes share.
+    /// </summary>
+    public static class StandIns
+    {
+        /// <summary>
+        /// A stand-in's assembly, built beside the tests, in the project's own bin or under an
+        /// artifacts path.
+        /// </summary>
+        public static string Assembly(string project, string assembly)
+        {
+            var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+            return new[] {
+                Path.Combine(AppContext.BaseDirectory, "../../../../../stubs", project, "bin", configuration, "net10.0", assembly),
+                Path.Combine(AppContext.BaseDirectory.Replace("BELRORIA.Tests", project), assembly) }.Select(Path.GetFullPath).First(File.Exists);
+        }
+
+        /// <summary>The log files in a folder, read while they may still be written.</summary>
+        public static string Logs(string folder) => !Directory.Exists(folder) ? "" : string.Concat(Directory.GetFiles(folder).Select(f =>
+        {
+            using (var reader = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                return reader.ReadToEnd();
+        }));
+
+        /// <summary>Polls the condition until it holds; false when the timeout passes first.</summary>
+        public static bool WaitFor(Func<bool> condition, TimeSpan timeout)
+        {
+            for (var deadline = DateTime.UtcNow + timeout; !condition(); System.Threading.Thread.Sleep(200))
+                if (DateTime.UtcNow > deadline) return false;
+            return true;
+        }
+    }
+
+    /// <summary>
     /// The game's part played by examples/HostRun in its own process (the game stand-in holds one
     /// game per process), with a script of player commands.
     /// </summary>
@@ -21,8 +54,11 @@ namespace BELRORIA.Tests
             Directory.CreateDirectory(Folder);
         }
 
+        /// <summary>The services' data folder: cache, offline workouts, settings and logs.</summary>
+        public string ServiceData => Path.Combine(Folder, "data", ".yurfit");
+
         /// <summary>The services' own log file.</summary>
-        public string ServiceLog => string.Concat(Directory.GetFiles(Path.Combine(Folder, "data", ".yurfit", "logs")).Select(File.ReadAllText));
+        public string ServiceLog => StandIns.Logs(Path.Combine(ServiceData, "logs"));
 
         public string ConfigFile => Path.Combine(Folder, "UserData", "BELRORIA Fit Calorie Tracker.json");
 
@@ -79,17 +115,11 @@ namespace BELRORIA.Tests
             listener.Start();
             Url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            // Built beside the tests, in the project's own bin or under an artifacts path.
-            var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            var dll = new[] {
-                Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/Server/bin", configuration, "net10.0/BelroriaStubServer.dll"),
-                Path.Combine(AppContext.BaseDirectory.Replace("BELRORIA.Tests", "Server"), "BelroriaStubServer.dll") }.Select(Path.GetFullPath).First(File.Exists);
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(dll);
+            start.ArgumentList.Add(StandIns.Assembly("Server", "BelroriaStubServer.dll"));
             start.ArgumentList.Add("--urls");
             start.ArgumentList.Add(Url);
             _process = Process.Start(start);
-            _process.OutputDataReceived += (s, e) => { };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
             Client = new System.Net.Http.HttpClient { BaseAddress = new Uri(Url) };

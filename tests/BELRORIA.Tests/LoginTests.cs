@@ -13,9 +13,9 @@ namespace BELRORIA.Tests
     public class LoginTests
     {
         /// <summary>Opens the settings screen and its login dialog.</summary>
-        private const string OpenLogin = "menu\nwait 2\nmenu-button\nclick login-button-click\n";
+        internal const string OpenLogin = "menu\nwait 2\nmenu-button\nclick login-button-click\n";
 
-        private static string EmailLogin(string password) =>
+        internal static string EmailLogin(string password) =>
             "click hide-all-modals,show-email-login\nclick hide-all-modals,show-email-keyboard\ntype test@belroria.example\n" +
             "click hide-all-modals,show-password-keyboard\ntype " + password + "\nclick email-login-click\nwait 4\n";
 
@@ -24,7 +24,7 @@ namespace BELRORIA.Tests
             Regex.Matches(host.ServiceLog, @"User (\S+) logged in with UserAuth!").Select(m => m.Groups[1].Value).ToArray();
 
         private static JObject Settings(HostRun host) =>
-            JObject.Parse(File.ReadAllText(Path.Combine(host.Folder, "data", ".yurfit", "settings", "settings.json")));
+            JObject.Parse(File.ReadAllText(Path.Combine(host.ServiceData, "settings", "settings.json")));
 
         [Fact]
         public void A_stored_account_logs_in_at_start_with_a_refreshed_token()

@@ -21,9 +21,7 @@ namespace BELRORIA.Tests
     [Collection("Port 11010")]
     public class WorkoutCycleTests
     {
-        private const string Login = "menu\nwait 2\nmenu-button\nclick login-button-click\nclick hide-all-modals,show-email-login\n" +
-            "click hide-all-modals,show-email-keyboard\ntype test@belroria.example\nclick hide-all-modals,show-password-keyboard\n" +
-            "type password123\nclick email-login-click\nwait 4\nquit\n";
+        private static readonly string Login = LoginTests.OpenLogin + LoginTests.EmailLogin("password123") + "quit\n";
         private const string Song = "menu\nwait 2\nsong Believer Hard\nswing 40\nmenu\nwait 2\nquit\n";
         private const string App = "[{\"widgetAppID\":\"app1\",\"appVersion\":\"3\",\"resources\":[{\"widgetAppResourceID\":\"r7\",\"featureType\":\"Widget\"}]}]";
 
@@ -36,19 +34,11 @@ namespace BELRORIA.Tests
         private static string[] Tags(JObject post) => post["body"]["activity"].Select(a => (string)a["tag"]).Distinct().ToArray();
 
         private static JObject Cache(HostRun host) =>
-            JObject.Parse(File.ReadAllText(Path.Combine(host.Folder, "data", ".yurfit", "db", "BELRORIAOfflineCache.json")));
+            JObject.Parse(File.ReadAllText(Path.Combine(host.ServiceData, "db", "BELRORIAOfflineCache.json")));
 
-        private static string[] OfflineFiles(HostRun host) => Directory.GetFiles(Path.Combine(host.Folder, "data", ".yurfit", "offline"));
+        private static string[] OfflineFiles(HostRun host) => Directory.GetFiles(Path.Combine(host.ServiceData, "offline"));
 
-        private static void Until(Func<bool> condition, string what)
-        {
-            var deadline = DateTime.UtcNow.AddSeconds(90);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, what);
-                Thread.Sleep(300);
-            }
-        }
+        private static void Until(Func<bool> condition, string what) => Assert.True(StandIns.WaitFor(condition, TimeSpan.FromSeconds(90)), what);
 
         /// <summary>
         /// Once the plug-in's socket takes a message, and after the first "show", pushes a new
