@@ -112,8 +112,10 @@ namespace BELRORIA.Fit.Unity
 
         // The workout service CoreServiceManager runs, and its current workout's tracked totals.
         private static IWorkoutService WorkoutService => (IWorkoutService)CoreServiceManager.Provider?.GetService(typeof(IWorkoutService));
-        private static float CurrentCalories => WorkoutService?.UpdateAndGetCurrentWorkout()?.Calories ?? 0;
-        private static float CurrentSquats => WorkoutService?.UpdateAndGetCurrentWorkout()?.Squats ?? 0;
+        // Read once per figure and never below 0.
+        private static float CurrentCalories => AtLeastZero(WorkoutService?.UpdateAndGetCurrentWorkout()?.Calories ?? 0);
+        private static float CurrentSquats => AtLeastZero(WorkoutService?.UpdateAndGetCurrentWorkout()?.Squats ?? 0);
+        private static float AtLeastZero(float value) => value > 0 ? value : 0;
 
         public class Session : IDisplayInfo
         {
@@ -143,11 +145,11 @@ namespace BELRORIA.Fit.Unity
             /// 0 when logged out. Otherwise it is the fetched day total (0 before the first fetch)
             /// plus the current workout's calories, with negative live values counted as 0.
             /// </summary>
-            public float Calories => !CoreServiceManager.IsLoggedIn ? 0 : (Core._dailyStats==null ? 0 : Core._dailyStats.DayCalories) + (CurrentCalories > 0 ? CurrentCalories : 0);
+            public float Calories => !CoreServiceManager.IsLoggedIn ? 0 : (Core._dailyStats==null ? 0 : Core._dailyStats.DayCalories) + CurrentCalories;
             /// <summary>
             /// Only the current workout's squats. Unlike Calories, no fetched day total is added.
             /// </summary>
-            public float Squats => !CoreServiceManager.IsLoggedIn ? 0 : CurrentSquats > 0 ? CurrentSquats : 0;
+            public float Squats => !CoreServiceManager.IsLoggedIn ? 0 : CurrentSquats;
             /// <summary>
             /// Whole-number format, unlike the two decimals used by the other groups.
             /// </summary>
@@ -177,8 +179,8 @@ namespace BELRORIA.Fit.Unity
             /// <summary>
             /// 0 when logged out. Negative readings are counted as 0.
             /// </summary>
-            public float Calories => !CoreServiceManager.IsLoggedIn ? 0 : CurrentCalories > 0 ? CurrentCalories : 0;
-            public float Squats=> !CoreServiceManager.IsLoggedIn ? 0 : CurrentSquats > 0 ? CurrentSquats : 0;
+            public float Calories => !CoreServiceManager.IsLoggedIn ? 0 : CurrentCalories;
+            public float Squats=> !CoreServiceManager.IsLoggedIn ? 0 : CurrentSquats;
             public string GetCalories() => Calories.ToString("0.00");
             public DisplayGroups GetDisplayGroup() => DisplayGroups.Song;
         }
