@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace BELRORIA.Tests
@@ -166,14 +167,19 @@ namespace BELRORIA.Tests
         [Fact]
         public void Scenes_label_the_workout()
         {
-            using (var host = new HostRun().Play("menu\nwait 1\nsong Believer Hard\nwait 1\ntutorial\nwait 1\nmenu\neditor\nwait 1\nleave-editor\nwait 1\nquit\n"))
+            using (var server = new StubServer())
+            using (var host = new HostRun())
             {
-                var labels = host.ServiceLog.Split('\n').Where(l => l.Contains("Set workout metadata to ")).Select(l => l.Substring(l.IndexOf(" to ") + 4).Split(" (")[0].Trim()).ToList();
-                int next = 0;
-                var expected = new[] { "Main Menu", "Believer - Hard", "Tutorial", "Level Editor", "Main Menu" };
-                foreach (var label in labels)
-                    if (next < expected.Length && label == expected[next]) next++;
-                Assert.True(next == expected.Length, string.Join(", ", labels));
+                host.Play(LoginTests.OpenLogin + LoginTests.EmailLogin("password123") + "quit\n", server.Url);
+                // The song and the tutorial are moved in; the menu between scenes is still, and the
+                // editor (where tracking pauses) is held for 5 s.
+                host.Play("menu\nwait 2\nsong Believer Hard\nswing 15\nmenu\nwait 3\ntutorial\nswing 15\nmenu\nwait 3\neditor\nwait 5\nleave-editor\nwait 3\nquit\n", server.Url);
+                var stretches = JObject.Parse(server.Get("/stub/workouts"))["workouts"].Single()["activity"];
+                var scenes = stretches.GroupBy(a => (string)a["tag"] ?? "").ToDictionary(g => g.Key, g => (moved: g.Sum(a => (double)a["leftDistanceTravelled"]), seconds: g.Sum(a => (double)a["duration"]) / 1000));
+                string all = string.Join("\n", stretches.Select(a => $"{a["tag"]} {a["duration"]} ms {a["leftDistanceTravelled"]} m"));
+                Assert.True(scenes["Believer - Hard"].moved > 1 && scenes["Tutorial"].moved > 1, all);
+                Assert.True(scenes["Main Menu"].moved < 0.5, all);
+                Assert.InRange(scenes["Level Editor"].seconds, 4, 7);
             }
         }
     }

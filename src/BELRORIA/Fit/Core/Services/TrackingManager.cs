@@ -80,7 +80,6 @@ namespace BELRORIA.Fit.Core.Services
         public string WorkoutMetadata { get; private set; }
         public void SetWorkoutMetadata(string metadata)
         {
-            WorkoutMetadata = metadata;
             _logger.LogInformation("Set workout metadata to " + metadata);
             // RecordCalorieActivity changes _activity, and the sampler tick calls it too, so every
             // caller holds this lock.
@@ -88,6 +87,7 @@ namespace BELRORIA.Fit.Core.Services
             {
                 //we want to reset the active calorie timer since it's a fresh activity
                 RecordCalorieActivity();
+                WorkoutMetadata = metadata;
             }
         }
 
