@@ -35,7 +35,8 @@ namespace BELRORIA.Tests
         [Fact]
         public void Settings_and_a_dragged_panel_are_saved_to_the_config_file_and_applied()
         {
-            using (var host = new HostRun().Play("menu\nwait 1\nmenu-button\nset allow-movement-current true\nset show-time-current false\nset level-visibility Never\nback\ndrag CURRENT_ACTIVITY 0.5 1 1.5\nwait 1\nshow\nquit\n"))
+            using (var host = new HostRun().Play("menu\nwait 1\nmenu-button\nset allow-movement-current true\nset show-time-current false\nset level-visibility Never\nback\ndrag CURRENT_ACTIVITY 0.5 1 1.5\nwait 1\nshow\n" +
+                "song Believer Hard\nwait 2\ndrag CURRENT_ACTIVITY -0.8 4.2 7.5\nwait 2\nshow\nquit\n"))
             {
                 var config = JObject.Parse(File.ReadAllText(host.ConfigFile));
                 var current = config["CurrentActivityOverlay"];
@@ -44,6 +45,9 @@ namespace BELRORIA.Tests
                 Assert.Equal(1.5f, (float)current["MenuPosition"]["Z"]);
                 Assert.Equal(3, (int)config["LevelOverlay"]["Visibility"]);
                 Assert.Contains(host.Output.Split('\n'), l => l.StartsWith("Floating: LevelViewController hidden"));
+                // Dropped during a song, the panel stays where it was put.
+                Assert.Equal(7.5f, (float)current["InGamePosition"]["Z"]);
+                Assert.Contains("CurrentActivityViewController visible at (-0.80, 4.20, 7.50)", host.Output);
             }
         }
     }

@@ -397,6 +397,11 @@ namespace BELRORIA.ViewControllers
                        _positionTracker.transform.SetParent(core.transform, true);
                    }
                 }
+                else
+                {
+                    // Re-applied in game (after a drag): the tracker takes the saved pose too.
+                    _positionTracker.transform.SetPositionAndRotation(_overlayConfig.InGamePosition.AsUnityVector3(), _overlayConfig.InGameRotation.AsUnityQuaternion());
+                }
             }
             // The grab handle is shown only when the config allows moving the panel.
             _floatingScreen.ShowHandle = _overlayConfig.AllowMovement;
