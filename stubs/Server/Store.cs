@@ -213,17 +213,18 @@ public static class Store
     }
 
     // ---------- workouts ----------
-    /// <summary>Appends activity entries not seen before (by timestamp), keeps them in time order and
+    /// <summary>Appends activity entries not seen before (by timestamp and duration: a stretch of
+    /// 0 ms shares its start with the next one), keeps them in time order and
     /// recomputes calories/squats (sum of activity) and endTime (seconds, at least the end of the last
     /// activity).</summary>
     public static void MergeActivity(JsonObject stored, JsonObject posted)
     {
         var acts = stored["activity"] as JsonArray ?? new JsonArray();
         stored["activity"] = acts;
-        var seen = acts.Select(x => L(x?["timestamp"])).ToHashSet();
+        var seen = acts.Select(x => (L(x?["timestamp"]), L(x?["duration"]))).ToHashSet();
         if (posted["activity"] is JsonArray incoming && !ReferenceEquals(incoming, acts))
             foreach (var a in incoming.ToList())
-                if (a is JsonObject o && seen.Add(L(o["timestamp"]))) acts.Add(o.DeepClone());
+                if (a is JsonObject o && seen.Add((L(o["timestamp"]), L(o["duration"])))) acts.Add(o.DeepClone());
         var sorted = acts.OrderBy(x => L(x?["timestamp"])).Select(x => x!.DeepClone()).ToList();
         acts.Clear();
         foreach (var a in sorted) acts.Add(a);
