@@ -1,7 +1,7 @@
 // Stand-in for the BELRORIA web service (workouts, biometrics, preferences, levels, game documents,
 // widgets, short-code login, websocket pushes), its Firebase-like identity service (password,
-// custom-token and Google id-token sign-in, token refresh, password-reset e-mail, sign-up) and
-// Google's OAuth endpoints (authorize + code exchange, device code), as one in-memory program.
+// custom-token and Google id-token sign-in, token refresh, password-reset e-mail) and Google's
+// OAuth endpoints (authorize + code exchange), as one in-memory program.
 //
 // Run: dotnet run --project stubs/Server -- --urls http://127.0.0.1:<port> [--TokenLifetimeSeconds 3600]
 // Point every base URL of the plug-in (RootUrl, the identity URLs, the Google OAuth hosts) at it:
@@ -104,7 +104,6 @@ async Task<IResult> CustomTokenSignIn(HttpRequest req)
     return Results.Json(new JsonObject { ["kind"] = r["kind"]!.DeepClone(), ["idToken"] = r["idToken"]!.DeepClone(), ["refreshToken"] = r["refreshToken"]!.DeepClone(), ["expiresIn"] = r["expiresIn"]!.DeepClone(), ["isNewUser"] = false });
 }
 app.MapPost("/v1/accounts:signInWithCustomToken", CustomTokenSignIn);
-app.MapPost("/identitytoolkit/v3/relyingparty/verifyCustomToken", CustomTokenSignIn);
 
 // Token refresh: form grant_type=refresh_token&refresh_token=... (a 400 tells the plug-in the refresh token is dead).
 app.MapPost("/v1/token", async (HttpRequest req) =>
@@ -145,12 +144,10 @@ async Task<IResult> IdpSignIn(HttpRequest req)
     return Results.Json(r);
 }
 app.MapPost("/v1/accounts:signInWithIdp", IdpSignIn);
-app.MapPost("/identitytoolkit/v3/relyingparty/verifyAssertion", IdpSignIn);
 
 // Password-reset e-mail: {"requestType":"PASSWORD_RESET","email":...}; recorded, listed by GET /stub/emails.
 async Task<IResult> SendOob(HttpRequest req)
 {
-    var ctx = req.HttpContext;
     var b = await ReadJson(req);
     string? type = S(b?["requestType"]), email = S(b?["email"]);
     if (type != "PASSWORD_RESET") return FbError("INVALID_REQ_TYPE : Unsupported request type");
@@ -158,48 +155,14 @@ async Task<IResult> SendOob(HttpRequest req)
     if (!email.Contains('@')) return FbError("INVALID_EMAIL");
     var a = ByEmail(email);
     if (a == null) return FbError("EMAIL_NOT_FOUND");
-    string code = RandomToken(18);
     lock (Gate)
     {
         if (Emails.Count(e => S(e["to"]) == a.Email && L(e["sentAt"]) > NowMs - 3_600_000) >= 5) return FbError("RESET_PASSWORD_EXCEED_LIMIT");
-        ResetCodes[code] = a.Uid;
-        Emails.Add(new JsonObject { ["to"] = a.Email, ["requestType"] = type, ["oobCode"] = code, ["sentAt"] = NowMs,
-            ["link"] = $"{BaseUrl(ctx)}/v1/accounts:resetPassword?oobCode={code}", ["howTo"] = "POST the link with {\"newPassword\":\"...\"}" });
+        Emails.Add(new JsonObject { ["to"] = a.Email, ["requestType"] = type, ["sentAt"] = NowMs });
     }
     return Results.Json(new { kind = "identitytoolkit#GetOobConfirmationCodeResponse", email = a.Email });
 }
 app.MapPost("/identitytoolkit/v3/relyingparty/getOobConfirmationCode", SendOob);
-app.MapPost("/v1/accounts:sendOobCode", SendOob);
-
-async Task<IResult> ResetPassword(HttpRequest req)
-{
-    var b = await ReadJson(req);
-    string code = S(b?["oobCode"]) ?? req.Query["oobCode"].ToString(), pw = S(b?["newPassword"]) ?? "";
-    string? uid;
-    lock (Gate) ResetCodes.Remove(code, out uid);
-    var a = ByUid(uid);
-    if (a == null) return FbError("INVALID_OOB_CODE");
-    if (pw.Length < 6) return FbError("WEAK_PASSWORD : Password should be at least 6 characters");
-    a.Password = pw;
-    return Results.Json(new { kind = "identitytoolkit#ResetPasswordResponse", email = a.Email, requestType = "PASSWORD_RESET" });
-}
-app.MapPost("/identitytoolkit/v3/relyingparty/resetPassword", ResetPassword);
-app.MapPost("/v1/accounts:resetPassword", ResetPassword);
-
-async Task<IResult> SignUp(HttpRequest req, bool tokens)
-{
-    var b = await ReadJson(req);
-    string? email = S(b?["email"]), pw = S(b?["password"]), name = S(b?["displayName"]) ?? S(b?["name"]);
-    if (string.IsNullOrWhiteSpace(email) || !email.Contains('@')) return FbError(string.IsNullOrWhiteSpace(email) ? "MISSING_EMAIL" : "INVALID_EMAIL");
-    if (string.IsNullOrEmpty(pw) || pw.Length < 6) return FbError("WEAK_PASSWORD : Password should be at least 6 characters");
-    if (ByEmail(email) != null) return FbError("EMAIL_EXISTS");
-    var a = AddAccount(email, pw, string.IsNullOrWhiteSpace(name) ? email.Split('@')[0] : name);
-    return tokens ? Results.Json(SignInResult(a, "identitytoolkit#SignupNewUserResponse", "password", true))
-                  : Results.Json(new { uid = a.Uid, email = a.Email, displayName = a.Name });
-}
-app.MapPost("/v1/accounts:signUp", (HttpRequest req) => SignUp(req, true));
-app.MapPost("/identitytoolkit/v3/relyingparty/signupNewUser", (HttpRequest req) => SignUp(req, true));
-app.MapPost("/api/v1/hidden/user/create", (HttpRequest req) => SignUp(req, false)); // older account code (CalviDor)
 
 // ======================= Google OAuth =======================
 GoogleIdentity GoogleFor(string? hint)
@@ -259,19 +222,6 @@ async Task<IResult> GoogleToken(HttpRequest req)
         lock (Gate) g = GoogleIdentities.First(x => x.Sub == ac.Sub);
         return Results.Json(GoogleTokens(g, clientId));
     }
-    if (grant is "http://oauth.net/grant_type/device/1.0" or "urn:ietf:params:oauth:grant-type:device_code")
-    {
-        string dc = f.GetValueOrDefault("device_code") ?? f.GetValueOrDefault("code") ?? "";
-        LoginCode? lc;
-        lock (Gate) lc = DeviceCodes.FirstOrDefault(x => x.DeviceCode == dc && !x.Redeemed);
-        if (lc == null) return OAuthError("invalid_grant", "Malformed auth code.");
-        if (lc.ExpiresMs < NowMs) return OAuthError("expired_token", "Expired device code.");
-        if (lc.ConfirmedFor == null) return OAuthError("authorization_pending", "Precondition Required", 428);
-        lc.Redeemed = true;
-        GoogleIdentity g;
-        lock (Gate) g = GoogleIdentities.First(x => x.Sub == lc.ConfirmedFor);
-        return Results.Json(GoogleTokens(g, clientId));
-    }
     if (grant == "refresh_token")
     {
         string? sub;
@@ -285,27 +235,7 @@ async Task<IResult> GoogleToken(HttpRequest req)
     return OAuthError("unsupported_grant_type", "Invalid grant_type: " + grant);
 }
 app.MapPost("/oauth2/v4/token", GoogleToken);
-app.MapPost("/token", GoogleToken);
 
-app.MapPost("/device/code", (HttpContext ctx) =>
-{
-    const string A = "BCDFGHJKLMNPQRSTVWXZ";
-    string uc = new string(Enumerable.Range(0, 8).Select(_ => A[RandomNumberGenerator.GetInt32(A.Length)]).ToArray()).Insert(4, "-");
-    var lc = new LoginCode { Code = uc, DeviceCode = "AH-stub-" + RandomToken(24), ExpiresMs = NowMs + 1_800_000 };
-    lock (Gate) DeviceCodes.Add(lc);
-    return Results.Json(new { device_code = lc.DeviceCode, user_code = uc, verification_url = BaseUrl(ctx) + "/device", expires_in = 1800, interval = 5 });
-});
-// The page the user would visit: GET or POST /device?user_code=XXXX-XXXX[&login_hint=<email>]
-app.MapMethods("/device", new[] { "GET", "POST" }, (HttpRequest req) =>
-{
-    string uc = req.Query["user_code"].ToString().Trim().ToUpperInvariant();
-    LoginCode? lc;
-    lock (Gate) lc = DeviceCodes.FirstOrDefault(x => x.Code == uc && !x.Redeemed && x.ExpiresMs > NowMs);
-    if (lc == null) return Results.Text("Unknown or expired code.", statusCode: 404);
-    var g = GoogleFor(req.Query["login_hint"]);
-    lc.ConfirmedFor = g.Sub;
-    return Results.Text($"Device connected for Google account {g.Email}. You may close this page.");
-});
 
 // ======================= BELRORIA API =======================
 app.MapGet("/status", () => Results.Json(new { status = "ok", time = NowMs }));
@@ -460,7 +390,7 @@ app.MapGet("/api/v2/secure/workout/get", (HttpContext ctx, long? fromTime, long?
     }
 });
 
-// ---- short-code login: code -> user opens <verification_url>?code=... (or /stub/shortcode/confirm) -> poll gets a custom token ----
+// ---- short-code login: code -> user opens <verification_url>?code=... -> poll gets a custom token ----
 app.MapGet("/api/v2/open/auth/code", (HttpContext ctx) =>
 {
     const string A = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
@@ -496,7 +426,6 @@ IResult ConfirmShortcode(string? code, string? email)
 }
 // The address the plug-in opens: /login?switch=1&code=<code>[&email=<account>]
 app.MapMethods("/login", new[] { "GET", "POST" }, (HttpRequest req) => ConfirmShortcode(req.Query["code"], req.Query["email"]));
-app.MapPost("/stub/shortcode/confirm", async (HttpRequest req) => { var b = await ReadJson(req); return ConfirmShortcode(S(b?["code"]), S(b?["email"])); });
 
 // ---- websocket: /ws, id token in "Authorization: Bearer" or ?token=; frames {"type":..,"data":{..}} ----
 app.Map("/ws", async (HttpContext ctx) =>
@@ -521,28 +450,9 @@ app.Map("/ws", async (HttpContext ctx) =>
 });
 
 // ======================= stub control routes =======================
-app.MapPost("/stub/accounts", async (HttpRequest req) =>
-{
-    var b = await ReadJson(req);
-    string? email = S(b?["email"]), pw = S(b?["password"]), name = S(b?["name"]) ?? S(b?["displayName"]);
-    if (string.IsNullOrWhiteSpace(email) || string.IsNullOrEmpty(pw)) return Results.BadRequest(new { error = "email and password are required" });
-    if (ByEmail(email) != null) return Results.Conflict(new { error = "EMAIL_EXISTS" });
-    var a = AddAccount(email, pw, string.IsNullOrWhiteSpace(name) ? email.Split('@')[0] : name);
-    return Results.Json(new { uid = a.Uid, email = a.Email, name = a.Name }, statusCode: 201);
-});
-app.MapGet("/stub/accounts", () => { lock (Gate) return Results.Json(Accounts.Select(a => new { uid = a.Uid, email = a.Email, name = a.Name, hasPassword = a.Password != null, googleSub = a.GoogleSub })); });
 app.MapPost("/stub/offline", async (string? mode) => { OfflineMode = mode == "refuse" ? "refuse" : "503"; Offline = true; await CloseAllSockets(); return Results.Json(new { offline = true, mode = OfflineMode }); });
 app.MapPost("/stub/online", () => { Offline = false; return Results.Json(new { offline = false }); });
 app.MapGet("/stub/workouts", () => { lock (Gate) return Results.Json(new JsonObject { ["posts"] = new JsonArray(Posts.Select(p => p.DeepClone()).ToArray()), ["workouts"] = new JsonArray(Workouts.Select(w => w.DeepClone()).ToArray()) }); });
-app.MapDelete("/stub/workouts/{id}", async (string id) =>
-{
-    JsonObject? w;
-    lock (Gate) { w = Workouts.FirstOrDefault(x => S(x["workoutID"]) == id); if (w != null) Workouts.Remove(w); }
-    if (w == null) return Results.NotFound();
-    string uid = S(w["uid"])!; var c = Out(w); c.Remove("activity");
-    await Push("UserWorkoutChanged", new JsonObject { ["uid"] = uid, ["timestamp"] = NowMs, ["changedWorkout"] = c, ["changeType"] = "Deleted" }, uid);
-    return Results.Json(new { deleted = id });
-});
 app.MapGet("/stub/emails", () => { lock (Gate) return Results.Json(new JsonArray(Emails.Select(e => e.DeepClone()).ToArray())); });
 // Expire id tokens (all, or one account's with {"email"} / {"uid"}) so the next API call gets 401.
 app.MapPost("/stub/tokens/expire", async (HttpRequest req) =>
@@ -562,14 +472,6 @@ app.MapPost("/stub/apps", async (HttpRequest req, string? email, string? uid) =>
     lock (Gate) { if (a != null) a.Apps = arr; else GlobalApps = arr; }
     int n = await Push("AppListChange", new JsonObject { ["timestamp"] = NowMs, ["isGlobal"] = a == null }, a?.Uid);
     return Results.Json(new { apps = arr.Count, pushedTo = n });
-});
-// Game documents: body = a GameDocument ({gameID, YURcoeff, ...}); adds or replaces it.
-app.MapPost("/stub/games", async (HttpRequest req) =>
-{
-    if (await ReadJson(req) is not { } b || string.IsNullOrWhiteSpace(S(b["gameID"]))) return Results.BadRequest(new { error = "gameID required" });
-    b["last_modified"] = NowMs;
-    lock (Gate) GameDocs[S(b["gameID"])!] = b;
-    return Results.Json(b);
 });
 // Push any message type; the body is its data (camelCase). The state it describes is stored too, so later GETs agree.
 app.MapPost("/stub/push/{type}", async (string type, HttpRequest req) =>

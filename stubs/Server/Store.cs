@@ -23,9 +23,9 @@ public sealed record GoogleIdentity(string Sub, string Email, string Name, strin
 
 public sealed class LoginCode
 {
-    public required string Code, DeviceCode;   // shortcode + devicecode, or Google user_code + device_code
+    public required string Code, DeviceCode;   // shortcode + devicecode
     public long ExpiresMs;
-    public string? ConfirmedFor;                // BELRORIA uid (shortcode) or Google sub (device flow)
+    public string? ConfirmedFor;                // BELRORIA uid
     public bool Redeemed;
 }
 
@@ -61,8 +61,7 @@ public static class Store
     public static readonly Dictionary<string, (string Sub, long ExpMs)> GoogleIdTokens = new();
     public static readonly Dictionary<string, string> GoogleRefreshTokens = new();        // token -> sub
     public static readonly Dictionary<string, AuthCode> AuthCodes = new();
-    public static readonly List<LoginCode> ShortCodes = new(), DeviceCodes = new();
-    public static readonly Dictionary<string, string> ResetCodes = new();                 // oobCode -> uid
+    public static readonly List<LoginCode> ShortCodes = new();
     public static readonly List<JsonObject> Emails = new(), Posts = new(), Workouts = new();
     public static readonly List<SocketConn> Sockets = new();
     public static readonly Dictionary<string, JsonObject> GameDocs = new(StringComparer.OrdinalIgnoreCase);
