@@ -170,7 +170,7 @@ namespace BELRORIA.Tests
             using (var server = new StubServer())
             using (var host = new HostRun())
             {
-                host.Play(LoginTests.OpenLogin + LoginTests.EmailLogin("password123") + "quit\n", server.Url);
+                host.Play(LoginTests.LogInAndQuit, server.Url);
                 // The song and the tutorial are moved in; the menu between scenes is still, and the
                 // editor (where tracking pauses) is held for 5 s.
                 host.Play("menu\nwait 2\nsong Believer Hard\nswing 15\nmenu\nwait 3\ntutorial\nswing 15\nmenu\nwait 3\neditor\nwait 5\nleave-editor\nwait 3\nquit\n", server.Url);

@@ -19,6 +19,9 @@ namespace BELRORIA.Tests
             "click hide-all-modals,show-email-login\nclick hide-all-modals,show-email-keyboard\ntype test@belroria.example\n" +
             "click hide-all-modals,show-password-keyboard\ntype " + password + "\nclick email-login-click\nwait 4\n";
 
+        /// <summary>The seeded account logs in by e-mail; then the game quits.</summary>
+        internal static readonly string LogInAndQuit = OpenLogin + EmailLogin("password123") + "quit\n";
+
         /// <summary>The accounts that became the current user, in order.</summary>
         private static string[] Logins(HostRun host) =>
             Regex.Matches(host.ServiceLog, @"User (\S+) logged in with UserAuth!").Select(m => m.Groups[1].Value).ToArray();
@@ -32,7 +35,7 @@ namespace BELRORIA.Tests
             using (var server = new StubServer())
             using (var host = new HostRun())
             {
-                host.Play(OpenLogin + EmailLogin("password123") + "quit\n", server.Url);
+                host.Play(LogInAndQuit, server.Url);
                 Assert.Equal(new[] { "stub-user-1" }, Logins(host));
                 server.Post("/stub/tokens/expire");
 

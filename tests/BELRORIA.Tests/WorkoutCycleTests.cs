@@ -21,7 +21,6 @@ namespace BELRORIA.Tests
     [Collection("Port 11010")]
     public class WorkoutCycleTests
     {
-        private static readonly string Login = LoginTests.OpenLogin + LoginTests.EmailLogin("password123") + "quit\n";
         private const string Song = "menu\nwait 2\nsong Believer Hard\nswing 40\nmenu\nwait 2\nquit\n";
         private const string App = "[{\"widgetAppID\":\"app1\",\"appVersion\":\"3\",\"resources\":[{\"widgetAppResourceID\":\"r7\",\"featureType\":\"Widget\"}]}]";
 
@@ -67,7 +66,7 @@ namespace BELRORIA.Tests
             using (var host = new HostRun())
             {
                 server.Post("/stub/apps?email=test@belroria.example", App);
-                host.Play(Login, server.Url);
+                host.Play(LoginTests.LogInAndQuit, server.Url);
                 // Preferences and widget apps are fetched at login; the app's resource is on the server.
                 var cache = Cache(host);
                 Assert.NotNull(cache["userPreferences"]["item"]["watchConfig"]["widgets"]);
@@ -108,7 +107,7 @@ namespace BELRORIA.Tests
             using (var server = new StubServer())
             using (var host = new HostRun())
             {
-                host.Play(Login, server.Url);
+                host.Play(LoginTests.LogInAndQuit, server.Url);
                 var offline = Task.Run(() =>
                 {
                     Until(() => Posts(server, "start").Length > 0, "no workout was started");
