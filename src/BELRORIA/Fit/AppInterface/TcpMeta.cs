@@ -383,6 +383,7 @@ namespace BELRORIA.Fit.AppInterface
 
         private void DisconnectClient(TcpClient c, bool reconnect = true)
         {
+            bool removed = false;
             try
             {
                 // Lock order is connection first, then _connectedClients. SendMessage adds _mutex
@@ -399,7 +400,7 @@ namespace BELRORIA.Fit.AppInterface
                     if (_pingTrackers.ContainsKey(c)) 
                     {
                         PingTracker tracker;
-                        _pingTrackers.TryRemove(c, out tracker);
+                        removed = _pingTrackers.TryRemove(c, out tracker);
                     }
                     try { c.GetStream().Close(); } catch { }
                     try { c.Close(); } catch { }
@@ -418,7 +419,7 @@ namespace BELRORIA.Fit.AppInterface
 
             // Reconnect happens only in client mode, when asked, and while still running.
             // StopClient cancels the token so a pending delay does not reconnect.
-            if (!_isServer & reconnect && _isRunning)
+            if (!_isServer & reconnect && _isRunning && removed)
             {
                 Task.Delay(2000, _clientCancel.Token).ContinueWith((a) =>
                 {
