@@ -278,6 +278,16 @@ namespace BELRORIA.Fit.Core.Services
                             try
                             {
                                 await response.ResponseStream.CopyToAsync(fs);
+                            }catch
+                            {
+                                // The old cached file was already truncated, so it is no longer usable.
+                                lock (_cacheFileLock)
+                                {
+                                    _cachedFileList.Remove(fileId);
+                                    SaveCacheMeta();
+                                }
+                                fileMeta = null;
+                                throw;
                             }finally
                             {
                                 fs?.Close();
@@ -348,9 +358,9 @@ namespace BELRORIA.Fit.Core.Services
             {
                 try
                 {
-                    // Reading Result of a faulted task throws (wrapped in AggregateException), so
-                    // the failure is passed to tcs and every waiter sees it.
-                    tcs.SetResult(result.Result);
+                    // GetResult on a faulted task rethrows the original exception, so the failure
+                    // is passed to tcs and every waiter sees it.
+                    tcs.SetResult(result.GetAwaiter().GetResult());
                 }catch(Exception e)
                 {
                     tcs.SetException(e);
