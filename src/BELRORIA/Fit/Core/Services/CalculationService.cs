@@ -67,13 +67,13 @@ namespace BELRORIA.Fit.Core.Services
             // the second.
             if ((int?)bioData.Sex == 0)
             {
-                heartRateTerm = 0.4472 * heartRate - 0.05741 * bioData.WeightKG;
+                heartRateTerm = 0.4472 * heartRate - 0.1263 * bioData.WeightKG;
                 ageFactor = 0.074;
                 calories = (heartRateTerm + ageFactor * bioData.Age - 20.4022) * minutes / 4.184;
             }
             else
             {
-                heartRateTerm = 0.6309 * heartRate + 0.09036 * bioData.WeightKG;
+                heartRateTerm = 0.6309 * heartRate + 0.1988 * bioData.WeightKG;
                 ageFactor = 0.2017;
                 calories = (heartRateTerm + ageFactor * bioData.Age - 55.0969) * minutes / 4.184;
             }
