@@ -29,12 +29,14 @@ namespace BELRORIA.Fit.Core.Services
     private void _ble_HeartRateAvailable(object sender, HrmResult e)
     {
       LastHeartRateSample = e;
+      HeartRateAvailable?.Invoke(this, LastHeartRateSample);
     }
 
     private void _nds_MessageReceived(object sender, NSDMessage e)
     {
       // A network message supplies only the heart rate; other sample fields keep their defaults.
       LastHeartRateSample = new HrmResult() { HeartRate = e.HeartRate };
+      HeartRateAvailable?.Invoke(this, LastHeartRateSample);
     }
   }
 }
