@@ -45,7 +45,7 @@ namespace BELRORIA.Fit.Core.Services
         _knownDevices.RemoveAll(x => x.Device.Identifier == device.Identifier);
         _knownDevices.Add(new HrmDeviceWrapper() { Device = device });
 
-        if (PurgeOld())
+        if (!PurgeOld())
         {
           // Keeps entries ordered with the oldest discovery first.
           _knownDevices.Sort((a, b) => a.DiscoveredTime.CompareTo(b.DiscoveredTime));
@@ -86,12 +86,12 @@ namespace BELRORIA.Fit.Core.Services
             {
               _deviceTimeout.Set(() => PurgeOld(), 10000);
             }
+          }
 
-            if (didRemove)
-            {
-              _knownDevices.Sort((a, b) => a.DiscoveredTime.CompareTo(b.DiscoveredTime));
-              DeviceListChanged?.Invoke(this, new EventArgs());
-            }
+          if (didRemove)
+          {
+            _knownDevices.Sort((a, b) => a.DiscoveredTime.CompareTo(b.DiscoveredTime));
+            DeviceListChanged?.Invoke(this, new EventArgs());
           }
         }
         return didRemove;
