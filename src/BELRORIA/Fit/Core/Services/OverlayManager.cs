@@ -310,7 +310,16 @@ namespace BELRORIA.Fit.Core.Services
                 }
             }
 
-            var stats = await GetStats();
+            OverlayStatusUpdate stats;
+            try
+            {
+                stats = await GetStats();
+            }
+            catch (Exception e)
+            {
+                _logger.LogError(e, $"Exception fetching stats for overlay update");
+                return;
+            }
             // This sets the stored flag. In ToggleOnTrigger mode, visibility therefore stays on
             // after the notification clears, while the other modes recompute it on the next tick.
             if (stats.CurrentNotification != null)
