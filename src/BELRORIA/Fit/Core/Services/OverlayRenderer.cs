@@ -415,6 +415,7 @@ namespace BELRORIA.Fit.Core.Services
             var rate = (float)(stats.TodayCalories >= 1250 ? 1 : stats.TodayCalories % 250 / 250);
 
             rate = rate + extraLeft;
+            if (rate > 1) rate = 1;
 
             var oldColor = levels[oldIndex];
             var newColor = levels[colorIndex];
