@@ -16,6 +16,8 @@ namespace BELRORIA.Fit.Core.Utils
          * represents the average of all the samples since the last update */
         public void Clear()
         {
+            lock (_Lock)
+            {
             // neat method to clear the data
 
             // invalidate the rolled average
@@ -27,6 +29,7 @@ namespace BELRORIA.Fit.Core.Utils
             // and clear the tracking queue
             _Queue.Clear();
 
+            }
         }
 
         public int SampleCount { get => _SampleCount; private set => _SampleCount  = value; }
@@ -57,6 +60,8 @@ namespace BELRORIA.Fit.Core.Utils
 			/**
 			 * Sets the amount of items the queue can meaningfully hold, clears
 			 * out the queue if it exceeds the threshold */ 
+			lock (_Lock)
+			{
 			SampleCount = spec;
 
             if (SampleCount > _Queue.Count)
@@ -99,6 +104,7 @@ namespace BELRORIA.Fit.Core.Utils
 
             // invalidate the previously calculated rolled average since we updated the running sum
             _RolledAverage = null;
+            }
         }
 
         /// <summary>
