@@ -43,19 +43,17 @@ namespace BELRORIA.Fit.Core.Utils
                     {
                         while (true)
                         {
-                            // WaitAny reports the lowest signalled index, so cancel wins over
-                            // reset. On a timeout, both events are checked again under the lock in
-                            // case one was set after the wait ended.
-                            int result = WaitHandle.WaitAny(new[] { _cancelEvent, _resetEvent }, _timeoutMs);
+                            // Cancel wins over reset. After the wait, both events are checked
+                            // again under the lock, since Set or Clear may have changed them after
+                            // the wait ended.
+                            WaitHandle.WaitAny(new[] { _cancelEvent, _resetEvent }, _timeoutMs);
                             lock (_mutex)
                             {
                                 try
                                 {
                                     bool isReset = false;
                                     bool isCancel = false;
-                                    if (result == 0) isCancel = true;
-                                    else if (result == 1) isReset = true;
-                                    else if (_cancelEvent.WaitOne(0)) isCancel = true;
+                                    if (_cancelEvent.WaitOne(0)) isCancel = true;
                                     else if (_resetEvent.WaitOne(0)) isReset = true;
 
                                     if (isReset)
@@ -96,6 +94,7 @@ namespace BELRORIA.Fit.Core.Utils
                 }
                 else
                 {
+                    _cancelEvent.Reset();
                     _resetEvent.Set();
                 }
             }
