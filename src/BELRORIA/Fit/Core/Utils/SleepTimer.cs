@@ -129,6 +129,7 @@ namespace BELRORIA.Fit.Core.Utils
                 }
             });
 
+            _timerThread.IsBackground = true;
             _timerThread.Start();
         }
 
@@ -145,6 +146,7 @@ namespace BELRORIA.Fit.Core.Utils
             {
                 if (disposing)
                 {
+                    Stop();
                     _threadStop.Set();
                 }
 
