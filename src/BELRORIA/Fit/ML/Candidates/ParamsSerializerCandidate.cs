@@ -315,9 +315,9 @@ namespace BELRORIA.Fit.ML.Candidates
             {
                 double result = -20.4022 + 0.4472 * cust2 - 0.1263 * reference;
                 double? num3 = 0.074 * (double?)attr;
-                // When attr is null, the whole attr term becomes 29.0. A missing attr is therefore
+                // When attr is null, attr is taken as 29.0 before weighting. A missing attr is therefore
                 // not the same as attr = 0, which adds nothing.
-                double num4 = (num3 != null) ? num3.GetValueOrDefault() : 29.0;
+                double num4 = (num3 != null) ? num3.GetValueOrDefault() : 0.074 * 29.0;
                 // 4.184 is the kilojoule-to-kilocalorie factor.
                 result2 = (float)((result + num4) / 4.184);
             }
@@ -325,9 +325,9 @@ namespace BELRORIA.Fit.ML.Candidates
             {
                 double result = -55.0969 + 0.6309 * cust2 + 0.1988 * reference;
                 double? num3 = 0.2017 * (double?)attr;
-                // Same null fallback of 29.0 as the first branch, even though this branch uses a
+                // Same null fallback of 29.0 for attr as the first branch, weighted by this branch's
                 // different attr coefficient.
-                double num4 = (num3 != null) ? num3.GetValueOrDefault() : 29.0;
+                double num4 = (num3 != null) ? num3.GetValueOrDefault() : 0.2017 * 29.0;
                 result2 = (float)((result + num4) / 4.184);
             }
             // The value is divided by 60 and multiplied by res3, so res3 = 60 leaves it unchanged
