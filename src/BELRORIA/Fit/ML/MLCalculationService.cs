@@ -60,6 +60,8 @@ namespace BELRORIA.Fit.ML
         /// </summary>
         internal MLCalculationService(ILogger<MLCalculationService> logger, BELRORIA.ML.Core.ModelConfig config, IPredictorProvider predictorProvider) : base(config, predictorProvider)
         {
+            _logger = logger;
+            _predictorProvider = predictorProvider;
             SetBaseLogger(logger);
             LoadPredictor();
         }
@@ -144,7 +146,7 @@ namespace BELRORIA.Fit.ML
                     // Write out internal model to temp dir so we can load it with our provider
                     string resourceName = $"BELRORIA.Core.ML.ML.model";
                     // A fixed file name, overwritten on every default load.
-                    modelFile = Path.Combine(_pathProvider.GetTempPath(), "ML.model");
+                    modelFile = Path.Combine(_pathProvider?.GetTempPath() ?? Path.GetTempPath(), "ML.model");
                     try
                     {
                         // The resource comes from the assembly holding BaseMLCalculator. If it is
