@@ -753,7 +753,7 @@ namespace BELRORIA.Fit.Services
 
 						if (_workoutService.IsWorkoutInProgress)
 						{
-							_workoutService.EndWorkout();
+							await _workoutService.EndWorkout();
 						}
 
 						await _hrmProvider.StopDeviceScan();
@@ -857,7 +857,7 @@ namespace BELRORIA.Fit.Services
 					await _apiService.GetActiveIdToken();
 					cci.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
 				}
-				catch (BelroriaApiNetworkException)
+				catch (BelroriaApiNetworkException ex)
 				{
 					//this could either include true networking exceptions, OR it could be from a timeout in a race against a
 					//query for the host
@@ -869,8 +869,8 @@ namespace BELRORIA.Fit.Services
 						_logger.LogWarning("Network exception trying to get active id token but the API still has userauth.  This will most likely start the user offline.");
 						cci.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
 					}
-					// After the offline fallback, the network exception is still rethrown.
-					throw;
+					// After the offline fallback, the network exception is logged.
+					_logger.LogError(ex, "Network exception trying to respond to user auth request from UI.");
 				}
 				catch (Exception ex)
 				{
