@@ -330,9 +330,10 @@ namespace BELRORIA.Fit.Unity.Services
                         }
                         catch (Exception e)
                         {
-                            // For other exceptions neither OnSuccess nor OnFailure runs; the
-                            // exception is only logged.
+                            // For other exceptions the error is logged and OnFailure gets
+                            // "UNKNOWN_LOGIN_ERROR".
                             _logger.LogError("An unhandled exception occurred during login! " + e.ToString());
+                            OnFailure?.InvokeOnMainThread("UNKNOWN_LOGIN_ERROR");
                         }
                     }
                     catch (Exception parseEx)
@@ -370,7 +371,7 @@ namespace BELRORIA.Fit.Unity.Services
         {
             // Raises OnLoginStateChanged(false) to listeners on shutdown.
             this.IsLoggedIn = false;
-            return null;
+            return Task.CompletedTask;
         }
 
         public void RequestUserAuth()
