@@ -448,11 +448,13 @@ namespace BELRORIA.Fit.Unity.Services
                         catch (Exception e)
                         {
                             _logger.LogError("An unhandled exception occurred during login! " + e.ToString());
+                            OnFailure?.InvokeOnMainThread("UNKNOWN_LOGIN_ERROR");
                         }
                     }
                     catch (Exception ex)
                     {
                         _logger.LogError(ex, "Exception parsing login response JSON");
+                        OnFailure?.InvokeOnMainThread("UNKNOWN_LOGIN_ERROR");
 
                         
                     }
