@@ -130,27 +130,38 @@ namespace BELRORIA.Fit.Unity.Services
 			//Decompress stream using a new thread.
 			Task.Run(() =>
 			{
-				var responseHeaders = ProcessResponseHeaders(headers);
-
-				var stream = DecompressStream(new MemoryStream(data), responseHeaders);
-				// On success the stream is passed on undisposed, and the receiver owns it. On
-				// failure the body is read as text into the exception, and the reader disposes the
-				// stream.
-				if (isNetworkError == false && isHttpError == false)
+				bool raised = false;
+				try
 				{
-					OnRequestSuccess?.Invoke(new WebRequestorResponse(responseCode, responseHeaders, stream));
-					return;
+					var responseHeaders = ProcessResponseHeaders(headers);
+
+					var stream = DecompressStream(new MemoryStream(data), responseHeaders);
+					// On success the stream is passed on undisposed, and the receiver owns it. On
+					// failure the body is read as text into the exception, and the reader disposes the
+					// stream.
+					if (isNetworkError == false && isHttpError == false)
+					{
+						raised = true;
+						OnRequestSuccess?.Invoke(new WebRequestorResponse(responseCode, responseHeaders, stream));
+						return;
+					}
+
+					using (StreamReader responseReader = new StreamReader(stream))
+					{
+						var body = responseReader.ReadToEnd();
+						raised = true;
+						// A network error maps to WebRequestorNetworkException with the status in the
+						// message. An HTTP error maps to WebRequestorException, which carries the
+						// response code.
+						if (isNetworkError == true)
+							OnRequestFailed?.Invoke(new WebRequestorNetworkException($"Network error during {method} request to {uri}. StatusCode: {responseCode}", new UnityWebRequestorException(error, body)));
+						else
+							OnRequestFailed?.Invoke(new WebRequestorException($"HTTP error during {method} request to {uri}.", responseCode, new UnityWebRequestorException(error, body)));
+					}
 				}
-
-				using (StreamReader responseReader = new StreamReader(stream))
+				catch (Exception ex) when (!raised)
 				{
-					// A network error maps to WebRequestorNetworkException with the status in the
-					// message. An HTTP error maps to WebRequestorException, which carries the
-					// response code.
-					if (isNetworkError == true)
-						OnRequestFailed?.Invoke(new WebRequestorNetworkException($"Network error during {method} request to {uri}. StatusCode: {responseCode}", new UnityWebRequestorException(error, responseReader.ReadToEnd())));
-					else
-						OnRequestFailed?.Invoke(new WebRequestorException($"HTTP error during {method} request to {uri}.", responseCode, new UnityWebRequestorException(error, responseReader.ReadToEnd())));
+					OnRequestFailed?.Invoke(new WebRequestorException($"Error reading response of {method} request to {uri}.", responseCode, new UnityWebRequestorException(ex.Message, string.Empty)));
 				}
 			});
 		}
