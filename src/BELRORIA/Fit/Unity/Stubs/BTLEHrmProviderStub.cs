@@ -26,7 +26,7 @@ namespace BELRORIA.Fit.Unity.Stubs
 
         public Task<bool> ConnectDeviceAsync(IBtLeDevice device)
         {
-            return new Task<bool>(() => { return false; });
+            return Task.FromResult(false);
         }
 
         public Task DisconnectAsync()
@@ -36,7 +36,7 @@ namespace BELRORIA.Fit.Unity.Stubs
 
         public Task<bool> StartDeviceScan()
         {
-            return new Task<bool>(() => { return false; });
+            return Task.FromResult(false);
         }
 
         public Task StopDeviceScan()
