@@ -105,11 +105,12 @@ public class UnityPathProvider : IPathProvider
     }
 
     /// <summary>
-    /// Resolved next to the entry assembly and never created here, so it may not exist.
+    /// Resolved next to the entry assembly, or this assembly when there is no entry assembly,
+    /// and never created here, so it may not exist.
     /// </summary>
     public string GetPluginsPath()
     {
-        return Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "plugins");
+        return Path.Combine(Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location), "plugins");
     }
 
     /// <summary>
