@@ -46,7 +46,8 @@ namespace BELRORIA.Fit.Unity.Utilities
         /// <summary>
         /// Runs the whole sign-in: a browser login for a Google ID token, then an exchange of that
         /// token with the backend. Returns true only when the backend answered and the login was
-        /// raised. An unexpected exception while reading the backend reply is only logged.
+        /// raised. An unexpected exception while reading the backend reply is logged and reported
+        /// through OnFailure.
         /// </summary>
         internal static async Task<bool> Login(ILogger logger, IBelroriaApiConfig apiConfig, IWebRequestor webRequestor,
             Action<string, UserAuth> RaiseLoginAction, Action<string, User> RaiseSwitchUserAction,
@@ -138,6 +139,8 @@ namespace BELRORIA.Fit.Unity.Utilities
                     catch (Exception ex)
                     {
                         logger.LogError("An unhandled exception occurred during login! " + ex.ToString());
+
+                        OnFailure?.InvokeOnMainThread("UNKNOWN_LOGIN_ERROR");
                     }
                 }
             }
