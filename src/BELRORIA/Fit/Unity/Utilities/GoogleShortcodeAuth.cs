@@ -81,6 +81,7 @@ namespace BELRORIA.Fit.Unity.Utilities
 
 				yield return wr.SendWebRequest();
 
+				bool failed = false;
 				try
 				{
 
@@ -99,16 +100,30 @@ namespace BELRORIA.Fit.Unity.Utilities
 				}
 				catch (Exception ex)
 				{
-					OnError?.Invoke(ex);
+					if (!IsPending(wr.downloadHandler.text))
+					{
+						failed = true;
+						OnError?.Invoke(ex);
+					}
+				}
+
+				if (failed)
+				{
+					yield break;
 				}
 
 
 				var googleTokenResponse = _json.DeserializeObject<GoogleTokenResponse>(wr.downloadHandler.text);
-				// An error field means the player hasn't finished yet, so polling repeats every
+				// A pending error field means the player hasn't finished yet, so polling repeats every
 				// interval seconds. The deadline stops one interval short of expiry; for example,
 				// expires_in 1800 with interval 5 allows new polls up to 1795 seconds.
 				if (googleTokenResponse.error != null)
 				{
+					if (!IsPending(wr.downloadHandler.text))
+					{
+						OnError?.Invoke(new Exception("Google token request failed: " + googleTokenResponse.error));
+						yield break;
+					}
 					// Try again until timeout if it's just the Google user's flow that is incomplete
 					if (DateTime.UtcNow < startTime + TimeSpan.FromSeconds(this._deviceCodeResponse.expires_in - this._deviceCodeResponse.interval))
 					{
@@ -127,6 +142,19 @@ namespace BELRORIA.Fit.Unity.Utilities
 				{
 					OnSuccess?.Invoke(googleTokenResponse);
 				}
+			}
+		}
+
+		private static bool IsPending(string body)
+		{
+			try
+			{
+				var response = _json.DeserializeObject<GoogleTokenResponse>(body);
+				return response != null && (response.error == "authorization_pending" || response.error == "slow_down");
+			}
+			catch (Exception)
+			{
+				return false;
 			}
 		}
 
