@@ -77,6 +77,7 @@ namespace BELRORIA
                     keyVal.Value.Destroy();
                 }
                 Displays = DisplayGroup.CreateDisplays(canvas, this.transform).ToOneDimenionDictionary();
+                LoadPositionsAndRotations();
             }
         }
 
