@@ -138,7 +138,7 @@ namespace BELRORIA.UI.BSML
         private Button _passwordEntryButton;
 
         public string ResourceName => "BELRORIA.UI.XML.MainMenu.bsml";
-        public override string Content => "";
+        public override string Content => BeatSaberMarkupLanguage.Utilities.GetResourceContent(System.Reflection.Assembly.GetExecutingAssembly(), ResourceName);
 
         [UIAction("disptype-click")]
         private void SettingsClick(TableView tableView, int index)
