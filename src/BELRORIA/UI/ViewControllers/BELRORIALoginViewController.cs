@@ -76,7 +76,7 @@ namespace BELRORIA.UI.ViewControllers
                         {
                             PASS = pass;
                             BTN_Pass.gameObject.GetComponentsInChildren<Image>().FirstOrDefault(x => x.gameObject.name == "Glow").color = Color.white;
-                            BTN_Pass.SetButtonText(PASS);
+                            BTN_Pass.SetButtonText(new string('*', PASS.Length));
                         }, null);
                     });
 
