@@ -204,8 +204,8 @@ namespace CalviDor.YURfitUI
             // Only a negative metric height is replaced here.
             if (Plugin.userData.userBiometrics.metric.Height < 0.00)
                 Plugin.userData.userBiometrics.metric.Height = (float) 0.6;
-            if (Plugin.userData.userBiometrics.customary.Height < 50)
-                Plugin.userData.userBiometrics.customary.Height = (float) 132;
+            if (Plugin.userData.userBiometrics.customary.Height < 30)
+                Plugin.userData.userBiometrics.customary.Height = (float) 55;
             setUserHeight.onClick.AddListener(() =>
             {
                 if (units)
@@ -353,14 +353,14 @@ namespace CalviDor.YURfitUI
                         else
                         {
                             var resultM = int.TryParse(Plugin.userData.userBiometrics.BirthDate[0], out var testyearVal);
-                            // The rejected text is still stored when the current stored year is
+                            // The 1900 default is stored when the current stored year is
                             // below 1899 or fails to parse. This replaces a bad saved year with
-                            // whatever was typed.
+                            // the default.
                             if (testyearVal < 1899)
                             {
                                 yearVal = 1900;
-                                Plugin.userData.userBiometrics.BirthDate[0] = newYear;
-                                BirthYear.SetButtonText(newYear);
+                                Plugin.userData.userBiometrics.BirthDate[0] = yearVal.ToString();
+                                BirthYear.SetButtonText(yearVal.ToString());
                                 CalculateNewAge();
                                 Age.text = Plugin.userData.userBiometrics.Age + " Years Old";
                                 BirthYearLabel.text = "Year";
@@ -385,8 +385,16 @@ namespace CalviDor.YURfitUI
                 Plugin.userData.userBiometrics.BirthDate[1] = monthVal.ToString();
                 BirthMonth.SetButtonText(monthVal.ToString());
                 // Changing the month alone can make the stored day invalid for that month, for
-                // example day 31 in April. In that case the date constructor in CalculateNewAge
-                // throws.
+                // example day 31 in April. In that case the day is moved to the last day of the
+                // month.
+                var resultD = int.TryParse(Plugin.userData.userBiometrics.BirthDate[2], out var dayVal);
+                var resultY = int.TryParse(Plugin.userData.userBiometrics.BirthDate[0], out var yearVal);
+                if (yearVal >= 1 && yearVal <= 9999 && dayVal > DateTime.DaysInMonth(yearVal, monthVal))
+                {
+                    dayVal = DateTime.DaysInMonth(yearVal, monthVal);
+                    Plugin.userData.userBiometrics.BirthDate[2] = dayVal.ToString();
+                    BirthDay.SetButtonText(dayVal.ToString());
+                }
                 CalculateNewAge();
                 Age.text = Plugin.userData.userBiometrics.Age + " Years Old";
             });
