@@ -99,8 +99,8 @@ namespace CalviDor.YURfitUI.SignUp
                     {
                         YURfitUserUI.DisplayKeyboard("Enter BELRORIA Password", this.password, null, (password) =>
                         {
-                            // The password appears in plain text on the button label.
-                            Password_Button.SetButtonText(password);
+                            // The button label shows only a mask of the password.
+                            Password_Button.SetButtonText(new string('*', password.Length));
                             this.password = password;
                             if (this.email != string.Empty && this.password != string.Empty)
                             {
