@@ -96,8 +96,8 @@ namespace CalviDor.YURfitUI.SignUp
                     {
                         YURfitUserUI.DisplayKeyboard("Enter BELRORIA Password", this.password, null, delegate (string password)
                         {
-                            // The password is shown in plain text on the button.
-                            Password_Button.SetButtonText(password);
+                            // The password is shown masked on the button.
+                            Password_Button.SetButtonText(new string('*', password.Length));
                             this.password = password;
                             if (this.email != string.Empty && this.password != string.Empty && firstLastName != string.Empty)
                             {
