@@ -133,7 +133,7 @@ internal struct UserServerFilter : IEquatableByReference<UserServerFilter>, IEqu
     {
         // Prefix match only. With filter "rock", "rockband" matches but "my rock" does not. A null
         // name never matches while filtering is on.
-        return !filterNames || lowerInvariantName?.StartsWith(nameFilter) == true;
+        return !filterNames || lowerInvariantName?.StartsWith(nameFilter ?? string.Empty) == true;
     }
 
     /// <summary>
