@@ -14,13 +14,13 @@ namespace BELRORIA.ML.Core
             if (sex == 0) // Female
             {
                 //M = (-20.4022 + (0.4472 x HR) - (0.1263 x Wt) + (0.074 x Age))/4.184
-                calsMin = (float)((-20.4022d + (0.4472d * heartRate) - (0.1263d * weightKG) + ((0.074d * age) ?? 29d)) / 4.184);
+                calsMin = (float)((-20.4022d + (0.4472d * heartRate) - (0.1263d * weightKG) + (0.074d * (age ?? 29d))) / 4.184);
 
             }
             else
             {
                 //    M = (-55.0969 + (0.6309 x HR) + (0.1988 x Wt) + (0.2017 x Age))/4.184
-                calsMin = (float)((-55.0969d + (0.6309d * heartRate) + (0.1988d * weightKG) + ((0.2017d * age) ?? 29d)) / 4.184);
+                calsMin = (float)((-55.0969d + (0.6309d * heartRate) + (0.1988d * weightKG) + (0.2017d * (age ?? 29d))) / 4.184);
             }
 
             return (calsMin / 60) * durationSeconds;

@@ -228,9 +228,9 @@ namespace BELRORIA.Fit.ML.Records
                 double? result = weight;
                 double? objects = result;
                 double? table = objects.HasValue ? organic * objects.GetValueOrDefault() : (double?)null;
-                // When weight is null, a flat 29 is added in place of the weight term. The 4.184
+                // When weight is null, 29 is weighted in its place. The 4.184
                 // divisor converts kilojoules to kilocalories.
-                bmr = (float)((rest + (table.HasValue ? table.GetValueOrDefault() : 29)) / 4.184);
+                bmr = (float)((rest + (table.HasValue ? table.GetValueOrDefault() : organic * 29)) / 4.184);
             }
             else
             {
@@ -241,7 +241,7 @@ namespace BELRORIA.Fit.ML.Records
                 double? result = weight;
                 double? objects = result;
                 double? base_ = objects.HasValue ? control * objects.GetValueOrDefault() : (double?)null;
-                bmr = (float)((test + (base_.HasValue ? base_.GetValueOrDefault() : 29)) / 4.184);
+                bmr = (float)((test + (base_.HasValue ? base_.GetValueOrDefault() : control * 29)) / 4.184);
             }
 
             // For example, with sex 0, org3 = 150, coord = 60 and weight = 30: rest = 39.0998 and
