@@ -83,9 +83,9 @@ namespace BELRORIA.Fit.Unity
 
         public string GetPluginsPath()
         {
-            // Resolved next to the entry assembly, not under the data root, and never created
-            // here.
-            return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "plugins");
+            // Resolved next to the entry assembly, or this assembly without one, not under the
+            // data root, and never created here.
+            return System.IO.Path.Combine(System.IO.Path.GetDirectoryName((System.Reflection.Assembly.GetEntryAssembly() ?? System.Reflection.Assembly.GetExecutingAssembly()).Location), "plugins");
         }
     }
 }
