@@ -140,6 +140,7 @@ namespace BELRORIA.Fit.Unity.Utilities
             catch (Exception e)
             {
                 logger.LogError("An unhandled exception occurred during login! " + e.ToString());
+                OnFailure?.InvokeOnMainThread("UNKNOWN_LOGIN_ERROR");
             }
 
             return false;
