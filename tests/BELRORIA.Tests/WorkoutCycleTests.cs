@@ -154,6 +154,8 @@ namespace BELRORIA.Tests
                 // Past its age the file is asked for again with its ETag; the 304 keeps it.
                 Assert.Equal(file, await downloader.DownloadFileGet("app1.3.r7", app.Resources[0].Url, 0));
                 Assert.Equal("widget resource app1/3/r7", File.ReadAllText(file));
+                // A failed download with nothing cached throws the API exception itself.
+                await Assert.ThrowsAsync<BELRORIA.Fit.Core.Exceptions.BelroriaApiException>(() => downloader.DownloadFileGet("absent", server.Url + "/absent"));
             }
         }
     }
