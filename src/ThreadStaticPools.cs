@@ -25,7 +25,7 @@ internal static class VersionedThreadStaticPacketPool<T, T2> where T : IPoolable
 {
 	[ThreadStatic]
 	private static VersionedPacketPool<T, T2> _pool;
-	public static VersionedPacketPool<T, T2> pool4
+	public static VersionedPacketPool<T, T2> pool
 	{
 		get
 		{

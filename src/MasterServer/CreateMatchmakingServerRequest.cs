@@ -9,7 +9,7 @@ namespace MasterServer
         /// The pool hands out V4 instances, which override version and append the full
         /// configuration.
         /// </summary>
-        public static IVersionedPacketPool<CreateMatchmakingServerRequest> pool => VersionedThreadStaticPacketPool<CreateMatchmakingServerRequest, V4>.pool4;
+        public static IVersionedPacketPool<CreateMatchmakingServerRequest> pool => VersionedThreadStaticPacketPool<CreateMatchmakingServerRequest, V4>.pool;
         /// <summary>
         /// The wire format depends on this value. 3 sends only a hidden flag, and 4 also appends
         /// the whole configuration after the public key.

@@ -8,7 +8,7 @@ namespace MasterServer
     /// </summary>
     internal class UserServerStatusUpdateRequest : BaseMasterServerReliableRequest, IUserClientToServerMessage
     {
-        public static IVersionedPacketPool<UserServerStatusUpdateRequest> pool => VersionedThreadStaticPacketPool<UserServerStatusUpdateRequest, V4>.pool4;
+        public static IVersionedPacketPool<UserServerStatusUpdateRequest> pool => VersionedThreadStaticPacketPool<UserServerStatusUpdateRequest, V4>.pool;
         protected virtual uint version => 3;
 
         public string serverName = null!;
