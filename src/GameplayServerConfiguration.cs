@@ -54,8 +54,7 @@ internal readonly struct GameplayServerConfiguration : INetImmutableSerializable
 
     public override bool Equals(object obj)
     {
-        object obj2 = obj;
-        if (!(obj2 is GameplayServerConfiguration other))
+        if (!(obj is GameplayServerConfiguration other))
         {
             return false;
         }

@@ -42,8 +42,8 @@ internal struct UserServerFilter : IEquatableByReference<UserServerFilter>, IEqu
         this.includeEmpty = includeEmpty;
         this.includeFull = includeFull;
         this.filterNames = filterNames;
-        // Stored lowercased so IncludesServerName can compare with a plain prefix check. Callers
-        // must pass names already lowercased with ToLowerInvariant.
+        // Lowercased here with ToLowerInvariant so IncludesServerName can compare with a plain prefix
+        // check. IncludesServerName's callers must still pass server names already lowercased.
         this.nameFilter = nameFilter?.ToLowerInvariant();
         this.filterDifficulties = filterDifficulties;
         this.difficultyFilter = difficultyFilter;

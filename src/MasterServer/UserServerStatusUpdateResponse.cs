@@ -48,7 +48,7 @@ namespace MasterServer
             base.Serialize(writer);
             writer.Put((byte)result);
 
-            // The endpoint and code follow only on Success. Other results carry just the code byte
+            // The endpoint and code follow only on Success. Other results carry just the result byte
             // after the header.
             if (result == Result.Success)
             {
