@@ -123,13 +123,13 @@ public static class Store
     public static JsonObject Progress(int xp)
     {
         int cur = LevelFor(xp), next = Math.Min(cur + 1, Levels.Count - 1);
-        JsonObject L(int n) => Levels[n]!.AsObject();
-        int curReq = (int)L(cur)["required_xp"]!, nextReq = (int)L(next)["required_xp"]!;
+        JsonObject LevelAt(int n) => Levels[n]!.AsObject();
+        int curReq = (int)LevelAt(cur)["required_xp"]!, nextReq = (int)LevelAt(next)["required_xp"]!;
         double pct = nextReq > curReq ? Math.Round(100.0 * (xp - curReq) / (nextReq - curReq), 1) : 100;
         return new JsonObject
         {
-            ["currentLevel"] = cur, ["currentXP"] = xp, ["currentLevelRequiredXP"] = curReq, ["currentLevelColor"] = ((string)L(cur)["colorHex"]!).TrimStart('#'),
-            ["nextLevel"] = next, ["nextLevelProgressPercent"] = pct, ["nextLevelRequiredXP"] = nextReq, ["nextRankColor"] = ((string)L(next)["colorHex"]!).TrimStart('#')
+            ["currentLevel"] = cur, ["currentXP"] = xp, ["currentLevelRequiredXP"] = curReq, ["currentLevelColor"] = ((string)LevelAt(cur)["colorHex"]!).TrimStart('#'),
+            ["nextLevel"] = next, ["nextLevelProgressPercent"] = pct, ["nextLevelRequiredXP"] = nextReq, ["nextRankColor"] = ((string)LevelAt(next)["colorHex"]!).TrimStart('#')
         };
     }
 

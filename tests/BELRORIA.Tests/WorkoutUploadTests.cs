@@ -42,7 +42,7 @@ namespace BELRORIA.Tests
             using var rig = await Rig.SignedIn();
             var w = Rig.NewWorkout();
             // Started on the server without TryStartWorkout's unawaited upload pass, which can
-            // read the offline file half-written and delete it (a fault reported separately).
+            // read the offline file half-written and delete it.
             await rig.Api.BeginWorkout(w);
             var act = Rig.Activity(w, 10, 5f);
             w.AddCalorieActivity(new[] { act });

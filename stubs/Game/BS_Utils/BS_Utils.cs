@@ -47,7 +47,7 @@ namespace BS_Utils.Utilities
 
         public static object InvokeMethod(this object obj, string methodName, params object[] methodParams)
         {
-            args(ref methodParams);
+            EnsureArgs(ref methodParams);
             var type = obj is Type t ? t : obj.GetType();
             for (var c = type; c != null; c = c.BaseType)
             {
@@ -75,7 +75,7 @@ namespace BS_Utils.Utilities
             return null;
         }
 
-        private static void args(ref object[] p) { if (p == null) p = Array.Empty<object>(); }
+        private static void EnsureArgs(ref object[] p) { if (p == null) p = Array.Empty<object>(); }
 
         private static bool Fits(MethodInfo m, object[] args)
         {

@@ -239,14 +239,3 @@ namespace CustomUI.Utilities
             (Find(obj.GetType(), fieldName) ?? throw new MissingFieldException(obj.GetType().FullName, fieldName)).SetValue(obj, value);
     }
 }
-
-namespace UnityEngine
-{
-    public static class Random
-    {
-        private static readonly System.Random s_random = new System.Random();
-        public static float value { get { lock (s_random) return (float)s_random.NextDouble(); } }
-        public static int Range(int minInclusive, int maxExclusive) { lock (s_random) return maxExclusive <= minInclusive ? minInclusive : s_random.Next(minInclusive, maxExclusive); }
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + value * (maxInclusive - minInclusive);
-    }
-}

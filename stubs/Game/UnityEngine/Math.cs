@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (CoreModule) math types: Vector2/Vector3/Quaternion/Color/Rect/RectOffset/Mathf,
+// Stand-in for UnityEngine (CoreModule) math types: Vector2/Vector3/Quaternion/Color/Rect/RectOffset/Mathf/Random,
 // with Unity's conventions (left-handed, degrees, Euler order Z, X, Y) so poses the runner sets read back alike.
 using System;
 using System.Globalization;
@@ -230,5 +230,13 @@ namespace UnityEngine
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int RoundToInt(float v) => (int)Math.Round(v);
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
+    }
+
+    public static class Random
+    {
+        private static readonly System.Random s_random = new System.Random();
+        public static float value { get { lock (s_random) return (float)s_random.NextDouble(); } }
+        public static int Range(int minInclusive, int maxExclusive) { lock (s_random) return maxExclusive <= minInclusive ? minInclusive : s_random.Next(minInclusive, maxExclusive); }
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + value * (maxInclusive - minInclusive);
     }
 }
