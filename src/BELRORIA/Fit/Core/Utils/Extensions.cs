@@ -8,11 +8,11 @@ namespace BELRORIA.Fit.Core.Utils
         /// <summary>
         /// Calls the action once per item, in enumeration order.
         /// </summary>
-        public static void ForEach<T>(this IList<T> list, Action<T> predicate)
+        public static void ForEach<T>(this IList<T> list, Action<T> action)
         {
             foreach (var item in list)
             {
-                predicate(item);
+                action(item);
             }
         }
     }

@@ -9,9 +9,9 @@ namespace BELRORIA.Fit.Core.Utils
     {
         public int SampleCount { get => _SampleCount; set => _SampleCount = value; }
 
-        public FastRollingAverager( int res)
+        public FastRollingAverager( int sampleCount)
         {
-            SampleCount = res;
+            SampleCount = sampleCount;
         }
 
         public float Average { get => _Average; private set => _Average = value; }

@@ -22,23 +22,23 @@ namespace BELRORIA.Fit.Core.Utils
         }
         
 
-        public bool CheckSampleHasMovement(TrackingSample.DeviceSample m, double t)
+        public bool CheckSampleHasMovement(TrackingSample.DeviceSample sample, double timestampMs)
         {
-            _Now = t;
+            _Now = timestampMs;
 
             if (_Prev is TrackingSample.DeviceSample prev)
             {
                 // Differences are measured against the last sample that moved, not the previous
                 // one, because _Prev only advances past the thresholds. Slow drift therefore
                 // accumulates until it counts as movement.
-                var px = Math.Abs(prev.Position.X - m.Position.X);
-                var py = Math.Abs(prev.Position.Y - m.Position.Y);
-                var pz = Math.Abs(prev.Position.Z - m.Position.Z);
+                var px = Math.Abs(prev.Position.X - sample.Position.X);
+                var py = Math.Abs(prev.Position.Y - sample.Position.Y);
+                var pz = Math.Abs(prev.Position.Z - sample.Position.Z);
 
-                var ox = Math.Abs(prev.Orientation.X - m.Orientation.X);
-                var oy = Math.Abs(prev.Orientation.Y - m.Orientation.Y);
-                var oz = Math.Abs(prev.Orientation.Z - m.Orientation.Z);
-                var ow = Math.Abs(prev.Orientation.W - m.Orientation.W);
+                var ox = Math.Abs(prev.Orientation.X - sample.Orientation.X);
+                var oy = Math.Abs(prev.Orientation.Y - sample.Orientation.Y);
+                var oz = Math.Abs(prev.Orientation.Z - sample.Orientation.Z);
+                var ow = Math.Abs(prev.Orientation.W - sample.Orientation.W);
 
 				/**
 				 * Little bit of history on this edit, and an interesting way to fix a common problem
@@ -58,16 +58,16 @@ namespace BELRORIA.Fit.Core.Utils
 				 * that the early movements are observed again, and made the output more accurate */ 
 				if (px > 0.02f || py > 0.02f || pz > 0.02f || ox > 0.05f || oy > 0.05f || oz > 0.05f || ow > 0.05f)
 				{
-                    _LastMovement = t;
-                    _Prev = m;
+                    _LastMovement = timestampMs;
+                    _Prev = sample;
                 }
 
                 return HasMoved;
             }
 
             // The first sample has nothing to compare against and always counts as movement.
-            _LastMovement = t;
-            _Prev = m;
+            _LastMovement = timestampMs;
+            _Prev = sample;
             return true;
         }
 

@@ -44,7 +44,7 @@ namespace BELRORIA.Fit.Core.Utils
             {
                 // For example, with levels 0, 100 and 250 and a total of 130, progress is 30 / 150
                 // * 100 = 20. The cast at the return truncates to an int.
-                levelProgress = (float)xpProgress / (float)xpRequiredForLevelUp * 100;
+                levelProgress = (float)xpProgress / xpRequiredForLevelUp * 100;
             }
             return new Rank(currentLevelXP, nextLevelXP, (int)levelProgress, currentLevel, totalXP);
         }

@@ -32,25 +32,25 @@ namespace BELRORIA.Fit.Core.Utils
 		 * Preferred if setting up with a baseline, i.e for calories and burnrate
 		 * calling the constructor with non-null default and defined spec value
 		 * will enqueue and set up the baseline, saving computation time and errors
-		 * @param[in] spc sample count the averager holds
-		 * @param[in] def default value to setup for start of use, leave non-null to use
+		 * @param[in] sampleCount sample count the averager holds
+		 * @param[in] initialValue default value to setup for start of use, leave non-null to use
 		 * Used if your average returns a production of actual configured values, leave alone if you just need an average */
 
-		public RollingAverager(int spc, float? def = null)
+		public RollingAverager(int sampleCount, float? initialValue = null)
         {
             _Sequence = new Queue<float>();
-            SampleCount = spc;
+            SampleCount = sampleCount;
 
             // Prefilling starts the averager full at the default, so early samples move the
             // average gradually instead of dominating it.
-            if (def is float d)
+            if (initialValue is float initial)
             {
-                for(int i = 0; i < spc; i++)
+                for(int i = 0; i < sampleCount; i++)
                 {
-                    _Sequence.Enqueue(d);
+                    _Sequence.Enqueue(initial);
                 }
-                _RunningWeight = spc;
-                _RunningSum = d * spc;
+                _RunningWeight = sampleCount;
+                _RunningSum = initial * sampleCount;
             }            
         }
 

@@ -45,12 +45,12 @@ namespace BELRORIA.Fit.Core.Utils
         /// Shrinking drops the oldest samples and takes them out of the running sum, but keeps the
         /// larger buffer.
         /// </summary>
-        public void SetSampleCount(int spec)
+        public void SetSampleCount(int sampleCount)
         {
             // prevents the program from erroring
             // a queue with one item will result in a crash as the data added to the running average is taken
             // from the queue, and a single item queue is not enough to sustain the needs of the program
-            if (spec < 2)
+            if (sampleCount < 2)
             {
 
                 throw new System.Exception("Averager count must be at least 2!");
@@ -62,7 +62,7 @@ namespace BELRORIA.Fit.Core.Utils
 			 * out the queue if it exceeds the threshold */ 
 			lock (_Lock)
 			{
-			SampleCount = spec;
+			SampleCount = sampleCount;
 
             if (SampleCount > _Queue.Count)
             {
@@ -71,7 +71,7 @@ namespace BELRORIA.Fit.Core.Utils
             }
             else
             {
-                TrackingSample.DeviceSample remove;
+                TrackingSample.DeviceSample removed;
 
                 // the queue currently contains more elements that it will allow
                 // _RunningSum reduction adjusts the amount of weight the average has
@@ -79,26 +79,26 @@ namespace BELRORIA.Fit.Core.Utils
                 {
                     // Each subtraction mirrors the Math.Abs addition in Add, which keeps
                     // _RunningSum equal to the summed magnitudes of the queued samples.
-                    remove = _Queue.Dequeue();
+                    removed = _Queue.Dequeue();
 
                     // remove the sample's contribution from the running sum
-                    _RunningSum.LinearVelocity.X -= (float)Math.Abs(remove.LinearVelocity.X);
-                    _RunningSum.LinearVelocity.Y -= (float)Math.Abs(remove.LinearVelocity.Y);
-                    _RunningSum.LinearVelocity.Z -= (float)Math.Abs(remove.LinearVelocity.Z);
+                    _RunningSum.LinearVelocity.X -= Math.Abs(removed.LinearVelocity.X);
+                    _RunningSum.LinearVelocity.Y -= Math.Abs(removed.LinearVelocity.Y);
+                    _RunningSum.LinearVelocity.Z -= Math.Abs(removed.LinearVelocity.Z);
 
-                    _RunningSum.LinearAcceleration.X -= (float)Math.Abs(remove.LinearAcceleration.X);
-                    _RunningSum.LinearAcceleration.Y -= (float)Math.Abs(remove.LinearAcceleration.Y);
-                    _RunningSum.LinearAcceleration.Z -= (float)Math.Abs(remove.LinearAcceleration.Z);
+                    _RunningSum.LinearAcceleration.X -= Math.Abs(removed.LinearAcceleration.X);
+                    _RunningSum.LinearAcceleration.Y -= Math.Abs(removed.LinearAcceleration.Y);
+                    _RunningSum.LinearAcceleration.Z -= Math.Abs(removed.LinearAcceleration.Z);
 
-                    _RunningSum.AngularVelocity.X -= (float)Math.Abs(remove.AngularVelocity.X);
-                    _RunningSum.AngularVelocity.Y -= (float)Math.Abs(remove.AngularVelocity.Y);
-                    _RunningSum.AngularVelocity.Z -= (float)Math.Abs(remove.AngularVelocity.Z); 
+                    _RunningSum.AngularVelocity.X -= Math.Abs(removed.AngularVelocity.X);
+                    _RunningSum.AngularVelocity.Y -= Math.Abs(removed.AngularVelocity.Y);
+                    _RunningSum.AngularVelocity.Z -= Math.Abs(removed.AngularVelocity.Z); 
 
-                    _RunningSum.AngularAcceleration.X -= (float)Math.Abs(remove.AngularAcceleration.X);
-                    _RunningSum.AngularAcceleration.Y -= (float)Math.Abs(remove.AngularAcceleration.Y);
-                    _RunningSum.AngularAcceleration.Z -= (float)Math.Abs(remove.AngularAcceleration.Z);
+                    _RunningSum.AngularAcceleration.X -= Math.Abs(removed.AngularAcceleration.X);
+                    _RunningSum.AngularAcceleration.Y -= Math.Abs(removed.AngularAcceleration.Y);
+                    _RunningSum.AngularAcceleration.Z -= Math.Abs(removed.AngularAcceleration.Z);
 
-                    _RunningSum.DistanceTravelled -= (float)Math.Abs(remove.DistanceTravelled);
+                    _RunningSum.DistanceTravelled -= Math.Abs(removed.DistanceTravelled);
                 }
             }
 
@@ -110,17 +110,17 @@ namespace BELRORIA.Fit.Core.Utils
         /// <summary>
         /// The minimum of 2 enforced by SetSampleCount is not applied here.
         /// </summary>
-        public SampleAverager(int spec)
+        public SampleAverager(int sampleCount)
         {
             // concurrency to protect the state
             _Lock = new object();
 
-            // sets up to spec, which represents the sample count needed to return
+            // sets up to sampleCount, which represents the sample count needed to return
             // a sample that is out of averaging and into returning
-            SampleCount = spec;
+            SampleCount = sampleCount;
 
-            // parent queue with the spec
-            _Queue = new TrackingQueue(spec);
+            // parent queue with the sampleCount
+            _Queue = new TrackingQueue(sampleCount);
         }
 
 
@@ -193,26 +193,26 @@ namespace BELRORIA.Fit.Core.Utils
                     // The dequeue must come before the enqueue: the queue is full here and
                     // enqueuing first would throw. Example: X magnitudes 1, 2, 3 (sum 6); adding 4
                     // removes 1 and adds 4, giving a sum of 9 and an average of 3.
-                    TrackingSample.DeviceSample remove = _Queue.Dequeue();
+                    TrackingSample.DeviceSample removed = _Queue.Dequeue();
 
                     // remove the sample's contribution from the running sum
-                    _RunningSum.LinearVelocity.X -= (float)Math.Abs(remove.LinearVelocity.X);
-                    _RunningSum.LinearVelocity.Y -= (float)Math.Abs(remove.LinearVelocity.Y);
-                    _RunningSum.LinearVelocity.Z -= (float)Math.Abs(remove.LinearVelocity.Z);
+                    _RunningSum.LinearVelocity.X -= Math.Abs(removed.LinearVelocity.X);
+                    _RunningSum.LinearVelocity.Y -= Math.Abs(removed.LinearVelocity.Y);
+                    _RunningSum.LinearVelocity.Z -= Math.Abs(removed.LinearVelocity.Z);
 
-                    _RunningSum.LinearAcceleration.X -= (float)Math.Abs(remove.LinearAcceleration.X);
-                    _RunningSum.LinearAcceleration.Y -= (float)Math.Abs(remove.LinearAcceleration.Y);
-                    _RunningSum.LinearAcceleration.Z -= (float)Math.Abs(remove.LinearAcceleration.Z);
+                    _RunningSum.LinearAcceleration.X -= Math.Abs(removed.LinearAcceleration.X);
+                    _RunningSum.LinearAcceleration.Y -= Math.Abs(removed.LinearAcceleration.Y);
+                    _RunningSum.LinearAcceleration.Z -= Math.Abs(removed.LinearAcceleration.Z);
 
-                    _RunningSum.AngularVelocity.X -= (float)Math.Abs(remove.AngularVelocity.X);
-                    _RunningSum.AngularVelocity.Y -= (float)Math.Abs(remove.AngularVelocity.Y);
-                    _RunningSum.AngularVelocity.Z -= (float)Math.Abs(remove.AngularVelocity.Z);
+                    _RunningSum.AngularVelocity.X -= Math.Abs(removed.AngularVelocity.X);
+                    _RunningSum.AngularVelocity.Y -= Math.Abs(removed.AngularVelocity.Y);
+                    _RunningSum.AngularVelocity.Z -= Math.Abs(removed.AngularVelocity.Z);
 
-                    _RunningSum.AngularAcceleration.X -= (float)Math.Abs(remove.AngularAcceleration.X);
-                    _RunningSum.AngularAcceleration.Y -= (float)Math.Abs(remove.AngularAcceleration.Y);
-                    _RunningSum.AngularAcceleration.Z -= (float)Math.Abs(remove.AngularAcceleration.Z);
+                    _RunningSum.AngularAcceleration.X -= Math.Abs(removed.AngularAcceleration.X);
+                    _RunningSum.AngularAcceleration.Y -= Math.Abs(removed.AngularAcceleration.Y);
+                    _RunningSum.AngularAcceleration.Z -= Math.Abs(removed.AngularAcceleration.Z);
 
-                    _RunningSum.DistanceTravelled -= (float)Math.Abs(remove.DistanceTravelled);
+                    _RunningSum.DistanceTravelled -= Math.Abs(removed.DistanceTravelled);
                 }
 
                 // invalidate previously calculated rolling average
@@ -222,23 +222,23 @@ namespace BELRORIA.Fit.Core.Utils
                 _Queue.Enqueue(val);
 
                 // add the sample's contribution to the running sum
-                _RunningSum.LinearVelocity.X += (float)Math.Abs(val.LinearVelocity.X);
-                _RunningSum.LinearVelocity.Y += (float)Math.Abs(val.LinearVelocity.Y);
-                _RunningSum.LinearVelocity.Z += (float)Math.Abs(val.LinearVelocity.Z);
+                _RunningSum.LinearVelocity.X += Math.Abs(val.LinearVelocity.X);
+                _RunningSum.LinearVelocity.Y += Math.Abs(val.LinearVelocity.Y);
+                _RunningSum.LinearVelocity.Z += Math.Abs(val.LinearVelocity.Z);
 
-                _RunningSum.LinearAcceleration.X += (float)Math.Abs(val.LinearAcceleration.X);
-                _RunningSum.LinearAcceleration.Y += (float)Math.Abs(val.LinearAcceleration.Y);
-                _RunningSum.LinearAcceleration.Z += (float)Math.Abs(val.LinearAcceleration.Z);
+                _RunningSum.LinearAcceleration.X += Math.Abs(val.LinearAcceleration.X);
+                _RunningSum.LinearAcceleration.Y += Math.Abs(val.LinearAcceleration.Y);
+                _RunningSum.LinearAcceleration.Z += Math.Abs(val.LinearAcceleration.Z);
 
-                _RunningSum.AngularVelocity.X += (float)Math.Abs(val.AngularVelocity.X);
-                _RunningSum.AngularVelocity.Y += (float)Math.Abs(val.AngularVelocity.Y);
-                _RunningSum.AngularVelocity.Z += (float)Math.Abs(val.AngularVelocity.Z);
+                _RunningSum.AngularVelocity.X += Math.Abs(val.AngularVelocity.X);
+                _RunningSum.AngularVelocity.Y += Math.Abs(val.AngularVelocity.Y);
+                _RunningSum.AngularVelocity.Z += Math.Abs(val.AngularVelocity.Z);
 
-                _RunningSum.AngularAcceleration.X += (float)Math.Abs(val.AngularAcceleration.X);
-                _RunningSum.AngularAcceleration.Y += (float)Math.Abs(val.AngularAcceleration.Y);
-                _RunningSum.AngularAcceleration.Z += (float)Math.Abs(val.AngularAcceleration.Z);
+                _RunningSum.AngularAcceleration.X += Math.Abs(val.AngularAcceleration.X);
+                _RunningSum.AngularAcceleration.Y += Math.Abs(val.AngularAcceleration.Y);
+                _RunningSum.AngularAcceleration.Z += Math.Abs(val.AngularAcceleration.Z);
 
-                _RunningSum.DistanceTravelled += (float)Math.Abs(val.DistanceTravelled);
+                _RunningSum.DistanceTravelled += Math.Abs(val.DistanceTravelled);
             }
         }
 

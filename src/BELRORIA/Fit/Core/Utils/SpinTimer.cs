@@ -58,8 +58,8 @@ namespace BELRORIA.Fit.Core.Utils
 
         private void InitTimerThread()
         {
-            // The thread runs ccs.
-            _timerThread = new Thread(ccs);
+            // The thread runs RunTimerLoop.
+            _timerThread = new Thread(RunTimerLoop);
             _timerThread.Start();
         }
 
@@ -67,13 +67,13 @@ namespace BELRORIA.Fit.Core.Utils
         /// The timer thread: waits while stopped, ticks once every _delay ms while running, and
         /// ends when disposed.
         /// </summary>
-        private void ccs()
+        private void RunTimerLoop()
         {
             Thread.CurrentThread.IsBackground = true;
             WaitHandle[] waitHandles = new WaitHandle[] { _threadUnblock, _threadStop };
             while (WaitHandle.WaitAny(waitHandles) != 1)
             {
-                if (!cct())
+                if (!IsTickDue())
                 {
                     if (_delay - _stopwatch.ElapsedMilliseconds > 2)
                         Thread.Sleep(1);
@@ -111,7 +111,7 @@ namespace BELRORIA.Fit.Core.Utils
         /// <summary>
         /// True once _stopwatch shows at least _delay ms since its last reset.
         /// </summary>
-        private bool cct()
+        private bool IsTickDue()
         {
             return _stopwatch.ElapsedMilliseconds >= _delay;
         }

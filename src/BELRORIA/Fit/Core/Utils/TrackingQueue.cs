@@ -15,34 +15,34 @@ namespace BELRORIA.Fit.Core.Utils
 		 * @brief Initialize with an existing TrackingQueue, i,e with
 		 * a different length (a shorter one maxed at 10 items, but the SampleCount is 15,
 		 * this removes all items from the parent queue and orders them into the new queue)
-		 * @param[in] siz the largest allowed buffer
-		 * @param[in] que the parent queue whose items are moved into this one
+		 * @param[in] capacity the largest allowed buffer
+		 * @param[in] source the parent queue whose items are moved into this one
 		 * Used when reaching a configuration that requires returning a larger average that what
 		 * was initially being used */ 
 						 
-		public TrackingQueue(int siz, TrackingQueue que)
+		public TrackingQueue(int capacity, TrackingQueue source)
         {
             // A larger source would overflow the new buffer. The source is drained and left empty,
             // and its items keep their order.
-            if (que.Count > siz)
+            if (source.Count > capacity)
             {
                 throw new Exception("Source queue is too big for buffer size!");
             }
 
-            _TestBuffer = siz;
-            _Buffer = new TrackingSample.DeviceSample[_TestBuffer];
+            _capacity = capacity;
+            _Buffer = new TrackingSample.DeviceSample[_capacity];
 
-            while (que.Count > 0)
+            while (source.Count > 0)
             {
-                Enqueue(que.Dequeue());
+                Enqueue(source.Dequeue());
             }
         }
 
 		/// TrackingQueue normal constructor
-        public TrackingQueue(int accept)
+        public TrackingQueue(int capacity)
         {
-            _TestBuffer = accept;
-            _Buffer = new TrackingSample.DeviceSample[accept];
+            _capacity = capacity;
+            _Buffer = new TrackingSample.DeviceSample[capacity];
         }
 
 
@@ -64,7 +64,7 @@ namespace BELRORIA.Fit.Core.Utils
             // Offsets wrap to zero at capacity. Example: with capacity 3, after enqueuing a, b, c
             // and dequeuing a, the next Enqueue writes to slot 0.
             _StartOffset++;
-            if (_StartOffset >= _TestBuffer)
+            if (_StartOffset >= _capacity)
             {
                 _StartOffset = 0;
             }
@@ -91,20 +91,20 @@ namespace BELRORIA.Fit.Core.Utils
 
 		/**
 		 * @brief Add an item to the array to be queued
-		 * @param[in] info the sample returned from the core tracker
+		 * @param[in] sample the sample returned from the core tracker
 		 * Throws if the queue is already full */ 
-        public void Enqueue(TrackingSample.DeviceSample info)
+        public void Enqueue(TrackingSample.DeviceSample sample)
         {
-            if (_Populated >= _TestBuffer)
+            if (_Populated >= _capacity)
             {
                 throw new Exception("Queue is full!");
             }
 
-            _Buffer[_NextOffset] = info;
+            _Buffer[_NextOffset] = sample;
 
             _Populated++;
             _NextOffset++;
-            if (_NextOffset >= _TestBuffer)
+            if (_NextOffset >= _capacity)
             {
                 _NextOffset = 0;
             }
@@ -114,7 +114,7 @@ namespace BELRORIA.Fit.Core.Utils
         private int _NextOffset;
         private int _StartOffset;
         private int _Populated;
-        private int _TestBuffer;
+        private int _capacity;
     }
 
 }

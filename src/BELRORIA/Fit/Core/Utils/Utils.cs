@@ -9,20 +9,20 @@ namespace BELRORIA.Fit.Core.Utils
         /// <summary>
         /// Matches the exact runtime type only, so derived types do not count.
         /// </summary>
-        public static bool hasException<T>(ReadOnlyCollection<T> Collection, Type exception)
+        public static bool HasException<T>(ReadOnlyCollection<T> exceptions, Type exception)
         {
-            foreach (T _Collection in Collection)
-                if (_Collection.GetType() == exception) return true;
+            foreach (T ex in exceptions)
+                if (ex.GetType() == exception) return true;
 
             return false;
         }
         /// <summary>
         /// Returns the first element of exactly that type, or default when none matches.
         /// </summary>
-        public static T GetExceptionOf<T>(ReadOnlyCollection<T> ExceptCollect, Type exception)
+        public static T GetExceptionOf<T>(ReadOnlyCollection<T> exceptions, Type exception)
         {
-            foreach (var Excetion in ExceptCollect)
-                if (Excetion.GetType() == exception) return Excetion;
+            foreach (var ex in exceptions)
+                if (ex.GetType() == exception) return ex;
 
             return default;
         }
