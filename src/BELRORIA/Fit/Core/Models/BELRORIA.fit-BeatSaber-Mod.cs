@@ -32,17 +32,17 @@ namespace BELRORIA.Fit.Core.Models
             Quat q = this;
             // Squared norm. The pole tests below scale with it, so they also work when the
             // quaternion is not unit length.
-            double dbl = q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W;
-            float single = (float)(q.X * q.W - q.Y * q.Z);
+            double normSquared = q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W;
+            float poleTest = (float)(q.X * q.W - q.Y * q.Z);
             // Near ±90° pitch the asin form loses accuracy. Past 0.4995 of the norm, pitch is
             // pinned to ±π/2 and roll is folded into yaw.
-            if (single > 0.49950000643730164 * dbl)
+            if (poleTest > 0.49950000643730164 * normSquared)
             {
                 result.X = 1.57079637f;
                 result.Y = (float)(2.0 * Math.Atan2(q.Y, q.X));
                 result.Z = 0f;
             }
-            else if (single < -0.49950000643730164 * dbl)
+            else if (poleTest < -0.49950000643730164 * normSquared)
             {
                 result.X = -1.57079637f;
                 result.Y = (float)(-2.0 * Math.Atan2(q.Y, q.X));
@@ -50,7 +50,7 @@ namespace BELRORIA.Fit.Core.Models
             }
             else
             {
-                result.X = (float)Math.Asin((double)(2f * (q.W * q.X - q.Y * q.Z)));
+                result.X = (float)Math.Asin(2f * (q.W * q.X - q.Y * q.Z));
                 result.Y = (float)Math.Atan2(2f * q.W * q.Y + 2f * q.Z * q.X, 1f - 2f * (q.X * q.X + q.Y * q.Y));
                 result.Z = (float)Math.Atan2(2f * q.W * q.Z + 2f * q.X * q.Y, 1f - 2f * (q.Z * q.Z + q.X * q.X));
             }
@@ -77,14 +77,14 @@ namespace BELRORIA.Fit.Core.Models
             Quat q = this;
             // Inverse is the conjugate divided by the squared norm. For the unit value (0, 0,
             // 0.7071, 0.7071) it gives (0, 0, -0.7071, 0.7071).
-            float num = q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W;
+            float normSquared = q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W;
             // A zero quaternion has no inverse and is returned unchanged rather than dividing by
             // zero.
-            if (num == 0f)
+            if (normSquared == 0f)
             {
                 return q;
             }
-            float invNorm = 1f / num;
+            float invNorm = 1f / normSquared;
             Quat result = default(Quat);
             result.X = q.X * -invNorm;
             result.Y = q.Y * -invNorm;
@@ -109,23 +109,23 @@ namespace BELRORIA.Fit.Core.Models
             // are used as they are.
             if (Math.Abs(q.W) > 1f)
             {
-                float num = 1f / (float)Math.Sqrt(q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W);
-                q.X *= num;
-                q.Y *= num;
-                q.Z *= num;
-                q.W *= num;
+                float invNorm = 1f / (float)Math.Sqrt(q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W);
+                q.X *= invNorm;
+                q.Y *= invNorm;
+                q.Z *= invNorm;
+                q.W *= invNorm;
             }
-            angle = 2f * (float)Math.Acos((double)q.W);
+            angle = 2f * (float)Math.Acos(q.W);
             // This is sin(angle/2). Near zero the rotation is almost identity and the axis is
             // undefined, so a fixed X axis is returned.
-            float num2 = (float)Math.Sqrt(1.0 - q.W * q.W);
-            if (num2 > 0.0001f)
+            float sinHalfAngle = (float)Math.Sqrt(1.0 - q.W * q.W);
+            if (sinHalfAngle > 0.0001f)
             {
                 axis = new Vector3
                 {
-                    X = q.X / num2,
-                    Y = q.Y / num2,
-                    Z = q.Z / num2
+                    X = q.X / sinHalfAngle,
+                    Y = q.Y / sinHalfAngle,
+                    Z = q.Z / sinHalfAngle
                 };
             }
             else
@@ -248,19 +248,19 @@ namespace BELRORIA.Fit.Core.Models
                 return 0f;
             }
             FloatIntUnion floatIntUnion = default;
-            float num = 0.5f * z;
+            float halfZ = 0.5f * z;
             floatIntUnion.FloatValue = z;
             floatIntUnion.IntValue = 1597463174 - (floatIntUnion.IntValue >> 1);
-            floatIntUnion.FloatValue *= 1.5f - num * floatIntUnion.FloatValue * floatIntUnion.FloatValue;
+            floatIntUnion.FloatValue *= 1.5f - halfZ * floatIntUnion.FloatValue * floatIntUnion.FloatValue;
             return floatIntUnion.FloatValue * z;
         }
 
         public float DistanceFrom(Vector3 from)
         {
-            float num = X - from.X;
-            float num2 = Y - from.Y;
-            float num3 = Z - from.Z;
-            return Sqrt2(num * num + num2 * num2 + num3 * num3);
+            float dx = X - from.X;
+            float dy = Y - from.Y;
+            float dz = Z - from.Z;
+            return Sqrt2(dx * dx + dy * dy + dz * dz);
         }
         /// <summary>
         /// Both fields share offset 0, so writing one reinterprets the same 32 bits as the other

@@ -128,7 +128,7 @@ namespace BELRORIA.Fit.Core.Models
                         return 0f;
                     }
                     // Pounds to kg, truncated to a whole number: 190 lb → 86.18 → 86.
-                    return (int)((!Customary.weight.HasValue) ? 0f : (float)Customary.weight.Value * 0.453592f); //Convert to kg
+                    return (int)((!Customary.weight.HasValue) ? 0f : Customary.weight.Value * 0.453592f); //Convert to kg
                 }
                 else
                 {
@@ -287,6 +287,6 @@ namespace BELRORIA.Fit.Core.Models
         /// <summary>
         /// Resting heart rate as of initial calibration.
         /// </summary>
-        public float RestingHeartRate { get; set; } = 75;
+        public float RestingHeartRate { get; set; } = DEFAULT_RHR;
     }
 }

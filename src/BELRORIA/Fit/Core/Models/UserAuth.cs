@@ -89,23 +89,23 @@ namespace BELRORIA.Fit.Core.Models
 			if (tokenDeserialization == null)
 				throw new BelroriaApiAuthorizationException ("Unabled to deserialize token auth info!");
 
-			UserAuth x = new UserAuth ();
-			x.LocalId = tokenDeserialization.User_id;
-			x.IdToken = tokenDeserialization.Id_token;
-			x.RefreshToken = tokenDeserialization.Refresh_token;
+			UserAuth auth = new UserAuth ();
+			auth.LocalId = tokenDeserialization.User_id;
+			auth.IdToken = tokenDeserialization.Id_token;
+			auth.RefreshToken = tokenDeserialization.Refresh_token;
 			if (tokenDeserialization.Expires_in > 0)
-				x.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (tokenDeserialization.Expires_in * 1000);
+				auth.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (tokenDeserialization.Expires_in * 1000);
 			else
-				x.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (60 * 60 * 1000);
+				auth.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (60 * 60 * 1000);
 
-			if (x.RefreshToken == null
-				|| x.RefreshToken.Length < 1
-				|| x.IdToken == null
-				|| x.IdToken.Length < 1) {
+			if (auth.RefreshToken == null
+				|| auth.RefreshToken.Length < 1
+				|| auth.IdToken == null
+				|| auth.IdToken.Length < 1) {
 				throw new BelroriaApiAuthorizationException ("Unable to get refresh or id token");
 			}
 
-			return x;
+			return auth;
 		}
 
 		class CustomTokenDeserialization
@@ -123,38 +123,38 @@ namespace BELRORIA.Fit.Core.Models
 			if (tokenDeserialization == null)
 				throw new BelroriaApiAuthorizationException ("Unable to deserialize user auth info!");
 
-			UserAuth x = new UserAuth ();
-			x.IdToken = tokenDeserialization.IdToken;
-			x.RefreshToken = tokenDeserialization.RefreshToken;
+			UserAuth auth = new UserAuth ();
+			auth.IdToken = tokenDeserialization.IdToken;
+			auth.RefreshToken = tokenDeserialization.RefreshToken;
 
 			// ReadToken only parses the JWT, and user_id and email are taken from its payload. Any
 			// failure here, including a null token or a missing claim, becomes an authorization
 			// exception. So an empty IdToken fails here, before the token check below.
 			try {
 				var jwtToken = new JwtSecurityTokenHandler().ReadToken (tokenDeserialization.IdToken) as JwtSecurityToken;
-				x.LocalId = jwtToken.Payload["user_id"].ToString();
-				x.Email = jwtToken.Payload["email"].ToString();
+				auth.LocalId = jwtToken.Payload["user_id"].ToString();
+				auth.Email = jwtToken.Payload["email"].ToString();
 			} catch (Exception) {
 				throw new BelroriaApiAuthorizationException("Unable to deserialize jwt token!");
 			}
 
-			int expriesIn = 0;
+			int expiresIn = 0;
 			// ExpiresIn arrives as a string. Unparsable or non-positive values fall back to one
 			// hour.
-			if (int.TryParse (tokenDeserialization.ExpiresIn, out expriesIn) && expriesIn > 0) {
-				x.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (expriesIn * 1000);
+			if (int.TryParse (tokenDeserialization.ExpiresIn, out expiresIn) && expiresIn > 0) {
+				auth.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (expiresIn * 1000);
 			} else {
-				x.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (60 * 60 * 1000);
+				auth.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (60 * 60 * 1000);
 			}
 
-			if (x.RefreshToken == null
-				|| x.RefreshToken.Length < 1
-				|| x.IdToken == null
-				|| x.IdToken.Length < 1) {
+			if (auth.RefreshToken == null
+				|| auth.RefreshToken.Length < 1
+				|| auth.IdToken == null
+				|| auth.IdToken.Length < 1) {
 				throw new BelroriaApiAuthorizationException ("Unable to get refresh or id token");
 			}
 
-			return x;
+			return auth;
 		}
 
 		/// <summary>
@@ -166,29 +166,29 @@ namespace BELRORIA.Fit.Core.Models
 			if (wUserAuth == null)
 				throw new BelroriaApiAuthorizationException ("Unable to deserialize user auth info!");
 
-			UserAuth x = new UserAuth ();
-			x.DisplayName = wUserAuth.DisplayName;
-			x.Email = wUserAuth.Email;
-			x.LocalId = wUserAuth.LocalId;
-			x.IdToken = wUserAuth.IdToken;
-			x.RefreshToken = wUserAuth.RefreshToken;
+			UserAuth auth = new UserAuth ();
+			auth.DisplayName = wUserAuth.DisplayName;
+			auth.Email = wUserAuth.Email;
+			auth.LocalId = wUserAuth.LocalId;
+			auth.IdToken = wUserAuth.IdToken;
+			auth.RefreshToken = wUserAuth.RefreshToken;
 
 			if (wUserAuth.ProfilePicture != null && wUserAuth.ProfilePicture.Length > 0)
-				x.ProfilePicture = wUserAuth.ProfilePicture;
+				auth.ProfilePicture = wUserAuth.ProfilePicture;
 			else if (wUserAuth.PhotoURL != null && wUserAuth.PhotoURL.Length > 0)
-				x.ProfilePicture = wUserAuth.PhotoURL;
+				auth.ProfilePicture = wUserAuth.PhotoURL;
 
 			if (wUserAuth.ExpiresIn > 0)
-				x.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (wUserAuth.ExpiresIn * 1000);
+				auth.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (wUserAuth.ExpiresIn * 1000);
 			else
-				x.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (60 * 60 * 1000);
+				auth.IdTokenExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds () + (60 * 60 * 1000);
 
 			if (
-				x.RefreshToken == null ||
-				x.RefreshToken.Length < 1) {
+				auth.RefreshToken == null ||
+				auth.RefreshToken.Length < 1) {
 				throw new BelroriaApiAuthorizationException ("Unable to get refresh token");
 			}
-			return x;
+			return auth;
 		}
 
 	};

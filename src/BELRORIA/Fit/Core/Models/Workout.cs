@@ -138,8 +138,8 @@ namespace BELRORIA.Fit.Core.Models
 		public long GetLastActivityEndStamp() {
 			if (Activity.Count < 1)
 				return StartTime;
-			var lastActivityStamp = this.Activity.Last ();
-			return (long)Math.Ceiling ((double)(lastActivityStamp.Timestamp + lastActivityStamp.Duration));
+			var lastActivity = this.Activity.Last ();
+			return (long)Math.Ceiling ((double)(lastActivity.Timestamp + lastActivity.Duration));
 		}
 
 		/// <summary>
@@ -244,7 +244,7 @@ namespace BELRORIA.Fit.Core.Models
 						if (curTag != null) {		
 							var newTag = new WorkoutTag {
 								Timestamp = activity.Timestamp,
-								Tag = curTag ?? null,
+								Tag = curTag,
 								SamplesIncluded = 1,
 								Metadata = new WorkoutTagMetadata {
 									Calories = activity.Calories,
