@@ -15,7 +15,7 @@ namespace BELRORIA.Fit.Core.Interfaces
         void ClearCache();
         void LoadCache();
         void ResetCache();
-        void ClearCurentWorkout();
+        void ClearCurrentWorkout();
         Task FinalizeWorkout(Workout workout);
         Task<Level[]> GetLevels(bool forceRefresh = false);
         Task<UserPreferences> GetUserPreferences(bool forceRefresh = false);

@@ -14,21 +14,21 @@ namespace BELRORIA.Fit.Core.Services
         {
             _appInterfaces = appInterfaces;
 
-            foreach (var inx in _appInterfaces)
+            foreach (var appInterface in _appInterfaces)
             {
                 // Every interface reports incoming messages here.
-                inx.RegisterGlobalReceiver(MessageReceiver);
+                appInterface.RegisterGlobalReceiver(MessageReceiver);
             }
         }
 
         private void MessageReceiver<T>(IAppUIInterface sender, T msg) where T : ActionBase
         {
-            foreach (var inx in _appInterfaces)
+            foreach (var appInterface in _appInterfaces)
             {
                 // The sender is skipped so it does not get its own message back.
-                if (sender != inx)
+                if (sender != appInterface)
                 {
-                    inx.SendMessage(msg);
+                    appInterface.SendMessage(msg);
                 }
             }
             SendMessageToHandlers(msg);

@@ -627,8 +627,8 @@ namespace BELRORIA.Fit.Core.Services
                     using (Stream respStream = resp.ResponseStream)
                     using (StreamReader sreader = new StreamReader(respStream))
                     {
-                        string string2 = await sreader.ReadToEndAsync();
-                        UserAuth resultUA = UserAuth.FromTokenJson(_json, string2);
+                        string responseJson = await sreader.ReadToEndAsync();
+                        UserAuth resultUA = UserAuth.FromTokenJson(_json, responseJson);
                         resultUA.MapTo(userAuth);
                     }
                 }
@@ -948,8 +948,8 @@ namespace BELRORIA.Fit.Core.Services
                 using (Stream respStream = resp.ResponseStream)
                 using (StreamReader sreader = new StreamReader(respStream))
                 {
-                    string string2 = await sreader.ReadToEndAsync();
-                    UserAuth resultUA = UserAuth.FromCustomTokenJson(_json, string2);
+                    string responseJson = await sreader.ReadToEndAsync();
+                    UserAuth resultUA = UserAuth.FromCustomTokenJson(_json, responseJson);
 
                     await LoginWithRefreshToken(resultUA);
                 }

@@ -171,7 +171,7 @@ namespace BELRORIA.Fit.Core.Services
                         if (_cachedFileList.TryGetValue(fileId, out fileMeta))
                         {
                             string cachedFilePath = Path.Combine(_pathProvider.GetDatabasePath(), CACHED_FILE_SUBDIR, fileMeta.CachedFilename);
-                            bool gotTruth = false;
+                            bool revalidateCachedFile = false;
                             if (File.Exists(cachedFilePath))
                             {
                                 //also check the cached file is not 0 length
@@ -192,12 +192,12 @@ namespace BELRORIA.Fit.Core.Services
                                     {
                                         // The file is present but stale: fileMeta is kept so its
                                         // ETag is sent for revalidation.
-                                        gotTruth = true;
+                                        revalidateCachedFile = true;
                                     }
                                 }
                             }
                             
-                            if(!gotTruth){
+                            if(!revalidateCachedFile){
                                 // Without metadata no if-none-match header is sent, so the server
                                 // has to return the full body.
                                 fileMeta = null;

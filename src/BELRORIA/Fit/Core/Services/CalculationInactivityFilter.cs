@@ -18,9 +18,9 @@ namespace BELRORIA.Fit.Core.Services
         private ICalculationService _calculationService;
         public event EventHandler<float> CalcHRChanged;
 
-        MotionDetector _hmdMotion = new MotionDetector(15);
-        MotionDetector _leftMotion = new MotionDetector(15);
-        MotionDetector _rightMotion = new MotionDetector(15);
+        MotionDetector _hmdMotion = new MotionDetector(MOVEMENT_INACTIVITY_SECONDS);
+        MotionDetector _leftMotion = new MotionDetector(MOVEMENT_INACTIVITY_SECONDS);
+        MotionDetector _rightMotion = new MotionDetector(MOVEMENT_INACTIVITY_SECONDS);
 
         const double MOVEMENT_INACTIVITY_SECONDS = 15;
 

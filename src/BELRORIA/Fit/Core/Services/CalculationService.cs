@@ -168,7 +168,7 @@ namespace BELRORIA.Fit.Core.Services
 							if (item.Timestamp - _lastSquatLogTimestamp > 10000d)
 							{
 								_lastSquatLogTimestamp = item.Timestamp;
-								Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, $"Invalid Calorie Count = {result.Squats}", new object[0]);
+								_logger.LogError($"Invalid Calorie Count = {result.Squats}");
 							}
 							result.Squats = 0f;
 						}
@@ -210,7 +210,7 @@ namespace BELRORIA.Fit.Core.Services
 				if (_movementAverager.Average * frameRate > 1f)
 				{
 					calories = movementCalories;
-					Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, "Calorie Tracker - movement average out of range", new object[0]);
+					_logger.LogError("Calorie Tracker - movement average out of range");
 				}
 				else
 				{
@@ -241,7 +241,7 @@ namespace BELRORIA.Fit.Core.Services
 					if (item.Timestamp - _lastInvalidLogTimestamp > 10000d)
 					{
 						_lastInvalidLogTimestamp = item.Timestamp;
-						Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, $"Calorie Tracker - YP : {movementCalories} YC = {calories}", new object[0]);
+						_logger.LogError($"Calorie Tracker - YP : {movementCalories} YC = {calories}");
 					}
 					calories = 0f;
 					result.HmdDistanceTravelled = 0f;
@@ -380,11 +380,9 @@ namespace BELRORIA.Fit.Core.Services
             }
 
             _gameDocument = gameDocument;
-            bool? isBeatSaber;
             // The match ignores case. A null name leaves the coefficient unchanged. A match
             // overwrites YURcoeff on the passed document itself.
-            isBeatSaber = _gameDocument.GameName?.ToLower()?.Contains("beatsaber");
-            if (isBeatSaber != null && isBeatSaber.GetValueOrDefault())
+            if (_gameDocument.GameName?.ToLower()?.Contains("beatsaber") == true)
             {
                 _gameDocument.YURcoeff = 20.89f;
             }

@@ -374,7 +374,7 @@ namespace BELRORIA.Fit.Core.Services
 
         public Workout CachedCurrentWorkout => _offlineCache?.InProgressWorkout?.Item;
 
-        public void ClearCurentWorkout()
+        public void ClearCurrentWorkout()
         {
             if (_offlineCache?.InProgressWorkout?.Item != null)
             {
@@ -941,7 +941,6 @@ namespace BELRORIA.Fit.Core.Services
                 }
             }
 
-            long todayStartMs = dayStartStamp;
             //otherwise the cache was empty or stale, so we need to get a fresh copy
             if (workoutCache == null)
             {
@@ -949,7 +948,7 @@ namespace BELRORIA.Fit.Core.Services
                 // fills it.
                 workoutCache = new DayWorkoutCache()
                 {
-                    DayStartMSTimestamp = todayStartMs,
+                    DayStartMSTimestamp = dayStartStamp,
                 };
                 needsCacheUpdate = true;
             }
@@ -958,7 +957,7 @@ namespace BELRORIA.Fit.Core.Services
             {
                 try
                 {
-                    _logger.LogInformation($"Updating today's ({DateTimeOffset.FromUnixTimeMilliseconds(todayStartMs).Date.ToString()}) workouts calories...");
+                    _logger.LogInformation($"Updating today's ({DateTimeOffset.FromUnixTimeMilliseconds(dayStartStamp).Date.ToString()}) workouts calories...");
                     List<Workout> workouts = null;
                     bool networkOffline = false;
                     if (await _connectionChecker.CheckInternetUp())
@@ -1002,7 +1001,7 @@ namespace BELRORIA.Fit.Core.Services
                         _logger.LogWarning("Getting today's workouts, internet is unavailable");
 
                         //API call failed, so now try to fall back on the cache if it is for the same day
-                        if (_offlineCache.TodaysWorkouts != null && _offlineCache.TodaysWorkouts?.Item.DayStartMSTimestamp == todayStartMs)
+                        if (_offlineCache.TodaysWorkouts != null && _offlineCache.TodaysWorkouts?.Item.DayStartMSTimestamp == dayStartStamp)
                         {
                             workoutCache = _offlineCache.TodaysWorkouts.Item;
                         }
@@ -1315,7 +1314,7 @@ namespace BELRORIA.Fit.Core.Services
                             continue;
                         }
 
-                        // Per the existing note, such workouts would be rejected with 400, so they
+                        // Workouts under one calorie would be rejected with 400, so they
                         // are deleted without an upload.
                         if (wo.Calories < 1)
                         {
@@ -1357,7 +1356,7 @@ namespace BELRORIA.Fit.Core.Services
                                 // The continuation's Exception is an AggregateException, so its
                                 // inner exceptions are searched. The invalid-workout type is
                                 // checked before the general API exception.
-                                if (Utils.Utils.hasException(x.Exception.InnerExceptions, typeof(BelroriaApiInvalidWorkoutException)))
+                                if (Utils.Utils.HasException(x.Exception.InnerExceptions, typeof(BelroriaApiInvalidWorkoutException)))
                                 {
                                     _logger.LogError($"API indicated the workout is invalid. This workout will be deleted, it is lost.");
                                     try
@@ -1369,7 +1368,7 @@ namespace BELRORIA.Fit.Core.Services
                                         _logger.LogError(ex2, $"Unable to delete offline cached workout file after uploading! This may result in duplicate data for: {file}");
                                     }
                                 }
-                                else if (Utils.Utils.hasException(x.Exception.InnerExceptions, typeof(BelroriaApiException)))
+                                else if (Utils.Utils.HasException(x.Exception.InnerExceptions, typeof(BelroriaApiException)))
                                 {
                                     BelroriaApiException apiEx = (BelroriaApiException)Utils.Utils.GetExceptionOf(x.Exception.InnerExceptions, typeof(BelroriaApiException));
                                     if (apiEx != null && apiEx.HasCode)

@@ -10,7 +10,7 @@ namespace BELRORIA.Fit.Core.Services
   {
     private ILogger _logger;
     private IBtLeHrmProvider _ble;
-    private INSDReceiver _nds;
+    private INSDReceiver _nsd;
 
     public event EventHandler<HrmResult> HeartRateAvailable;
     public HrmResult LastHeartRateSample { get; private set; }
@@ -19,10 +19,10 @@ namespace BELRORIA.Fit.Core.Services
     {
       _logger = logger;
       _ble = ble;
-      _nds = nds;
+      _nsd = nds;
       // Both sources write the same property, so the most recent reading wins whichever source it
       // came from.
-      _nds.MessageReceived += _nds_MessageReceived;
+      _nsd.MessageReceived += _nsd_MessageReceived;
       _ble.HeartRateAvailable += _ble_HeartRateAvailable;
     }
 
@@ -32,7 +32,7 @@ namespace BELRORIA.Fit.Core.Services
       HeartRateAvailable?.Invoke(this, LastHeartRateSample);
     }
 
-    private void _nds_MessageReceived(object sender, NSDMessage e)
+    private void _nsd_MessageReceived(object sender, NSDMessage e)
     {
       // A network message supplies only the heart rate; other sample fields keep their defaults.
       LastHeartRateSample = new HrmResult() { HeartRate = e.HeartRate };

@@ -37,11 +37,10 @@ namespace BELRORIA.Fit.Core.Services
 					AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate
 				};
 				
-				var _httpClient = new HttpClient(handler)
+				return new HttpClient(handler)
 				{
 					Timeout = TimeSpan.FromSeconds(HTTP_REQUEST_TIMEOUT_SECONDS)
 				};
-				return _httpClient;
 			}
 		}
 		
@@ -431,7 +430,7 @@ namespace BELRORIA.Fit.Core.Services
 
 			try
 			{
-				using (var wc = new TimeoutWebClient(10000))
+				using (var wc = new TimeoutWebClient(ONLINE_REQUEST_TIMEOUT_MS))
 				{
 					// Only the status path on the same scheme, host and port is opened. The body
 					// is never read.

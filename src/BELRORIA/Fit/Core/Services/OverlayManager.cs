@@ -373,11 +373,11 @@ namespace BELRORIA.Fit.Core.Services
 
             // The image is disposed after every sink has drawn it, so sinks must not keep it past
             // DrawBitmapToOverlay. Errors from disposal are ignored.
-            if (rendered is IDisposable diposable)
+            if (rendered is IDisposable disposable)
             {
                 try
                 {
-                    diposable.Dispose(); // Cleanup Unity resources
+                    disposable.Dispose(); // Cleanup Unity resources
                 }
                 catch
                 {

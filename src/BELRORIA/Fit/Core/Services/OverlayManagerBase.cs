@@ -155,17 +155,17 @@ namespace BELRORIA.Fit.Core.Services
             }
 
             // these are updated live in the game quest
-            int progressCalories = 0;
-            float questCalories = 0;
-            float progressSquats = 0;
+            int workoutSeconds = 0;
+            float workoutCalories = 0;
+            float workoutSquats = 0;
 
             // Negative calories, elapsed seconds and squats from the workout are clamped to 0
-            // before being added to the day totals. progressCalories holds elapsed seconds.
+            // before being added to the day totals.
             if (workout != null)
             {
-                questCalories = workout.Calories < 0 ? 0 : workout.Calories;
-                progressCalories = (int)(workout.TimeSinceStart.TotalSeconds < 0 ? 0 : workout.TimeSinceStart.TotalSeconds);
-                progressSquats = workout.Squats < 0 ? 0 : workout.Squats;
+                workoutCalories = workout.Calories < 0 ? 0 : workout.Calories;
+                workoutSeconds = (int)(workout.TimeSinceStart.TotalSeconds < 0 ? 0 : workout.TimeSinceStart.TotalSeconds);
+                workoutSquats = workout.Squats < 0 ? 0 : workout.Squats;
             }
 
             // PreviousMetadataDetails is the second-newest tag by timestamp, and is null when the
@@ -177,15 +177,15 @@ namespace BELRORIA.Fit.Core.Services
                 IsBioValid = _workoutService.CurrentBioData?.IsValid ?? false,
                 IsLoggedIn = _workoutService.IsLoggedIn,
                 IsOnline = _conChecker.LastInternetCheck,
-                SecondsInWorkout = progressCalories,
-                SecondsToday = dayStats.DaySeconds + progressCalories,
-                TodayCalories = dayStats.DayCalories + questCalories,
-                TodaySquatCount = dayStats.DaySquats + progressSquats,
+                SecondsInWorkout = workoutSeconds,
+                SecondsToday = dayStats.DaySeconds + workoutSeconds,
+                TodayCalories = dayStats.DayCalories + workoutCalories,
+                TodaySquatCount = dayStats.DaySquats + workoutSquats,
                 IsWorkoutInProgress = _workoutService.IsWorkoutInProgress,
                 CalculationMetrics = _workoutService.CalculationMetrics,
                 HeartRate = heartRate,
-                SquatCount = progressSquats,
-                DaySquats = dayStats.DaySquats + progressSquats,
+                SquatCount = workoutSquats,
+                DaySquats = dayStats.DaySquats + workoutSquats,
                 CurrentWorkoutMetadata = _workoutService.CurrentWorkoutMetadata,
                 RankCurrentColor = rankColor,
                 RankCurrentRequiredXP = rankThreshold,

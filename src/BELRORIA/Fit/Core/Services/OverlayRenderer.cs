@@ -233,7 +233,7 @@ namespace BELRORIA.Fit.Core.Services
             // The backing runs from 600 - (int)(width + 8) to the right edge. Its top at -3 pushes
             // the upper rounded corners off the overlay, and its bottom sits at 19. The text ends
             // 3 px from the right edge, with its baseline at 14.
-            using (var timeBackRoundRect = new SKRoundRect(new SKRect(OVERLAY_WIDTH - (int)(timeTextWidth + 8f), -3f, OVERLAY_WIDTH - (int)(timeTextWidth + 8f) + (int)(timeTextWidth + 8f), (int)DefaultTimeTextPaint.TextSize + 3f), 3f, 3f))
+            using (var timeBackRoundRect = new SKRoundRect(new SKRect(OVERLAY_WIDTH - (int)(timeTextWidth + 8f), -3f, OVERLAY_WIDTH, (int)DefaultTimeTextPaint.TextSize + 3f), 3f, 3f))
             {
                 _overlayGraphics.DrawRoundRect(timeBackRoundRect, DefaultTimeBackPaint);
             }
@@ -502,7 +502,6 @@ namespace BELRORIA.Fit.Core.Services
             // is centred on the ring's x plus 1 px.
             float percent = 100 * rate;
             var percentText = $"{percent.ToString("0.")}%";
-            var circleConverter = (float)percentText.Length * 10.5f;
 
             float middle = DefaultBodyLargeTextPaint.MeasureText(percentText);
 

@@ -30,11 +30,11 @@ namespace BELRORIA.Fit.Core.Services
             {
                 // The lambda captures the foreach variable, which is fresh on each pass, so each
                 // handler reports the SystemType of the runtime that raised the event.
-                r.RuntimeStarted += (object e, EventArgs a) =>
+                r.RuntimeStarted += (object sender, EventArgs args) =>
                 {
                     RuntimeStarted_Handler(r.SystemType);
                 };
-                r.RuntimeStopping += (object e, EventArgs a) =>
+                r.RuntimeStopping += (object sender, EventArgs args) =>
                 {
                     RuntimeStopped_Handler(r.SystemType);
                 };

@@ -247,7 +247,7 @@ namespace BELRORIA.Fit.Core.Services
                     lhr = hr.HeartRate;
                 }
             }
-            var calcResult = _calcService.Metrics;
+            var metrics = _calcService.Metrics;
             //we don't want to keep more activities than the tracking cache covers
             if (_activity.Count > Math.Ceiling((double)MAX_TRACKING_CACHE_DURATION_MS / ACTIVITY_LENGTH_MS))
             {
@@ -267,8 +267,8 @@ namespace BELRORIA.Fit.Core.Services
                 act.Calories = _calorieActivityCounter / durationInMs * ACTIVITY_LENGTH_MS;
                 act.Duration = ACTIVITY_LENGTH_MS;
                 act.Timestamp = _lastActivityRollup.ToUnixTimeMilliseconds();
-                act.BurnRate = calcResult.BurnRate;
-                act.EstHeartRate = calcResult.EstHeartRate;
+                act.BurnRate = metrics.BurnRate;
+                act.EstHeartRate = metrics.EstHeartRate;
                 act.LeftDistanceTravelled = _leftDistActivityCounter / durationInMs * ACTIVITY_LENGTH_MS;
                 act.RightDistanceTravelled = _rightDistActivityCounter / durationInMs * ACTIVITY_LENGTH_MS;
                 act.HmdDistanceTravelled = _hmdDistActivityCounter / durationInMs * ACTIVITY_LENGTH_MS;
@@ -281,8 +281,8 @@ namespace BELRORIA.Fit.Core.Services
                 act.Calories = _calorieActivityCounter;
                 act.Duration = durationInMs;
                 act.Timestamp = _lastActivityRollup.ToUnixTimeMilliseconds();
-                act.BurnRate = calcResult.BurnRate;
-                act.EstHeartRate = calcResult.EstHeartRate;
+                act.BurnRate = metrics.BurnRate;
+                act.EstHeartRate = metrics.EstHeartRate;
                 act.LeftDistanceTravelled = _leftDistActivityCounter;
                 act.RightDistanceTravelled = _rightDistActivityCounter;
                 act.HmdDistanceTravelled = _hmdDistActivityCounter;

@@ -259,10 +259,10 @@ namespace BELRORIA.Fit.Core.Services {
 
                 CurrentGameDocument = GameDocument.NoGame;
                 _tracking.UpdateGame(CurrentGameDocument);
-            } catch (Exception ex1) {
+            } catch (Exception ex) {
                 // Errors are logged and swallowed, so EndWorkout never throws. The metadata is
                 // then cleared even when ending failed.
-                _logger.LogError(ex1, "EndWorkout !!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
+                _logger.LogError(ex, "EndWorkout !!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!");
             }
         }
 
@@ -429,7 +429,7 @@ namespace BELRORIA.Fit.Core.Services {
 
                     // Reached only when the cached workout was discarded or split; a resumed one
                     // returns above while still cached.
-                    _data.ClearCurentWorkout();
+                    _data.ClearCurrentWorkout();
                     _logger.LogInformation("ReloadCachedWorkout: The loaded cached workout has been cleared.");
                     return false;
                 } finally {
