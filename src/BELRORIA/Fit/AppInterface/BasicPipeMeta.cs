@@ -31,15 +31,15 @@ namespace BELRORIA.Fit.AppInterface
             RegisterGlobalReceiver(handler);
         }
 
-        protected void HandleMessage(PipeEventData pev)
+        protected void HandleMessage(PipeEventData pipeEvent)
         {
-            var type = ActionDictionary.GetTypeForAction(pev.Action);
+            var type = ActionDictionary.GetTypeForAction(pipeEvent.Action);
             if (type == null)
             {
-                _logger.LogWarning($"Unknown pipe action {pev.Action}");
+                _logger.LogWarning($"Unknown pipe action {pipeEvent.Action}");
                 return;
             }
-            SendMessageToHandlers((ActionBase)_serializer.DeserializeObject(pev.Data, type));
+            SendMessageToHandlers((ActionBase)_serializer.DeserializeObject(pipeEvent.Data, type));
         }
     }
 }

@@ -17,7 +17,7 @@ namespace BELRORIA.Fit.AppInterface
     {
         const int CLIENT_RETRY_DELAY = 5000;
         /// <summary>
-        /// Milliseconds, and longer than POLL_FREQUENCY, which allows overlapping ping rounds.
+        /// Milliseconds, and longer than POLL_INTERVAL_MS, which allows overlapping ping rounds.
         /// </summary>
         const int PING_TIMEOUT = 20000;
 
@@ -36,7 +36,7 @@ namespace BELRORIA.Fit.AppInterface
 
         ConcurrentDictionary<TcpClient, PingTracker> _pingTrackers = new ConcurrentDictionary<TcpClient, PingTracker>();
 
-        private const int POLL_FREQUENCY = 5000;
+        private const int POLL_INTERVAL_MS = 5000;
 
         private event EventHandler _connectedAsClient;
         public event EventHandler ConnectedAsClient
@@ -155,7 +155,7 @@ namespace BELRORIA.Fit.AppInterface
             if (!_isRunning) return;
             // Each round schedules the next one in finally, so polling continues until _isRunning
             // is false.
-            Task.Delay(POLL_FREQUENCY).ContinueWith(async a =>
+            Task.Delay(POLL_INTERVAL_MS).ContinueWith(async a =>
             {
                 try
                 {
@@ -249,8 +249,8 @@ namespace BELRORIA.Fit.AppInterface
                     break;
                 case TcpMsgType.PipeMessage:
                     string strMsg = Encoding.UTF8.GetString(data);
-                    var pev = _json.DeserializeObject<PipeEventData>(strMsg);
-                    HandleMessage(pev);
+                    var pipeEvent = _json.DeserializeObject<PipeEventData>(strMsg);
+                    HandleMessage(pipeEvent);
                     break;
                 default:
                     _logger.LogWarning($"Unknown message type {type}, isServer: {_isServer}");
@@ -336,12 +336,12 @@ namespace BELRORIA.Fit.AppInterface
             }
         }
 
-        private void SendMsgRaw(TcpClient s, TcpMsgType type, byte[] data)
+        private void SendMsgRaw(TcpClient client, TcpMsgType type, byte[] data)
         {
             // Locking on the connection keeps a Pong and a PipeMessage from interleaving their
             // bytes. DisconnectClient takes the same lock, so closing waits for a write in
             // progress.
-            lock (s)
+            lock (client)
             {
                 try
                 {
@@ -353,19 +353,19 @@ namespace BELRORIA.Fit.AppInterface
                     }
                     else
                     {
-                        int lenBytes = data != null ? data.Length : 0;
+                        int payloadLength = data != null ? data.Length : 0;
                         // Frame layout: type byte, 4-byte length from BitConverter, then payload
                         // at offset 5. For example, a 300-byte payload makes a 305-byte frame. A
                         // null payload sends length 0.
-                        bData = new byte[lenBytes + 5];
-                        Array.Copy(BitConverter.GetBytes(lenBytes), 0, bData, 1, 4);
+                        bData = new byte[payloadLength + 5];
+                        Array.Copy(BitConverter.GetBytes(payloadLength), 0, bData, 1, 4);
                         if (data != null && data.Length > 0) Array.Copy(data, 0, bData, 5, data.Length);
                     }
 
                     //Assign the message type before sending
                     bData[0] = (byte)type;
 
-                    var stream = s.GetStream();
+                    var stream = client.GetStream();
                     using (BinaryWriter writer = new BinaryWriter(stream, Encoding.UTF8, true))
                     {
                         writer.Write(bData);
@@ -499,8 +499,8 @@ namespace BELRORIA.Fit.AppInterface
                 try
                 {
                     var dataEventPayload = new PipeEventData(ActionDictionary.GetActionForType(dataToSend.GetType()), _json.SerializeObject(dataToSend));
-                    var sObj = _json.SerializeObject(dataEventPayload);
-                    var bObj = Encoding.UTF8.GetBytes(sObj);
+                    var messageJson = _json.SerializeObject(dataEventPayload);
+                    var messageBytes = Encoding.UTF8.GetBytes(messageJson);
 
                     List<TcpClient> targetClients = null;
                     if (_isServer)
@@ -521,7 +521,7 @@ namespace BELRORIA.Fit.AppInterface
                     {
                         try
                         {
-                            SendMsgRaw(client, TcpMsgType.PipeMessage, bObj);
+                            SendMsgRaw(client, TcpMsgType.PipeMessage, messageBytes);
                         }
                         catch (Exception e)
                         {

@@ -316,17 +316,16 @@ namespace BELRORIA.Fit.ML
 
                         try
                         {
-                            string gameIDmlModel = null;
                             // This assembly's version is sent so the API can pick a model that
                             // matches it.
                             string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                             string sysType = _runtimeManager.FirstActiveRuntimeOrDefault()?.SystemType.ToString();
-                            gameIDmlModel = _gameDoc?.GameID;
+                            string gameId = _gameDoc?.GameID;
 
                             MLModel model = null;
                             try
                             {
-                                model = await _dataProvider.GetMLModel(gameIDmlModel, version, sysType);
+                                model = await _dataProvider.GetMLModel(gameId, version, sysType);
                             }
                             catch (BelroriaApiException ex)
                             {
@@ -345,7 +344,7 @@ namespace BELRORIA.Fit.ML
 
                             if (model == null)
                             {
-                                _logger.LogInformation($"No model returned for game ID {gameIDmlModel}, trying to find a default model");
+                                _logger.LogInformation($"No model returned for game ID {gameId}, trying to find a default model");
                                 try
                                 {
                                     model = await _dataProvider.GetMLModel(null, version, sysType);

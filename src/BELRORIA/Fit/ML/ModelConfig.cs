@@ -43,28 +43,28 @@ namespace BELRORIA.Fit.ML
             if (Windows.GetUpperBound(0) > 254) throw new InvalidOperationException("Too many windows.");
             // The stream stays open for the caller. Fields have no tags, so their order must match
             // Read exactly. With two windows the record is 4 + 1 + 2*2 + 11 + 4 + 3 = 27 bytes.
-            using (BinaryWriter br = new BinaryWriter(stream, Encoding.UTF8, true))
+            using (BinaryWriter writer = new BinaryWriter(stream, Encoding.UTF8, true))
             {
-                br.Write((uint)0xBEEF);
+                writer.Write((uint)0xBEEF);
                 // An empty array writes a count of 0 and no window values.
-                br.Write((byte)(Windows.GetUpperBound(0) + 1));
+                writer.Write((byte)(Windows.GetUpperBound(0) + 1));
                 for (int i = 0; i < Windows.Length; i++)
-                    br.Write(Windows[i]);
-                br.Write(UseWeight);
-                br.Write(UseHeight);
-                br.Write(UseSex);
-                br.Write(UseBMI);
-                br.Write(UseDistance);
-                br.Write(PrefillWindows);
-                br.Write(UseIncompleteWindows);
-                br.Write(IncludeAngularAccel);
-                br.Write(IncludeAngularVelocity);
-                br.Write(IncludeLinearAccel);
-                br.Write(IncludeLinearVelocity);
-                br.Write(DistanceThreshold);
-                br.Write(AdjustFrameWindows);
-                br.Write(AdjustPauseData);
-                br.Write(UseManualCalc);
+                    writer.Write(Windows[i]);
+                writer.Write(UseWeight);
+                writer.Write(UseHeight);
+                writer.Write(UseSex);
+                writer.Write(UseBMI);
+                writer.Write(UseDistance);
+                writer.Write(PrefillWindows);
+                writer.Write(UseIncompleteWindows);
+                writer.Write(IncludeAngularAccel);
+                writer.Write(IncludeAngularVelocity);
+                writer.Write(IncludeLinearAccel);
+                writer.Write(IncludeLinearVelocity);
+                writer.Write(DistanceThreshold);
+                writer.Write(AdjustFrameWindows);
+                writer.Write(AdjustPauseData);
+                writer.Write(UseManualCalc);
             }
         }
 
@@ -76,11 +76,11 @@ namespace BELRORIA.Fit.ML
                 // A stream that does not start with this 32-bit signature is rejected. If the
                 // stream ends early, BinaryReader throws EndOfStreamException.
                 if (br.ReadUInt32() != 0xBEEF) throw new Exception("Invalid model config signature.");
-                byte Len = br.ReadByte();
-                List<ushort> t = new List<ushort>();
-                for (int i = 0; i < Len; i++)
-                    t.Add(br.ReadUInt16());
-                ret.Windows = t.ToArray();
+                byte windowCount = br.ReadByte();
+                List<ushort> windows = new List<ushort>();
+                for (int i = 0; i < windowCount; i++)
+                    windows.Add(br.ReadUInt16());
+                ret.Windows = windows.ToArray();
                 ret.UseWeight = br.ReadBoolean();
                 ret.UseHeight = br.ReadBoolean();
                 ret.UseSex = br.ReadBoolean();

@@ -74,13 +74,13 @@ namespace BELRORIA.Fit.ML
             {4, new SKPaint {Color = ActivityColors[4], StrokeWidth = 2f}}
         };
 
-        private static SKPaint PaintPointer = new SKPaint { Color = SKColors.Black, IsAntialias = true };
+        private static SKPaint PaintBand = new SKPaint { Color = SKColors.Black, IsAntialias = true };
         private static SKPaint PaintInnerCircle = new SKPaint { Color = SKColor.Parse("#808080"), IsAntialias = true };
         private static SKPaint PaintHeart = new SKPaint { Color = SKColor.Parse("#FB5D4E"), IsAntialias = true };
-        private static SKPaint PaintQuestLog = new SKPaint { Color = SKColors.White, IsAntialias = true, StrokeWidth = 4, IsStroke = true };
+        private static SKPaint PaintOuterRing = new SKPaint { Color = SKColors.White, IsAntialias = true, StrokeWidth = 4, IsStroke = true };
         private static SKPaint PaintXpArc = new SKPaint { Color = SKColors.White, IsAntialias = true, StrokeWidth = 30, IsStroke = true };
-        private static SKPaint PaintLineFill = new SKPaint { Color = SKColors.White, Typeface = ProductSans, IsAntialias = true, TextSize = 26f, DeviceKerningEnabled = false, FilterQuality = SKFilterQuality.High };
-        private static SKPaint PaintFtbFill = new SKPaint { Color = SKColors.White, Typeface = TogonyGrotesk, IsAntialias = true, TextSize = 80f, DeviceKerningEnabled = false, FilterQuality = SKFilterQuality.High };
+        private static SKPaint PaintCaloriesLabel = new SKPaint { Color = SKColors.White, Typeface = ProductSans, IsAntialias = true, TextSize = 26f, DeviceKerningEnabled = false, FilterQuality = SKFilterQuality.High };
+        private static SKPaint PaintCaloriesValue = new SKPaint { Color = SKColors.White, Typeface = TogonyGrotesk, IsAntialias = true, TextSize = 80f, DeviceKerningEnabled = false, FilterQuality = SKFilterQuality.High };
         private static SKPaint PaintBandTop = new SKPaint { Color = SKColor.Parse("#353535"), Typeface = TogonyGrotesk, IsAntialias = true, TextSize = 48f };
         private static SKPaint PaintBandBottom = new SKPaint { Color = SKColor.Parse("#353535"), Typeface = TogonyGrotesk, IsAntialias = true, TextSize = 48f };
         private static SKPaint PaintRank = new SKPaint { Typeface = TogonyGrotesk, IsAntialias = true, TextSize = 38f };
@@ -96,7 +96,7 @@ namespace BELRORIA.Fit.ML
         private static SKPaint PaintXpText = new SKPaint { Color = SKColors.White, IsAntialias = true, Typeface = TogonyGrotesk, TextSize = 34 };
         private static SKPaint PaintXpTextGreen = new SKPaint { Color = SKColor.Parse("#FB5D4E"), IsAntialias = true, Typeface = TogonyGrotesk, TextSize = 34 };
         private static SKPaint PaintHrText = new SKPaint { Color = SKColor.Parse("#FB5D4E"), IsAntialias = true, Typeface = TogonyGrotesk, TextSize = 34 };
-        private static SKPaint PaintTextOnline = new SKPaint { Color = SKColors.Red, IsAntialias = true, Typeface = TogonyGrotesk, TextSize = 24 };
+        private static SKPaint PaintWarningText = new SKPaint { Color = SKColors.Red, IsAntialias = true, Typeface = TogonyGrotesk, TextSize = 24 };
         private static SKPaint PaintNotificationBody = new SKPaint { Color = SKColors.White, IsAntialias = true, Typeface = TogonyGrotesk, TextSize = 32 };
 
         private SKBitmap _heartBitmap;
@@ -274,14 +274,14 @@ namespace BELRORIA.Fit.ML
             {
                 float y = labelY + 16;
                 var bounds = new SKRect();
-                PaintTextOnline.MeasureText("LOG IN!", ref bounds);
-                _overlayCanvas.DrawText("LOG IN!", rightX - bounds.Width / 2, y + bounds.Height, PaintTextOnline);
+                PaintWarningText.MeasureText("LOG IN!", ref bounds);
+                _overlayCanvas.DrawText("LOG IN!", rightX - bounds.Width / 2, y + bounds.Height, PaintWarningText);
                 y += bounds.Height + 8;
-                PaintTextOnline.MeasureText("TO SAVE", ref bounds);
-                _overlayCanvas.DrawText("TO SAVE", rightX - bounds.Width / 2, y + bounds.Height, PaintTextOnline);
+                PaintWarningText.MeasureText("TO SAVE", ref bounds);
+                _overlayCanvas.DrawText("TO SAVE", rightX - bounds.Width / 2, y + bounds.Height, PaintWarningText);
                 y += bounds.Height + 8;
-                PaintTextOnline.MeasureText("PROGRESS", ref bounds);
-                _overlayCanvas.DrawText("PROGRESS", rightX - bounds.Width / 2, y + bounds.Height, PaintTextOnline);
+                PaintWarningText.MeasureText("PROGRESS", ref bounds);
+                _overlayCanvas.DrawText("PROGRESS", rightX - bounds.Width / 2, y + bounds.Height, PaintWarningText);
             }
 
             float currentCalories = statusUpdate.CurrentCalories;
@@ -318,7 +318,7 @@ namespace BELRORIA.Fit.ML
 
             float burnRateX = 1156;
             float burnRateY = 158;
-            double burnRate = Math.Round((double)statusUpdate.CalculationMetrics.BurnRate, 1);
+            double burnRate = Math.Round(statusUpdate.CalculationMetrics.BurnRate, 1);
             string burnRateText = burnRate.ToString("0.0");
             var burnRateBounds = new SKRect();
             var burnRatePaint = PaintWhite34.Clone();
@@ -538,14 +538,14 @@ namespace BELRORIA.Fit.ML
             // The two status lines have fixed rows at 36 and 68, so both can show at once.
             if (!statusUpdate.IsBioValid)
             {
-                PaintTextOnline.MeasureText("NO BIO DATA", ref statusBounds);
-                _overlayCanvas.DrawText("NO BIO DATA", statusX - statusBounds.Width / 2, 36 + statusBounds.Height, PaintTextOnline);
+                PaintWarningText.MeasureText("NO BIO DATA", ref statusBounds);
+                _overlayCanvas.DrawText("NO BIO DATA", statusX - statusBounds.Width / 2, 36 + statusBounds.Height, PaintWarningText);
             }
 
             if (!statusUpdate.IsOnline)
             {
-                PaintTextOnline.MeasureText("OFFLINE", ref statusBounds);
-                _overlayCanvas.DrawText("OFFLINE", statusX - statusBounds.Width / 2, 68 + statusBounds.Height, PaintTextOnline);
+                PaintWarningText.MeasureText("OFFLINE", ref statusBounds);
+                _overlayCanvas.DrawText("OFFLINE", statusX - statusBounds.Width / 2, 68 + statusBounds.Height, PaintWarningText);
             }
         }
 
@@ -657,7 +657,7 @@ namespace BELRORIA.Fit.ML
             _ringPath.Close();
 
             using (var trackPaint = new SKPaint { Color = trackColor, IsAntialias = true, StrokeWidth = borderSize, Style = SKPaintStyle.Fill })
-            using (var outlinePaint = new SKPaint { Color = progressColor, IsAntialias = true, StrokeWidth = 1, Style = SKPaintStyle.Fill })
+            using (var progressPaint = new SKPaint { Color = progressColor, IsAntialias = true, StrokeWidth = 1, Style = SKPaintStyle.Fill })
             {
                 _overlayCanvas.DrawPath(_ringPath, trackPaint);
 
@@ -710,7 +710,7 @@ namespace BELRORIA.Fit.ML
                         }
                     }
 
-                    _overlayCanvas.DrawPath(_ringPath, outlinePaint);
+                    _overlayCanvas.DrawPath(_ringPath, progressPaint);
                 }
             }
 
@@ -720,8 +720,8 @@ namespace BELRORIA.Fit.ML
             string caloriesLabel = "CALORIES";
             var caloriesBounds = new SKRect();
             var labelBounds = new SKRect();
-            PaintFtbFill.MeasureText(calories, ref caloriesBounds);
-            PaintLineFill.MeasureText(caloriesLabel, ref labelBounds);
+            PaintCaloriesValue.MeasureText(calories, ref caloriesBounds);
+            PaintCaloriesLabel.MeasureText(caloriesLabel, ref labelBounds);
             float lineSpacing = 8;
 
             float textX = center.X + left - caloriesBounds.Width / 2;
@@ -729,14 +729,14 @@ namespace BELRORIA.Fit.ML
             // negative textOffset is subtracted. The label goes one label height plus 8 px below
             // it.
             float textY = center.Y + top + (caloriesBounds.Height - labelBounds.Height) / 2 - textOffset;
-            _overlayCanvas.DrawText(calories, textX, textY, PaintFtbFill);
+            _overlayCanvas.DrawText(calories, textX, textY, PaintCaloriesValue);
             textY += labelBounds.Height + lineSpacing;
             textX = center.X + left - labelBounds.Width / 2;
-            _overlayCanvas.DrawText(caloriesLabel, textX, textY, PaintLineFill);
+            _overlayCanvas.DrawText(caloriesLabel, textX, textY, PaintCaloriesLabel);
 
             float logoWidth = 80;
             // Fixed 80 px width; the height follows the bitmap's aspect ratio.
-            float logoHeight = logoWidth * ((float)_heartBitmap.Height / (float)_heartBitmap.Width);
+            float logoHeight = logoWidth * ((float)_heartBitmap.Height / _heartBitmap.Width);
             float logoX = left + center.X - logoWidth / 2;
             float logoY = 80;
             _overlayCanvas.DrawBitmap(_heartBitmap, SKRect.Create(logoX, logoY, logoWidth, logoHeight), PaintFill);
@@ -862,11 +862,11 @@ namespace BELRORIA.Fit.ML
             // (320 - 142) / 2 + 11 = 100, so the black band covers y 100–242.
             float bandTop = (OVERLAY_HEIGHT - bandHeight) / 2 + bandOffset;
             var band = SKRect.Create(0, bandTop, OVERLAY_WIDTH, bandHeight);
-            _overlayCanvas.DrawRect(band, PaintPointer);
+            _overlayCanvas.DrawRect(band, PaintBand);
 
             // Each radius is reduced by half its stroke so the stroke's outer edge lands at 454
             // and 170.
-            float outerRingRadius = 454 - PaintQuestLog.StrokeWidth / 2;
+            float outerRingRadius = 454 - PaintOuterRing.StrokeWidth / 2;
             float xpRingRadius = 170 - PaintXpArc.StrokeWidth / 2;
             float innerCircleRadius = 128;
             float heartRadius = 114;
@@ -876,7 +876,7 @@ namespace BELRORIA.Fit.ML
                 // The outer ring and the 30 px XP ring show only inside the band. This clip is not
                 // antialiased, so its edges are hard.
                 _overlayCanvas.ClipRect(band, SKClipOperation.Intersect, false);
-                _overlayCanvas.DrawCircle(600, 160, outerRingRadius, PaintQuestLog);
+                _overlayCanvas.DrawCircle(600, 160, outerRingRadius, PaintOuterRing);
                 _overlayCanvas.DrawCircle(600, 160, xpRingRadius, PaintXpArc);
             }
 
@@ -893,14 +893,14 @@ namespace BELRORIA.Fit.ML
             float topBandTop = 26;
             float bottomBandTop = topBandTop + 224;
 
-            using (var roundRect = new SKPath())
+            using (var clipPath = new SKPath())
             using (new SKAutoCanvasRestore(_overlayCanvas))
             {
-                roundRect.AddRoundRect(frame, cornerRadius, cornerRadius, SKPathDirection.Clockwise);
-                _overlayCanvas.ClipPath(roundRect, SKClipOperation.Intersect, true);
-                roundRect.Reset();
-                roundRect.AddCircle(600, 160, cutoutRadius, SKPathDirection.Clockwise);
-                _overlayCanvas.ClipPath(roundRect, SKClipOperation.Difference, true);
+                clipPath.AddRoundRect(frame, cornerRadius, cornerRadius, SKPathDirection.Clockwise);
+                _overlayCanvas.ClipPath(clipPath, SKClipOperation.Intersect, true);
+                clipPath.Reset();
+                clipPath.AddCircle(600, 160, cutoutRadius, SKPathDirection.Clockwise);
+                _overlayCanvas.ClipPath(clipPath, SKClipOperation.Difference, true);
                 _overlayCanvas.DrawRect(0, topBandTop, OVERLAY_WIDTH, topBandHeight, PaintBandTop);
                 _overlayCanvas.DrawRect(0, bottomBandTop, OVERLAY_WIDTH, bottomBandHeight, PaintBandBottom);
             }

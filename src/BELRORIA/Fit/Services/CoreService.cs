@@ -35,7 +35,7 @@ namespace BELRORIA.Fit.Services
 		private IAppTracker _appTracker;
 		private ITrackingManager _trackingManager;
 		protected IOverlayManager _overlayManager;
-		protected IAppUIInterface cci;
+		protected IAppUIInterface _appUIInterface;
 		private IPathProvider _pathProvider;
 		protected IPluginManager _pluginManager;
 		/// <summary>
@@ -67,7 +67,7 @@ namespace BELRORIA.Fit.Services
 		//constructor
 		public CoreService(ILogger<CoreService> logger, ISettingsProvider settings, 
 			IBelroriaApiService apiService, IDashboardProvider dashboardProvider, IWorkoutService workoutService,
-			IAppTracker appTracker, ITrackingManager trackingProvider,
+			IAppTracker appTracker, ITrackingManager trackingManager,
 			IOverlayManager overlayManager, IAppUIInterface appInterface, IPathProvider pathProvider,
 			IPluginManager pluginManager, IRuntimeManager runtimeManager, IProgramControl programControl,
 			IStateManager stateManager, IBtLeHrmProvider hrmProvider,
@@ -86,9 +86,9 @@ namespace BELRORIA.Fit.Services
 			_workoutService = workoutService;
 			_appTracker = appTracker;
 			_appTracker.AppChanged += _appTracker_AppChanged;
-			_trackingManager = trackingProvider;
+			_trackingManager = trackingManager;
 			_overlayManager = overlayManager;
-			cci = appInterface;
+			_appUIInterface = appInterface;
 			_pathProvider = pathProvider;
 			_pluginManager = pluginManager;
 			_runtimeManager = runtimeManager;
@@ -105,11 +105,11 @@ namespace BELRORIA.Fit.Services
 			_nds = nds;
 			_logUploader = logUploader;
 
-			_userNotif.MessageReceived += (e, a) =>
+			_userNotif.MessageReceived += (sender, message) =>
 			{
-				if(a?.NotificationData != null)
+				if(message?.NotificationData != null)
 				{
-					_localNotifMgr.SendLocalNotification(a.NotificationData);
+					_localNotifMgr.SendLocalNotification(message.NotificationData);
 				}
 			};
 
@@ -118,40 +118,40 @@ namespace BELRORIA.Fit.Services
 
 			// Handlers that check Source skip messages marked "Core", which is the source this
 			// service puts on everything it sends.
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.AppStateChange>(_appInterface_AppStateChange);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.AppStateRequested>(_appInterface_AppStateRequested);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.LoggedOut>(_appInterface_LoggedOut);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.LoginWithUserAuth>(_appInterface_LoginWithUserAuth);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.LoginWithCustomToken>(_appInterface_LoginWithCustomToken);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.SwitchToUser>(_appInterface_SwitchToUser);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.UserAuthRequested>(_appInterface_UserAuthRequested);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.UserListRequested>(_appInterface_UserListRequested);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.AppStateChange>(_appInterface_AppStateChange);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.AppStateRequested>(_appInterface_AppStateRequested);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.LoggedOut>(_appInterface_LoggedOut);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.LoginWithUserAuth>(_appInterface_LoginWithUserAuth);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.LoginWithCustomToken>(_appInterface_LoginWithCustomToken);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.SwitchToUser>(_appInterface_SwitchToUser);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.UserAuthRequested>(_appInterface_UserAuthRequested);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.UserListRequested>(_appInterface_UserListRequested);
 
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.HRDeviceListRequested>(_appInterface_HRDeviceListRequested);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.HRConnectDevice>(_appInterface_HRConnectRequested);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.HRDeviceListRequested>(_appInterface_HRDeviceListRequested);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.HRConnectDevice>(_appInterface_HRConnectRequested);
 
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.ViewPositionRequested>(_appInterface_ViewPositionRequested);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.StartWorkout>(_appInterface_StartWorkout);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.EndWorkout>(_appInterface_EndWorkout);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.ViewPositionRequested>(_appInterface_ViewPositionRequested);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.StartWorkout>(_appInterface_StartWorkout);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.EndWorkout>(_appInterface_EndWorkout);
 
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.SetWorkoutMetadata>(_appInterface_SetWorkoutMetadata);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.SetWorkoutMetadata>(_appInterface_SetWorkoutMetadata);
 
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.StopServices>(_appInterface_StopServices);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.RunServicesAndLogin>(_appInterface_RunServicesAndLogin);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.StopServices>(_appInterface_StopServices);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.RunServicesAndLogin>(_appInterface_RunServicesAndLogin);
 
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.ResumeSystemOverlay>(_appInterface_ResumeOverlay);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.PauseSystemOverlay>(_appInterface_PauseOverlay);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.ButtonStateRequested>(_appInterface_ButtonStateRequested);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.ResumeSystemOverlay>(_appInterface_ResumeOverlay);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.PauseSystemOverlay>(_appInterface_PauseOverlay);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.ButtonStateRequested>(_appInterface_ButtonStateRequested);
 
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.UserPreferencesRequested>(_appInterface_UserPreferencesRequested);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.UserPreferencesRequested>(_appInterface_UserPreferencesRequested);
 			_userSettingsChange.MessageReceived += _userSettingsChange_MessageReceived;
 
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.WidgetAppsRequested>(_appInterface_WidgetAppsRequested);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.WidgetAppsRequested>(_appInterface_WidgetAppsRequested);
 
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.UploadLogsRequested>(_appInterface_UploadLogsRequested);
-			cci.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.ResetCacheRequest>(_appInterface_ResetCacheRequest);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.UploadLogsRequested>(_appInterface_UploadLogsRequested);
+			_appUIInterface.RegisterTypeReceiver<BELRORIA.Fit.Core.ActionTypes.ResetCacheRequest>(_appInterface_ResetCacheRequest);
 
-			_stateManager.StateChanged += _stateProvider_StateChanged;
+			_stateManager.StateChanged += _stateManager_StateChanged;
 
 			_runtimeManager.RuntimeStarted += _runtimeManager_RuntimeStarted;
 			_runtimeManager.RuntimeStopped += _runtimeManager_RuntimeStopped;
@@ -166,7 +166,7 @@ namespace BELRORIA.Fit.Services
 			_apiService.SyncUserList += _apiService_SyncUserList;
 			_apiService.UserChanged += _apiService_UserChanged;
 
-			_appListChange.MessageReceived += (e, a) =>
+			_appListChange.MessageReceived += (sender, message) =>
 			{
 				// need to wait a bit for updated data to get on the server
 				Task.Delay(1000).ContinueWith(async t =>
@@ -175,7 +175,7 @@ namespace BELRORIA.Fit.Services
 					if(_dataProvider.IsLoggedIn)
 					{
 						var apps = await _dataProvider.GetUserApps();
-						cci.SendMessage(new WidgetAppsChange("Core", apps));
+						_appUIInterface.SendMessage(new WidgetAppsChange("Core", apps));
 					}
 				});
 			};
@@ -200,11 +200,11 @@ namespace BELRORIA.Fit.Services
 				{
 					if(x.IsFaulted)
 					{
-						cci.SendMessage(new UploadLogsResponse("Core", false));
+						_appUIInterface.SendMessage(new UploadLogsResponse("Core", false));
 					}
 					else
 					{
-						cci.SendMessage(new UploadLogsResponse("Core", true));
+						_appUIInterface.SendMessage(new UploadLogsResponse("Core", true));
 					}
 				});
 		}
@@ -223,9 +223,9 @@ namespace BELRORIA.Fit.Services
 			{
 				try
 				{
-					cci.SendMessage(new UserPreferencesChange("Core", await _dataProvider.GetUserPreferences(false)));
+					_appUIInterface.SendMessage(new UserPreferencesChange("Core", await _dataProvider.GetUserPreferences(false)));
 					var apps = await _dataProvider.GetUserApps();
-					cci.SendMessage(new WidgetAppsChange("Core", apps));
+					_appUIInterface.SendMessage(new WidgetAppsChange("Core", apps));
 				}
 				catch(Exception ex)
 				{
@@ -242,7 +242,7 @@ namespace BELRORIA.Fit.Services
 			if(_dataProvider.IsLoggedIn)
 			{
 				var apps = await _dataProvider.GetUserApps();
-				cci.SendMessage(new WidgetAppsChange("Core", apps));
+				_appUIInterface.SendMessage(new WidgetAppsChange("Core", apps));
 			}
 		}
 
@@ -253,7 +253,7 @@ namespace BELRORIA.Fit.Services
 				// Settings pushes for any account other than the signed-in one are dropped.
 				if (e.Uid == _apiService.UserAuth?.LocalId)
 				{
-					cci.SendMessage(new UserPreferencesChange("Core", e.NewSettings));
+					_appUIInterface.SendMessage(new UserPreferencesChange("Core", e.NewSettings));
 				}
 			}
 		}
@@ -270,7 +270,7 @@ namespace BELRORIA.Fit.Services
 
 		private void _apiService_SyncUserList(object sender, EventArgs e)
 		{
-			cci.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
+			_appUIInterface.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
 		}
 
 		/// <summary>
@@ -433,7 +433,7 @@ namespace BELRORIA.Fit.Services
 			};
 
 			_logger.LogInformation($"Sending view positioning to app UI");
-			cci.SendMessage(new ViewPositionStateChange("Core", overlaySettings));
+			_appUIInterface.SendMessage(new ViewPositionStateChange("Core", overlaySettings));
 		}
 
 		/// <summary>
@@ -466,7 +466,7 @@ namespace BELRORIA.Fit.Services
 
 		private void _appInterface_HRDeviceListRequested(IAppUIInterface sender, HRDeviceListRequested e)
 		{
-			cci.SendMessage(new HRDeviceListUpdated("Core", _hrmDevices.Devices.Select(s => new BleDeviceDisplay()
+			_appUIInterface.SendMessage(new HRDeviceListUpdated("Core", _hrmDevices.Devices.Select(s => new BleDeviceDisplay()
 						{
 							Identifier = s.Identifier,
 							Name = s.Name
@@ -475,7 +475,7 @@ namespace BELRORIA.Fit.Services
 
 		private void _hrmDevices_DeviceListChanged(object sender, EventArgs e)
 		{
-			cci.SendMessage(new HRDeviceListUpdated("Core", _hrmDevices.Devices.Select(s => new BleDeviceDisplay()
+			_appUIInterface.SendMessage(new HRDeviceListUpdated("Core", _hrmDevices.Devices.Select(s => new BleDeviceDisplay()
 			{
 				Identifier = s.Identifier,
 				Name = s.Name
@@ -507,7 +507,7 @@ namespace BELRORIA.Fit.Services
 
 				if (connected)
 				{
-					cci.SendMessage(new HRDeviceConnected("Core", new BleDeviceDisplay() { Identifier = device.Identifier, Name = device.Name }));
+					_appUIInterface.SendMessage(new HRDeviceConnected("Core", new BleDeviceDisplay() { Identifier = device.Identifier, Name = device.Name }));
 				}
 				return connected;
 			}
@@ -642,8 +642,7 @@ namespace BELRORIA.Fit.Services
 				_logger.LogError(ex, "Unexpected exception in RuntimeStarted!");
 			}
 			
-			var blacklist = await _dataProvider.GetBlacklistedGameIDs();
-			_gameIDBlacklist = blacklist;
+			_gameIDBlacklist = await _dataProvider.GetBlacklistedGameIDs();
 
 			_appTracker.Start();
 
@@ -738,8 +737,8 @@ namespace BELRORIA.Fit.Services
 		/// Starts as Resume so the first Resume event does nothing and the first Suspend acts.
 		/// </summary>
 		private TrackingStateType _currentState = TrackingStateType.Resume;
-		private DateTime _lastStateChangeHandled;
-		private async void _stateProvider_StateChanged(object sender, TrackingStateChange e)
+		private DateTime _lastSuspendSaveTime;
+		private async void _stateManager_StateChanged(object sender, TrackingStateChange e)
 		{
 			// Shares the workout semaphore with the app-change and start/end handlers, so a
 			// suspend or resume never interleaves with a workout starting or ending.
@@ -770,9 +769,9 @@ namespace BELRORIA.Fit.Services
 							// Suspends less than 30 seconds after the last one that saved the
 							// workout only suspend, without another UpdateWorkout. For example, a
 							// save at t=0 s and a suspend at t=20 s gives 20 < 30, so it is
-							// skipped; one at t=45 s saves again. _lastStateChangeHandled starts
+							// skipped; one at t=45 s saves again. _lastSuspendSaveTime starts
 							// at DateTime.MinValue, so the first suspend always saves.
-							if ((DateTime.Now - _lastStateChangeHandled).TotalSeconds < 30)
+							if ((DateTime.Now - _lastSuspendSaveTime).TotalSeconds < 30)
 							{
 								_logger.LogWarning("Suspend is being called way too often, not updating in progress workout to save the API");
 							}
@@ -782,7 +781,7 @@ namespace BELRORIA.Fit.Services
 								{
 									await _workoutService.UpdateWorkout(false);
 								}
-								_lastStateChangeHandled = DateTime.Now;
+								_lastSuspendSaveTime = DateTime.Now;
 							}
 
 							_logger.LogInformation($"Suspending tracking");
@@ -823,7 +822,7 @@ namespace BELRORIA.Fit.Services
 					var prefs = await _dataProvider.GetUserPreferences(false);
 					if (prefs != null)
 					{
-						cci.SendMessage(new UserPreferencesChange("Core", prefs));
+						_appUIInterface.SendMessage(new UserPreferencesChange("Core", prefs));
 					}
 				}
 			}
@@ -843,7 +842,7 @@ namespace BELRORIA.Fit.Services
 				return;
 			if (_buttons != null)
 			{
-				cci.SendMessage(new ButtonStateResponse("Core", _buttons.GetButtonState()));
+				_appUIInterface.SendMessage(new ButtonStateResponse("Core", _buttons.GetButtonState()));
 			}
 		}
 
@@ -855,7 +854,7 @@ namespace BELRORIA.Fit.Services
 				try
 				{
 					await _apiService.GetActiveIdToken();
-					cci.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
+					_appUIInterface.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
 				}
 				catch (BelroriaApiNetworkException ex)
 				{
@@ -867,7 +866,7 @@ namespace BELRORIA.Fit.Services
 					{
 						//it's likely a timeout, continue to send the userauth that exists to start the client offline
 						_logger.LogWarning("Network exception trying to get active id token but the API still has userauth.  This will most likely start the user offline.");
-						cci.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
+						_appUIInterface.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
 					}
 					// After the offline fallback, the network exception is logged.
 					_logger.LogError(ex, "Network exception trying to respond to user auth request from UI.");
@@ -882,7 +881,7 @@ namespace BELRORIA.Fit.Services
 		private void _appInterface_UserListRequested(IAppUIInterface sender, UserListRequested e)
 		{
 			if (e.Source != "Core")
-				cci.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
+				_appUIInterface.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
 		}
 
 		private void _appInterface_SwitchToUser(IAppUIInterface sender, SwitchToUser e)
@@ -939,7 +938,7 @@ namespace BELRORIA.Fit.Services
 						_logger.LogInformation($"Attempting to switch to user {acc?.LocalId}");
 						// The message keeps the requester's Source instead of "Core", which the
 						// LoginWithUserAuth handler in this class would skip.
-						cci.SendMessage(new LoginWithUserAuth(e.Source, acc));
+						_appUIInterface.SendMessage(new LoginWithUserAuth(e.Source, acc));
 						return;
 					}
 				}
@@ -968,7 +967,7 @@ namespace BELRORIA.Fit.Services
 				if (_apiService.IsLoggedIn)
 				{
 					_settings.SaveSetting("userAuth", _apiService.UserAuth);
-					cci.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
+					_appUIInterface.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
 				}
 				_workoutService.RefreshBelroriaProfile(false).Wait();
 				if (GetAppState().TrackingEnabled)
@@ -976,7 +975,7 @@ namespace BELRORIA.Fit.Services
 					_overlayManager.EnableOverlay(GetOverlaySettings());
 				}
 			}
-			cci.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
+			_appUIInterface.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
 		}
 
 		private void _appInterface_LoginWithUserAuth(IAppUIInterface sender, LoginWithUserAuth e)
@@ -1028,13 +1027,13 @@ namespace BELRORIA.Fit.Services
 					_overlayManager.EnableOverlay(GetOverlaySettings());
 				}
 			}
-			cci.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
+			_appUIInterface.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
 			if (!_workoutService.IsWorkoutInProgress && workoutInfo != null)
 			{
 				_logger.LogInformation("Resuming Workout for New User");
 				// Sent with source "Core". The StartWorkout handler does not filter by source, so
 				// it starts the copied workout for the new account.
-				cci.SendMessage(new StartWorkout("Core", workoutInfo));
+				_appUIInterface.SendMessage(new StartWorkout("Core", workoutInfo));
 			}
 		}
 
@@ -1043,7 +1042,7 @@ namespace BELRORIA.Fit.Services
 			if (e.Source != "Core")
 			{
 				_apiService.LogOut();
-				cci.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
+				_appUIInterface.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
 
 				_settings.DeleteSetting("userAuth");
 				_dataProvider.DeleteAllCache();
@@ -1059,7 +1058,7 @@ namespace BELRORIA.Fit.Services
 		{
 			if (e.Source == "Core")
 				return;
-			cci.SendMessage(new BELRORIA.Fit.Core.ActionTypes.AppStateChange("Core", GetAppState()));
+			_appUIInterface.SendMessage(new BELRORIA.Fit.Core.ActionTypes.AppStateChange("Core", GetAppState()));
 		}
 
 		private AppState GetAppState()
@@ -1192,14 +1191,14 @@ namespace BELRORIA.Fit.Services
 					await _apiService.LoginWithCustomToken(e.CustomToken);
 					if (_apiService.IsLoggedIn)
 					{
-						cci.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
+						_appUIInterface.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
 						_workoutService.RefreshBelroriaProfile(true).Wait();
 						if (GetAppState().TrackingEnabled)
 						{
 							_overlayManager.EnableOverlay(GetOverlaySettings());
 						}
 					}
-					cci.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
+					_appUIInterface.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
 				}
 				catch(Exception ex)
 				{
@@ -1241,7 +1240,7 @@ namespace BELRORIA.Fit.Services
 					_logger.LogInformation("Raising logout");
 					// Sent with the requester's Source, not "Core", so the LoggedOut handler acts
 					// on it and clears the stored auth and cache.
-					cci.SendMessage(new LoggedOut(e.Source));
+					_appUIInterface.SendMessage(new LoggedOut(e.Source));
 				}
 				_settings.ReadOnly = false;
 				_logger.LogInformation("Hiding overlay");
@@ -1352,12 +1351,12 @@ namespace BELRORIA.Fit.Services
 					// This goes through the normal state handler, so it takes the workout
 					// semaphore. It does nothing if _currentState already equals the replayed
 					// state.
-					_stateProvider_StateChanged(this, new TrackingStateChange() { State = TrackingStateType.Resume, SystemType = type });
+					_stateManager_StateChanged(this, new TrackingStateChange() { State = TrackingStateType.Resume, SystemType = type });
 				}
 				else if (runtime.IsHmdInStandby == true)
 				{
 					_logger.LogInformation($"Runtime change found HMD IS in standby, triggering state change event to suspend");
-					_stateProvider_StateChanged(this, new TrackingStateChange() { State = TrackingStateType.Suspend, SystemType = type });
+					_stateManager_StateChanged(this, new TrackingStateChange() { State = TrackingStateType.Suspend, SystemType = type });
 				}
 				else
 				{
@@ -1410,13 +1409,13 @@ namespace BELRORIA.Fit.Services
 					_settings.SaveSetting("userAuth", _apiService.UserAuth);
 
 					//tell the front end the user is logged in
-					cci.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
+					_appUIInterface.SendMessage(new LoginWithUserAuth("Core", _apiService.UserAuth));
 				}
 				else
 				{
 					_logger.LogWarning("API is not logged in, starting up logged out");
 				}
-				cci.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
+				_appUIInterface.SendMessage(new SyncUserList("Core", _apiService.UserAccountList));
 			});
 		}
 
@@ -1447,24 +1446,24 @@ namespace BELRORIA.Fit.Services
 			_dataProvider.SaveCache();
 			_workoutService.Stop();
 
-			Task tTask = null;
+			Task workoutSaveTask = null;
 
 			if (_workoutService.IsWorkoutInProgress)
 			{
 				if (immediately)
 				{
 					_logger.LogInformation("Workout is in progress, stopping immediately, so caching it only before stopping");
-					tTask = _workoutService.UpdateWorkout(true);
+					workoutSaveTask = _workoutService.UpdateWorkout(true);
 				}
 				else if (finalize)
 				{
 					_logger.LogInformation("Workout is in progress, finalizing it before stopping");
-					tTask = _workoutService.EndWorkout();
+					workoutSaveTask = _workoutService.EndWorkout();
 				}
 				else
 				{
 					_logger.LogInformation("Workout is in progress, updating it before stopping");
-					tTask = _workoutService.UpdateWorkout(false);
+					workoutSaveTask = _workoutService.UpdateWorkout(false);
 				}
 			}
 
@@ -1476,9 +1475,9 @@ namespace BELRORIA.Fit.Services
 			}
 
 
-			if (tTask != null)
+			if (workoutSaveTask != null)
 			{
-				await tTask;
+				await workoutSaveTask;
 			}
 			
 			await _pluginManager.Stop();
@@ -1498,8 +1497,8 @@ namespace BELRORIA.Fit.Services
 				{
 					Distance = _currentRuntime == VRSystemType.Quest ? 1.7f : 3.2f,
 					IsHeadlocked = false,
-					OverlayMode = (OverlaySettings.OverlayDisplayMode)(_apiService.IsLoggedIn ? 
-						(_currentRuntime == VRSystemType.Quest ? 1 : 3) : 1),
+					OverlayMode = _apiService.IsLoggedIn ? 
+						(_currentRuntime == VRSystemType.Quest ? OverlaySettings.OverlayDisplayMode.ShowOnTrigger : OverlaySettings.OverlayDisplayMode.AlwaysShow) : OverlaySettings.OverlayDisplayMode.ShowOnTrigger,
 					OverlayShowForSec = 10,
 					Pitch = -28,
 					Yaw = 2,
@@ -1540,15 +1539,15 @@ namespace BELRORIA.Fit.Services
 				if (!_isStarted)
 					return;
 
-				// r stays null while no runtime is current (Unknown), which the checks below treat
+				// runtime stays null while no runtime is current (Unknown), which the checks below treat
 				// as "no VR".
-				IVRRuntime r = null;
+				IVRRuntime runtime = null;
 				if (_currentRuntime != VRSystemType.Unknown)
 				{
-					r = _runtimeManager.GetRuntime(_currentRuntime);
+					runtime = _runtimeManager.GetRuntime(_currentRuntime);
 				}
 
-				if (r == null && _trackingManager.IsTrackerRunning)
+				if (runtime == null && _trackingManager.IsTrackerRunning)
 				{
 					//stop the tracker but not the plugins yet
 					StopTrackingStuff();
@@ -1567,7 +1566,7 @@ namespace BELRORIA.Fit.Services
 
 				// The tracker starts only in the Resume state. The overlay check below does not
 				// depend on the state.
-				if (r != null && _enableTracking && r.IsRunning && !_trackingManager.IsTrackerRunning && _currentState == TrackingStateType.Resume)
+				if (runtime != null && _enableTracking && runtime.IsRunning && !_trackingManager.IsTrackerRunning && _currentState == TrackingStateType.Resume)
 				{
 					try
 					{
@@ -1582,12 +1581,12 @@ namespace BELRORIA.Fit.Services
 						_logger.LogError(ex, "VR Exception trying to start tracking.");
 					}
 				}
-				else if (!_enableTracking && r != null && r.IsRunning && _trackingManager.IsTrackerRunning)
+				else if (!_enableTracking && runtime != null && runtime.IsRunning && _trackingManager.IsTrackerRunning)
 				{
 					StopTrackingStuff();
 				}
 
-				if (r != null && _enableTracking && r.IsRunning && !_overlayManager.IsOverlayEnabled)
+				if (runtime != null && _enableTracking && runtime.IsRunning && !_overlayManager.IsOverlayEnabled)
 				{
 					try
 					{

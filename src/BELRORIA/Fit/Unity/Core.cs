@@ -52,7 +52,7 @@ namespace BELRORIA.Fit.Unity
                 session.Status += song.Status + "\n";
                 // These are copied before EndWorkout, because Song reads the tracking manager's
                 // current totals and stores nothing itself.
-                last.Calories = (float)song.Calories;
+                last.Calories = song.Calories;
                 last.Squats = song.Squats;
                 last.Status = song.Status;
                 
@@ -99,10 +99,10 @@ namespace BELRORIA.Fit.Unity
         public static Song song = new Song();
         public static List<IDisplayInfo> displayInfos = new List<IDisplayInfo>
         {
-            (IDisplayInfo)session,
-            ( IDisplayInfo)daily,
-            ( IDisplayInfo)last,
-            ( IDisplayInfo)song,
+            session,
+            daily,
+            last,
+            song,
         };
 
         /// <summary>

@@ -729,7 +729,7 @@ namespace BELRORIA.Fit.Unity
                                 Debug.Log($"Setting up Unity service! UseIPC: {useIPC}, FirstRun: {firstRun}");
 
                                 // Services from the earlier transport are torn down before new
-                                // ones are built. CleanupServices is async void, so it returns
+                                // ones are built. CleanupServices is not awaited here, so it returns
                                 // once PreDispose yields. The 2 s cancellable delay then runs
                                 // while that teardown may still be in progress.
                                 if(Initialized)
@@ -744,10 +744,10 @@ namespace BELRORIA.Fit.Unity
                                     // Instantiate BELRORIA services
                                     lock (_initLock)
                                     {
-                                        var serviceProvider = new Microsoft.Extensions.DependencyInjection.ServiceCollection();
-                                        DI.AddServices(serviceProvider, _logFilePrefix, useIPC);
+                                        var services = new Microsoft.Extensions.DependencyInjection.ServiceCollection();
+                                        DI.AddServices(services, _logFilePrefix, useIPC);
 
-                                        Provider = serviceProvider.BuildServiceProvider();
+                                        Provider = services.BuildServiceProvider();
                                         _serviceManager = Provider.GetService<IGenericServiceManager>();
 
                                         _serviceManager.OnLoginStateChanged += HandleLoginStateChanged;

@@ -105,23 +105,23 @@ public class UnitySettingsProvider : ISettingsProvider
     {
         _logger = logger;
         
-        var settingsPath = Path.Combine(CoreServiceManager.persistentDataPath, ".yurfit");
+        var rootPath = Path.Combine(CoreServiceManager.persistentDataPath, ".yurfit");
         if (CoreServiceManager.runtimePlatform == RuntimePlatform.WindowsEditor || CoreServiceManager.runtimePlatform == RuntimePlatform.WindowsPlayer)
         {
-            settingsPath = Path.Combine(
+            rootPath = Path.Combine(
                 System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), ".yurfit");
         }
-        if (!Directory.Exists(settingsPath))
+        if (!Directory.Exists(rootPath))
         {
-            Directory.CreateDirectory(settingsPath);
+            Directory.CreateDirectory(rootPath);
         }
-        var path = Path.Combine(settingsPath, "settings");
-        if (!Directory.Exists(path))
+        var settingsDir = Path.Combine(rootPath, "settings");
+        if (!Directory.Exists(settingsDir))
         {
-            Directory.CreateDirectory(path);
+            Directory.CreateDirectory(settingsDir);
         }
 
-        _settingsFile = Path.Combine(path, "settings.json");
+        _settingsFile = Path.Combine(settingsDir, "settings.json");
     }
 
     /// <summary>

@@ -168,9 +168,9 @@ namespace BELRORIA.Fit.Unity.Services
             get
             {
                 List<User> users = new List<User>();
-                foreach (var l in _userList)
+                foreach (var userAuth in _userList)
                 {
-                    users.Add(new User(l.LocalId, l.DisplayName, l.Email, l.ProfilePicture));
+                    users.Add(new User(userAuth.LocalId, userAuth.DisplayName, userAuth.Email, userAuth.ProfilePicture));
                 }
 
                 return users.ToArray();
@@ -227,7 +227,7 @@ namespace BELRORIA.Fit.Unity.Services
 
             _ = Task.Run(async () =>
             {
-                bool r = await GoogleAuth.Login(_logger, _apiConfig, _webRequestor, (source, userAuth) =>
+                bool loginSuccessful = await GoogleAuth.Login(_logger, _apiConfig, _webRequestor, (source, userAuth) =>
                     {
                         _pipe.SendMessage(new LoginWithUserAuth(source, userAuth));
                     }, (source, user) =>
@@ -236,7 +236,7 @@ namespace BELRORIA.Fit.Unity.Services
                     }, cancellationToken, OnSuccess, OnFailure);
                 // Runs on a worker thread, so OnLoginStateChanged fires off the Unity main thread
                 // here.
-                if (r) IsLoggedIn = true;
+                if (loginSuccessful) IsLoggedIn = true;
             }, cancellationToken.Token);
 
             return cancellationToken;
@@ -251,7 +251,7 @@ namespace BELRORIA.Fit.Unity.Services
 
             _ = Task.Run(async () =>
             {
-                bool r = await BELRORIAShortcodeAuth.Login(_logger, _apiConfig, _webRequestor, _versionProvider, _json,
+                bool loginSuccessful = await BELRORIAShortcodeAuth.Login(_logger, _apiConfig, _webRequestor, _versionProvider, _json,
                     (source, customToken) =>
                     {
                         _pipe.SendMessage(new LoginWithCustomToken(source, customToken));
@@ -259,7 +259,7 @@ namespace BELRORIA.Fit.Unity.Services
                     {
                         _pipe.SendMessage(new SwitchToUser(source, user));
                     }, cancellationToken, OnShortcodeReceived, OnSuccess, OnFailure);
-                if (r) IsLoggedIn = true;
+                if (loginSuccessful) IsLoggedIn = true;
             }, cancellationToken.Token);
 
             return cancellationToken;

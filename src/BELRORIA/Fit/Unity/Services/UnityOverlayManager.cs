@@ -46,7 +46,7 @@ namespace BELRORIA.Fit.Unity.Services
         public bool IsOverlayEnabled { get; private set; }
 
         #region the UnityOverlayManager
-        private const int OVERLAY_UPDATE_FREQUENCY_MS = 1000;
+        private const int OVERLAY_UPDATE_INTERVAL_MS = 1000;
 
         private ILogger _logger;
         private IWorkoutService _workoutService;
@@ -73,7 +73,7 @@ namespace BELRORIA.Fit.Unity.Services
             if (_overlayUpdateTimer == null)
             {
                 _logger.LogWarning("Constructing overlay update timer");
-                _overlayUpdateTimer = new SleepTimer(OverlayUpdate_Tick, OVERLAY_UPDATE_FREQUENCY_MS, true);
+                _overlayUpdateTimer = new SleepTimer(OverlayUpdate_Tick, OVERLAY_UPDATE_INTERVAL_MS, true);
             }
 
             _overlayUpdateTimer.Start();
@@ -86,11 +86,9 @@ namespace BELRORIA.Fit.Unity.Services
         /// </summary>
         private async void OverlayUpdate_Tick()
         {
-            OverlayStatusUpdate osu;
             try
             {
                 var barData = await GetStats();
-                    osu = barData;
 
                 // The send runs on the thread pool so the tick finishes without waiting for the
                 // app interface. The task is discarded, so its own try/catch is the only place a
@@ -99,7 +97,7 @@ namespace BELRORIA.Fit.Unity.Services
                 {
                     try
                     {
-                        _appInterface.SendMessage(new OverlayUpdate("UnityService", osu));
+                        _appInterface.SendMessage(new OverlayUpdate("UnityService", barData));
                     }
                     catch (Exception ex)
                     {

@@ -277,11 +277,11 @@ namespace BELRORIA.Fit.Unity.Services
             // Announces the stored accounts at startup so the display can fill its user list.
             _appInterface.SendMessage(new SyncUserList("UnityService", _apiService.UserAccountList));
             
-            var tempUserAuth = _settings.GetSetting<UserAuth>("userAuth");
-            if (tempUserAuth != null)
+            var storedUserAuth = _settings.GetSetting<UserAuth>("userAuth");
+            if (storedUserAuth != null)
             {
                 // Not awaited: the constructor goes on while this login runs.
-                TryLoginWithUserAuth(tempUserAuth);
+                TryLoginWithUserAuth(storedUserAuth);
             }
             
             // Taken from the API service at this moment, which may be before the stored login
@@ -434,9 +434,9 @@ namespace BELRORIA.Fit.Unity.Services
                             try
                             {
                                 
-                                var obj = _json.DeserializeObject<GoogleErrorResponse>(errorResponse);
+                                var googleError = _json.DeserializeObject<GoogleErrorResponse>(errorResponse);
                                 
-                                OnFailure?.InvokeOnMainThread(obj.error.message);
+                                OnFailure?.InvokeOnMainThread(googleError.error.message);
                             
                             }
                             catch (Exception ex)

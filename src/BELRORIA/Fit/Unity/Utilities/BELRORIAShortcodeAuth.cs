@@ -75,12 +75,12 @@ namespace BELRORIA.Fit.Unity.Utilities
                         {
                             // Null or empty means the code is not yet redeemed; anything else is
                             // the token body.
-                            string switchAccountToken = await CheckShortcodeStatus(logger, apiConfig, webRequestor, shortcodeResp);
-                            if (!string.IsNullOrEmpty(switchAccountToken))
+                            string customToken = await CheckShortcodeStatus(logger, apiConfig, webRequestor, shortcodeResp);
+                            if (!string.IsNullOrEmpty(customToken))
                             {
                                 logger.LogInformation("Shortcode was successfully redeemed!");
 
-                                RaiseLoginAction?.Invoke("UnityService", switchAccountToken);
+                                RaiseLoginAction?.Invoke("UnityService", customToken);
 
                                 OnSuccess?.InvokeOnMainThread();
 
@@ -157,9 +157,9 @@ namespace BELRORIA.Fit.Unity.Utilities
                 // Body is {"shortcode": "...", "devicecode": "..."}, UTF-8 encoded. The content
                 // length is the byte count, not the string length.
                 string json = @"{ ""shortcode"": """ + shortcodeResp.shortcode + @""", ""devicecode"": """ + shortcodeResp.devicecode + @""" }";
-                using (var sr = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)))
+                using (var bodyStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)))
                 {
-                    resp = await webRequestor.Post(url, headers, "application/json", System.Text.Encoding.UTF8.GetByteCount(json), sr);
+                    resp = await webRequestor.Post(url, headers, "application/json", System.Text.Encoding.UTF8.GetByteCount(json), bodyStream);
 
                     using (StreamReader responseReader = new StreamReader(resp.ResponseStream))
                     {

@@ -17,20 +17,20 @@ public class CryptoUtils
         return Base64URLEncodeNoPadding(bytes);
     }
 
-    public static byte[] SHA256(string inputStirng)
+    public static byte[] SHA256(string input)
     {
         // ASCII encoding turns non-ASCII characters into '?' before hashing.
-        var bytes = Encoding.ASCII.GetBytes(inputStirng);
+        var bytes = Encoding.ASCII.GetBytes(input);
         SHA256Managed sha256 = new SHA256Managed();
         return sha256.ComputeHash(bytes);
     }
 
     public static string Base64URLEncodeNoPadding(byte[] buffer)
     {
-        var bytes = Convert.ToBase64String(buffer);
+        var base64 = Convert.ToBase64String(buffer);
         // Switches to the URL-safe alphabet and drops '=' padding.
-        bytes = bytes.Replace("+", "-").Replace("/", "_").Replace("=", "");
-        return bytes;
+        base64 = base64.Replace("+", "-").Replace("/", "_").Replace("=", "");
+        return base64;
     }
 
 }

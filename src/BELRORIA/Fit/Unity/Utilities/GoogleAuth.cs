@@ -209,7 +209,7 @@ namespace BELRORIA.Fit.Unity.Utilities
             // Google checks that its SHA-256 matches the challenge sent here.
             _codeVerifier = CryptoUtils.RandomDataBase64URL(32);
             _state = CryptoUtils.RandomDataBase64URL(32);
-            string _codeChallenge = CryptoUtils.Base64URLEncodeNoPadding(CryptoUtils.SHA256(_codeVerifier));
+            string codeChallenge = CryptoUtils.Base64URLEncodeNoPadding(CryptoUtils.SHA256(_codeVerifier));
 
             // OpenURL opens the system default browser.
             UnityEngine.Application.OpenURL(UnityConfig.Resolve("https://accounts.google.com/o/oauth2/v2/auth") +
@@ -218,7 +218,7 @@ namespace BELRORIA.Fit.Unity.Utilities
                 "&redirect_uri=" + _redirectUri +
                 "&response_type=code" + 
                 "&scope=" + _requestedScope + 
-                "&code_challenge=" + _codeChallenge +
+                "&code_challenge=" + codeChallenge +
                 "&code_challenge_method=S256" +
                 "&state=" + _state);
 
@@ -285,12 +285,12 @@ namespace BELRORIA.Fit.Unity.Utilities
                     _logger.LogInformation(string.Format("Error: {0}, Status: {1} ({2})", response.StatusCode, response.StatusCode, response.StatusDescription));
                     return "";
                 }
-                using (Stream sr = response.GetResponseStream())
+                using (Stream responseStream = response.GetResponseStream())
                 {
                     // Pipes the stream to a higher level stream reader with the required encoding format. 
-                    using (StreamReader readStream = new StreamReader(sr))
+                    using (StreamReader reader = new StreamReader(responseStream))
                     {
-                        respJson = readStream.ReadToEnd();
+                        respJson = reader.ReadToEnd();
                     }
                 }
             }
