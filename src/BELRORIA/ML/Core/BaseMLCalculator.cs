@@ -72,7 +72,7 @@ namespace BELRORIA.ML.Core
         private SampleAverager _leftFrameAverager = new SampleAverager(71);
         private SampleAverager _rightFrameAverager = new SampleAverager(71);
         private float _squatThresholdCM = 30f;
-        private IRollingAverager _heightAverager = new RollingAverager(280);
+        private IRollingAverager _heightAverager = new RollingAverager(HEIGHT_AVERAGE_SAMPLES);
         private float _maxHeartRate = 200.0f;
         private RollingAverager _sampleDelayAverager = new RollingAverager(1500, 67.0f);
 
@@ -509,19 +509,19 @@ namespace BELRORIA.ML.Core
                     // becomes 91.
                     if (Config.AdjustFrameWindows)
                     {
-                        var newsamples = (int)Math.Ceiling(1000 / _sampleDelayAverager.Average);
-                        var diff2 = _hmdFrameAverager.SampleCount - newsamples;
-                        if (diff2 <= -4 || diff2 >= 2)
+                        var targetSampleCount = (int)Math.Ceiling(1000 / _sampleDelayAverager.Average);
+                        var sampleCountDelta = _hmdFrameAverager.SampleCount - targetSampleCount;
+                        if (sampleCountDelta <= -4 || sampleCountDelta >= 2)
                         {
-                            if (newsamples < 5)
+                            if (targetSampleCount < 5)
                             {
-                                newsamples = 5;
+                                targetSampleCount = 5;
                             }
 
-                            LogInfo("Adjusting frame averager count from " + _hmdFrameAverager.SampleCount + " to " + newsamples);
-                            _hmdFrameAverager.SetSampleCount(newsamples);
-                            _leftFrameAverager.SetSampleCount(newsamples);
-                            _rightFrameAverager.SetSampleCount(newsamples);
+                            LogInfo("Adjusting frame averager count from " + _hmdFrameAverager.SampleCount + " to " + targetSampleCount);
+                            _hmdFrameAverager.SetSampleCount(targetSampleCount);
+                            _leftFrameAverager.SetSampleCount(targetSampleCount);
+                            _rightFrameAverager.SetSampleCount(targetSampleCount);
                         }
                     }
 
@@ -676,11 +676,10 @@ namespace BELRORIA.ML.Core
                     return results;
                 }
 
-                var floatsPred = new float[1];
                 if (_predictor == null)
                     throw new Exception("Predictor is null!");
 
-                floatsPred = _predictor.Predict(floatsFromSample);
+                var floatsPred = _predictor.Predict(floatsFromSample);
 
                 // The model output is a fraction of the maximum heart rate: 0.6 against a 193.2
                 // bpm maximum gives 115.9 bpm.
@@ -691,15 +690,15 @@ namespace BELRORIA.ML.Core
                 {
                     // A monitor reading replaces the estimate only if it is under 13 s old and
                     // above 30 bpm.
-                    if ((((TimeSpan)(DateTime.Now - hrm.Timestamp)).TotalMilliseconds < 13000) && hrm.HeartRate > 30.0f)
+                    if (((DateTime.Now - hrm.Timestamp).TotalMilliseconds < 13000) && hrm.HeartRate > 30.0f)
                     {
                         usedHr = hrm.HeartRate;
                     }
                 }
 
-                var _hasHRChanged = _calcSourceHR != usedHr;
+                var hasHRChanged = _calcSourceHR != usedHr;
                 _calcSourceHR = usedHr;
-                if (_hasHRChanged)
+                if (hasHRChanged)
                     CalcHRChanged?.Invoke(this, _calcSourceHR);
 
                 // Capped so that a long gap is not credited at the current rate: a 5 s gap counts
@@ -714,16 +713,16 @@ namespace BELRORIA.ML.Core
                 float calsForRest = MLCommon.HRToCals(_weightKG, _age, _sex, _rhr, durationSecs);
 
                 // CalMin
-                float calsMinExercise = MLCommon.HRToCals(_weightKG, _age, _sex, _rhr, 60);
-                float calsMinRest = MLCommon.HRToCals(_weightKG, _age, _sex, usedHr, 60);
+                float calsMinRest = MLCommon.HRToCals(_weightKG, _age, _sex, _rhr, 60);
+                float calsMinExercise = MLCommon.HRToCals(_weightKG, _age, _sex, usedHr, 60);
 
 
                 // The burn rate is calories per minute at the used heart rate minus calories per
                 // minute at the resting rate. It is floored at 0 when the used rate gives fewer.
-                if (calsMinRest - calsMinExercise < 0)
+                if (calsMinExercise - calsMinRest < 0)
                     _burnRate = 0;
                 else
-                    _burnRate = calsMinRest - calsMinExercise;
+                    _burnRate = calsMinExercise - calsMinRest;
 
                 // Below 60% of the maximum heart rate, with every device under DistanceThreshold,
                 // calories and burn rate are scaled by the mean distance moved: 0.3, 0.6 and 0.3

@@ -104,8 +104,7 @@ namespace BELRORIA.ML.Core.XGBoost.Util
 
         public virtual float ReadFloat()
         {
-            float res = Reader.ReadSingle();
-            return res;
+            return Reader.ReadSingle();
         }
 
         public virtual float[] ReadFloatArray(int numValues)
