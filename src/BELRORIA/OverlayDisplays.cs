@@ -76,7 +76,7 @@ namespace BELRORIA
                 {
                     keyVal.Value.Destroy();
                 }
-                Displays = DisplayGroup.CreateDisplays(canvas, this.transform).ToOneDimenionDictionary();
+                Displays = DisplayGroup.CreateDisplays(canvas, this.transform).ToOneDimensionDictionary();
                 LoadPositionsAndRotations();
             }
         }
@@ -119,7 +119,7 @@ namespace BELRORIA
             Logger.log.Debug("Converting to one dimesnion dictionary");
             // Keys are "Group_Type", for example "Session_Calories". LoadPositionsAndRotations
             // walks this dictionary, so it must run after this line.
-            Displays = displayGroups.ToOneDimenionDictionary();
+            Displays = displayGroups.ToOneDimensionDictionary();
             LoadPositionsAndRotations();
             this._setupComplete = true;
         }
@@ -134,7 +134,7 @@ namespace BELRORIA
             {
                 // Takes the last HUD named "FlyingGameHUD" among all loaded objects, inactive ones
                 // included. With none found, 360 levels leave the overlay where it is.
-                var canvas = Resources.FindObjectsOfTypeAll<CoreGameHUDController>().LastOrDefault(f => f.gameObject.name == "FlyingGameHUD");
+                var flyingHud = Resources.FindObjectsOfTypeAll<CoreGameHUDController>().LastOrDefault(f => f.gameObject.name == "FlyingGameHUD");
 
                 foreach (var keyVal in Displays)
                 {
@@ -160,8 +160,8 @@ namespace BELRORIA
                     {
                         keyVal.Value.Parent.SetActive(visibilityOpt == BelroriaMainMenuViewController.eVisibility.Always || visibilityOpt == BelroriaMainMenuViewController.eVisibility.InGame);
 
-                        if (Plugin.is360Level && canvas)
-                            keyVal.Value.Parent.transform.parent.transform.SetParent(canvas.transform, true);
+                        if (Plugin.is360Level && flyingHud)
+                            keyVal.Value.Parent.transform.parent.transform.SetParent(flyingHud.transform, true);
                     }
                     else
                     {

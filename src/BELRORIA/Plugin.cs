@@ -181,7 +181,6 @@ namespace BELRORIA
 
             // Set before the disabled check so a waiting error message can still appear.
             _hasHitMenu = true;
-            int lastDisplayedAnnouncement = PluginConfig.Instance.AnnouncementVersion;
 
             if (servicesDisabled)
             {

@@ -143,10 +143,8 @@ namespace BELRORIA.Configuration
         /// </summary>
         public void ResetCacheForDefaultValues()
         {
-            float x = 0;
-            float y = 0;
-            x = CurrentActivityOverlay.InGamePosition.X;
-            y = CurrentActivityOverlay.InGamePosition.Y;
+            float x = CurrentActivityOverlay.InGamePosition.X;
+            float y = CurrentActivityOverlay.InGamePosition.Y;
             if (CurrentActivityOverlay.InGamePosition.Z == 11.6f && y == 5.4f && x == 0)
                 CurrentActivityOverlay.InGamePosition = new Fit.Core.Models.Vector3() { X = x, Y = y, Z = 8.6f };
 

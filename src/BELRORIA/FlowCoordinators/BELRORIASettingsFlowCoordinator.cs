@@ -29,9 +29,9 @@ namespace BELRORIA.FlowCoordinators
         }
 
 
-        internal void SetMainViewController(ViewController viewControler)
+        internal void SetMainViewController(ViewController viewController)
         {
-            ProvideInitialViewControllers(viewControler, null, null, null, null);
+            ProvideInitialViewControllers(viewController, null, null, null, null);
         }
 
     }

@@ -16,9 +16,9 @@ namespace BELRORIA.FlowCoordinators
             }
         }
 
-        internal void SetMainViewController(ViewController viewControler)
+        internal void SetMainViewController(ViewController viewController)
         {
-            ProvideInitialViewControllers(viewControler, null, null, null, null);
+            ProvideInitialViewControllers(viewController, null, null, null, null);
         }
     }
 }

@@ -10,18 +10,18 @@ namespace BELRORIA.UI
 {
     public static class Extensions
     {
-        public static DisplayItem GetDisplayItem(this Dictionary<string, DisplayItem> _dlist, DisplayItem.DisplayGroups dgroup, DisplayItem.DisplayTypes dtypes)
+        public static DisplayItem GetDisplayItem(this Dictionary<string, DisplayItem> displays, DisplayItem.DisplayGroups dgroup, DisplayItem.DisplayTypes dtype)
         {
             // Returns null when no such panel exists, because TryGetValue leaves item at its
             // default.
-            _dlist.TryGetValue(DisplayItem.GetKeyFromEnum(dgroup, dtypes), out var item);
+            displays.TryGetValue(DisplayItem.GetKeyFromEnum(dgroup, dtype), out var item);
             return item;
         }
 
-        public static Dictionary<string, DisplayItem> ToOneDimenionDictionary(this List<DisplayGroup> _dispGroups)
+        public static Dictionary<string, DisplayItem> ToOneDimensionDictionary(this List<DisplayGroup> displayGroups)
         {
             Dictionary<string, DisplayItem> newDictionary = new Dictionary<string, DisplayItem>();
-            foreach (var group in _dispGroups)
+            foreach (var group in displayGroups)
             {
                 foreach (var keyVal in group)
                 {
@@ -34,9 +34,9 @@ namespace BELRORIA.UI
 
         }
 
-        public static DisplayItem GetDisplayItem(this List<DisplayGroup> _dispGroups, DisplayItem.DisplayGroups displayGroup, DisplayItem.DisplayTypes displayTypes)
+        public static DisplayItem GetDisplayItem(this List<DisplayGroup> displayGroups, DisplayItem.DisplayGroups displayGroup, DisplayItem.DisplayTypes displayTypes)
         {
-            foreach (var group in _dispGroups)
+            foreach (var group in displayGroups)
             {
                 // Equals compares the boxed enum values. Inner keys are bare type names such as
                 // "Calories".
@@ -119,10 +119,9 @@ namespace BELRORIA.UI
             };
 
             List<DisplayGroup> returnDisplayGroups = new List<DisplayGroup>();
-            var displayTypes = (DisplayItem.DisplayTypes[])typeof(DisplayItem.DisplayGroups).GetEnumValues();
-            foreach (DisplayItem.DisplayTypes group in displayTypes)
+            foreach (var group in (DisplayItem.DisplayGroups[])Enum.GetValues(typeof(DisplayItem.DisplayGroups)))
             {
-                returnDisplayGroups.Add(new DisplayGroup((DisplayItem.DisplayGroups)group));
+                returnDisplayGroups.Add(new DisplayGroup(group));
             }
 
             foreach (var displayGroup in returnDisplayGroups)
@@ -237,20 +236,20 @@ namespace BELRORIA.UI
         /// </summary>
         public void SaveConfiguration()
         {
-            var dictonaryKey = GetKeyFromEnumCamel();
+            var configKey = GetKeyFromEnumCamel();
 
             Configuration.PluginConfig config = Plugin.config;
             // Label size first, then value size, matching the order LoadPositionsAndRotations
             // reads.
-            config.displayFontSizes[dictonaryKey] = new float[] { this.TMP_Label.fontSize, this.TMP_Value.fontSize };
+            config.displayFontSizes[configKey] = new float[] { this.TMP_Label.fontSize, this.TMP_Value.fontSize };
 
             Vector3 p = this.Parent.transform.position;
-            config.displayPositions[dictonaryKey] = new float[] { p.x, p.y, p.z };
+            config.displayPositions[configKey] = new float[] { p.x, p.y, p.z };
 
 
 
             Quaternion r = this.Parent.transform.rotation;
-            config.displayRotations[dictonaryKey] = new float[] { r.x, r.y, r.z, r.w };
+            config.displayRotations[configKey] = new float[] { r.x, r.y, r.z, r.w };
 
             Plugin.Save();
             Db.Info("Finished saving DisplayItem");
@@ -280,8 +279,7 @@ namespace BELRORIA.UI
         {
             get
             {
-                var gameObj = this._label.gameObject;
-                return gameObj;
+                return this._label.gameObject;
             }
         }
 
@@ -289,8 +287,7 @@ namespace BELRORIA.UI
         {
             get
             {
-                var gameObject = this._value.gameObject;
-                return gameObject;
+                return this._value.gameObject;
             }
         }
 
@@ -402,8 +399,7 @@ namespace BELRORIA.UI
         public static string GetKeyFromEnum(DisplayGroups dgroup, DisplayTypes dtype)
         {
             // For example, Song and Calories give "Song_Calories".
-            var newkey = dgroup.ToString() + "_" + dtype.ToString();
-            return newkey;
+            return dgroup.ToString() + "_" + dtype.ToString();
         }
     }
 }

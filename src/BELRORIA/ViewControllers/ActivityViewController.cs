@@ -387,14 +387,14 @@ namespace BELRORIA.ViewControllers
 
                        _floatingScreen.gameObject.SetActive(true);
 
-                       var core = Resources.FindObjectsOfTypeAll<CoreGameHUDController>().FirstOrDefault(h => h.isActiveAndEnabled);
+                       var gameHud = Resources.FindObjectsOfTypeAll<CoreGameHUDController>().FirstOrDefault(h => h.isActiveAndEnabled);
 
                        _positionTracker.SetScreen(_floatingScreen);
                        // The pose is set in world space first, then the tracker is parented with
                        // worldPositionStays true. It keeps that pose but moves with the HUD
                        // afterwards.
                        _positionTracker.transform.SetPositionAndRotation(_overlayConfig.InGamePosition.AsUnityVector3(), _overlayConfig.InGameRotation.AsUnityQuaternion());
-                       _positionTracker.transform.SetParent(core.transform, true);
+                       _positionTracker.transform.SetParent(gameHud.transform, true);
                    }
                 }
                 else

@@ -43,7 +43,7 @@ namespace BELRORIA.ViewControllers {
 		/// The order of this list is the order of choices in the visibility settings.
 		/// </summary>
 		[UIValue("visibility-options")]
-		private List<object> UserList = new List<object> {
+		private List<object> _visibilityOptions = new List<object> {
 			OverlayVisibilityStates.Always,
 			OverlayVisibilityStates.InMenu,
 			OverlayVisibilityStates.InGame,
@@ -707,14 +707,14 @@ namespace BELRORIA.ViewControllers {
 				yield break;
 			}
 
-			var currentUserId = -1;
+			var currentUserIndex = -1;
 
-			var datas = new List<CustomListTableData.CustomCellInfo>();
+			var cells = new List<CustomListTableData.CustomCellInfo>();
 			for (var i = 0; i < _availableUserList.Length; i++) {
 				var user = _availableUserList[i];
 				// If several entries share the current LocalId, the last one wins.
 				if (user.LocalId == CoreServiceManager.CurrentUser.LocalId) {
-					currentUserId = i;
+					currentUserIndex = i;
 				}
 
 				// Users without a profile image keep the default texture. A loaded image replaces
@@ -726,12 +726,12 @@ namespace BELRORIA.ViewControllers {
 					yield return Utilities.LoadTextureFromUriCached(user.ProfileImage, tex => { texture = tex; });
 				}
 
-				datas.Add(new CustomListTableData.CustomCellInfo(user.DisplayName,
-					currentUserId == i ? "Logged In" : "Not Logged In",
+				cells.Add(new CustomListTableData.CustomCellInfo(user.DisplayName,
+					currentUserIndex == i ? "Logged In" : "Not Logged In",
 					BeatSaberMarkupLanguage.Utilities.LoadSpriteFromTexture(texture, 100f)));
 			}
 
-			_userList.data = datas;
+			_userList.data = cells;
 			_userList.tableView.ReloadData();
 
 			// These private fields are read by name through reflection. Renaming them in
@@ -746,11 +746,11 @@ namespace BELRORIA.ViewControllers {
 			}
 
 			// Select the current user so the switch button acts on it and shows logout at once.
-			if (currentUserId != -1) {
-				_userList.tableView.ScrollToCellWithIdx(currentUserId, TableView.ScrollPositionType.Center, true);
+			if (currentUserIndex != -1) {
+				_userList.tableView.ScrollToCellWithIdx(currentUserIndex, TableView.ScrollPositionType.Center, true);
 
-				_userList.tableView.SelectCellWithIdx(currentUserId);
-				_selectedUserCellIndex = currentUserId;
+				_userList.tableView.SelectCellWithIdx(currentUserIndex);
+				_selectedUserCellIndex = currentUserIndex;
 			}
 		}
 
@@ -830,11 +830,11 @@ namespace BELRORIA.ViewControllers {
 					.instance);
 			}
 
-			var app = Resources.FindObjectsOfTypeAll<FlowCoordinator>().Where(f => f.isActivated).FirstOrDefault();
-			if (app) {
+			var activeFlowCoordinator = Resources.FindObjectsOfTypeAll<FlowCoordinator>().Where(f => f.isActivated).FirstOrDefault();
+			if (activeFlowCoordinator) {
 				// Kept so Dismiss can return to the coordinator this screen was opened from.
-				_parentFlowCoordinator = app;
-				BeatSaberUI.PresentFlowCoordinator(app, _flowCoordinator, null);
+				_parentFlowCoordinator = activeFlowCoordinator;
+				BeatSaberUI.PresentFlowCoordinator(activeFlowCoordinator, _flowCoordinator, null);
 			}
 		}
 

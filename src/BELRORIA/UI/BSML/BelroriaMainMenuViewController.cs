@@ -201,21 +201,21 @@ namespace BELRORIA.UI.BSML
             if (SelectedDisplayType < 0 || SelectedDisplayGroup < 0) return;
 
             Db.Info($"Toggle Visiblity for {SelectedDisplayGroup} {SelectedDisplayType} to {_visibilityType.ToString()}");
-            var DisplayItem = OverlayDisplays.Displays.GetDisplayItem(SelectedDisplayGroup, SelectedDisplayType);
+            var displayItem = OverlayDisplays.Displays.GetDisplayItem(SelectedDisplayGroup, SelectedDisplayType);
 
-            var key = DisplayItem.GetKeyFromEnumCamel();
+            var key = displayItem.GetKeyFromEnumCamel();
 
             // Stored under the panel's camel-case key, which is the same key UpdateVisibleButton
             // reads back.
             Plugin.config.displayTypes[key] = _visibilityType;
             // At the main menu the panel shows only for Always or InMenu. In game it shows only
             // for Always or InGame. Hidden never shows.
-            DisplayItem.Parent.SetActive((Plugin.atMainMenu && (_visibilityType == eVisibility.Always ||
+            displayItem.Parent.SetActive((Plugin.atMainMenu && (_visibilityType == eVisibility.Always ||
                                                                 _visibilityType == eVisibility.InMenu)) ||
                                          (!Plugin.atMainMenu && (_visibilityType == eVisibility.Always ||
                                                                  _visibilityType == eVisibility.InGame)));
 
-            DisplayItem.SaveConfiguration();
+            displayItem.SaveConfiguration();
             // Rereads the value just written to the config and rebuilds the button label from it.
             UpdateVisibleButton();
         }
@@ -608,17 +608,17 @@ namespace BELRORIA.UI.BSML
         /// Shared by the four rotate buttons. It does nothing with no selection and saves after
         /// every press.
         /// </summary>
-        private void Rotate(Vector3 Rotate)
+        private void Rotate(Vector3 eulerDelta)
         {
             if (SelectedDisplayType < 0 || SelectedDisplayGroup < 0) return;
 
             Db.Info($"Rotating {SelectedDisplayGroup} {SelectedDisplayType}");
 
-            DisplayItem DisplayItem = OverlayDisplays.Displays.GetDisplayItem(SelectedDisplayGroup, SelectedDisplayType);
+            DisplayItem displayItem = OverlayDisplays.Displays.GetDisplayItem(SelectedDisplayGroup, SelectedDisplayType);
 
-            DisplayItem.Rotate(Rotate);
+            displayItem.Rotate(eulerDelta);
 
-            DisplayItem.SaveConfiguration();
+            displayItem.SaveConfiguration();
         }
 
         /// <summary>
@@ -631,12 +631,12 @@ namespace BELRORIA.UI.BSML
 
             Db.Info($"Positioning {SelectedDisplayGroup} {SelectedDisplayType}");
 
-            DisplayItem DisplayItem =
+            DisplayItem displayItem =
                 OverlayDisplays.Displays.GetDisplayItem(SelectedDisplayGroup, SelectedDisplayType);
 
-            DisplayItem.Translate(Translate);
+            displayItem.Translate(Translate);
 
-            DisplayItem.SaveConfiguration();
+            displayItem.SaveConfiguration();
         }
 
         [UIAction("mvup")]
@@ -765,62 +765,62 @@ namespace BELRORIA.UI.BSML
 
             // Sets horizontal padding inside each button's layout: 4 for the increment buttons, 5
             // for the reset buttons and 6 for the rest.
-            var bslControl = _incrementUp.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(4, 4, 0, 0);
+            var layoutGroup = _incrementUp.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(4, 4, 0, 0);
 
-            bslControl = _incrementDown.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(4, 4, 0, 0);
+            layoutGroup = _incrementDown.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(4, 4, 0, 0);
 
-            bslControl = _positionUp.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _positionUp.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _positionLeft.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _positionLeft.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _positionRight.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _positionRight.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _positionDown.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _positionDown.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _positionForward.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _positionForward.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _positionBackward.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _positionBackward.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _rotationUp.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _rotationUp.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _rotationLeft.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _rotationLeft.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _rotationRight.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _rotationRight.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _rotationDown.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _rotationDown.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _resetPosition.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(5, 5, 0, 0);
+            layoutGroup = _resetPosition.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(5, 5, 0, 0);
 
-            bslControl = _resetRotation.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(5, 5, 0, 0);
+            layoutGroup = _resetRotation.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(5, 5, 0, 0);
 
-            bslControl = _visibilityButton.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _visibilityButton.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _uiSettings.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _uiSettings.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _register.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _register.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _discord.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _discord.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
-            bslControl = _steam.GetComponentInChildren<HorizontalLayoutGroup>();
-            bslControl.padding = new RectOffset(6, 6, 0, 0);
+            layoutGroup = _steam.GetComponentInChildren<HorizontalLayoutGroup>();
+            layoutGroup.padding = new RectOffset(6, 6, 0, 0);
 
             //Select top cell
             this._selection = 0;

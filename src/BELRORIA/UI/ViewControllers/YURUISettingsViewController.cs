@@ -40,7 +40,7 @@ namespace BELRORIA.UI.ViewControllers
         /// Arms the two-click reset. The first click only sets it, and closing the screen through
         /// the back handler clears it again.
         /// </summary>
-        private bool rusure = false;
+        private bool _resetConfirmPending = false;
 
         public event Action DidFinishEvent;
 
@@ -68,10 +68,10 @@ namespace BELRORIA.UI.ViewControllers
         {
             // The first click only changes the label to ask for confirmation. The reset happens on
             // the second click.
-            if (!rusure)
+            if (!_resetConfirmPending)
             {
                 BTN_Reset.SetButtonText("Are you sure?");
-                rusure = true;
+                _resetConfirmPending = true;
             }
             else
             {
@@ -80,7 +80,7 @@ namespace BELRORIA.UI.ViewControllers
                 Plugin.config.ResetDisplays();
                 Plugin.Save();
                 OverlayDisplays.Instance.LoadPositionsAndRotations();
-                rusure = false;
+                _resetConfirmPending = false;
                 BTN_Reset.SetButtonText("RESET ALL");
             }
         }
@@ -229,7 +229,7 @@ namespace BELRORIA.UI.ViewControllers
         /// Each rotation step is saved immediately, so the value is kept even if the screen is
         /// closed without confirming.
         /// </summary>
-        private void Rotate(Vector3 Rotate)
+        private void Rotate(Vector3 eulerDelta)
         {
             if ((int)SelectedDisplayType < 0 || (int)SelectedDisplayGroup < 0)
             {
@@ -237,7 +237,7 @@ namespace BELRORIA.UI.ViewControllers
             }
             Db.Info($"Rotating {SelectedDisplayGroup} {SelectedDisplayType}");
             var disp = OverlayDisplays.Displays.GetDisplayItem(SelectedDisplayGroup, SelectedDisplayType);
-            disp.Rotate(Rotate);
+            disp.Rotate(eulerDelta);
             disp.SaveConfiguration();
         }
 
@@ -271,7 +271,7 @@ namespace BELRORIA.UI.ViewControllers
                     ReflectionUtil.InvokeMethod(Resources.FindObjectsOfTypeAll<VRUI.FlowCoordinator>().First(x => x.GetType().Name == "ModSettingsFlowCoordinator"),
                         "DismissViewController",
                         new object[] { this, null, false });
-                    rusure = false;
+                    _resetConfirmPending = false;
                     BTN_Reset.SetButtonText("Reset All");
                 };
 
@@ -288,10 +288,10 @@ namespace BELRORIA.UI.ViewControllers
 
     public static class CellExtension
     {
-        public static List<CustomListTableData.CustomCellInfo> ToCustomCellInfo(this List<DisplayItemInfo> _displayItems)
+        public static List<CustomListTableData.CustomCellInfo> ToCustomCellInfo(this List<DisplayItemInfo> displayItems)
         {
             // An upcast copy that keeps the list order.
-            return _displayItems.ToList<CustomListTableData.CustomCellInfo>();
+            return displayItems.ToList<CustomListTableData.CustomCellInfo>();
         }
     }
     /// <summary>
