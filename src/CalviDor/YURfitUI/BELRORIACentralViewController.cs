@@ -100,14 +100,14 @@ namespace CalviDor.YURfitUI
 
                 ///////////////////////////////Calories And Time player BELRORIA/////////////////////
                 //Time played BELRORIA
-                var timePlayedInHours = TimeSpan.FromSeconds(Plugin.userData.userCalories.Time_played);
+                var timePlayed = TimeSpan.FromSeconds(Plugin.userData.userCalories.Time_played);
 
                 // TotalHours is cast to int rather than read from Hours, so play time past a day
                 // keeps counting up; 93784 seconds gives 26 hrs | 3 min | 4 sec instead of
                 // wrapping to 2 hrs.
-                string time_Hours = ((int)timePlayedInHours.TotalHours).ToString();
-                string time_Minutes = timePlayedInHours.Minutes.ToString();
-                string time_Seconds = timePlayedInHours.Seconds.ToString();
+                string time_Hours = ((int)timePlayed.TotalHours).ToString();
+                string time_Minutes = timePlayed.Minutes.ToString();
+                string time_Seconds = timePlayed.Seconds.ToString();
 
                 TimePlayedALL = BeatSaberUI.CreateText(this.rectTransform, "Time Played - " + time_Hours + " hrs | " + time_Minutes + " min | " + time_Seconds + " sec ", Vector2.zero);
                 TimePlayedALL.fontSize = 6;
@@ -147,10 +147,10 @@ namespace CalviDor.YURfitUI
                 (userGeneral_Calories_Today.transform as RectTransform).AddHintText("BELRORIA calories for Beat Saber Today");
 
                 //Weekly
-                decimal calories = (decimal)(Plugin.userData.userGameData.Weekly_Calories) / new decimal(3000) * new decimal(100);
+                decimal weeklyGoalPercent = (decimal)(Plugin.userData.userGameData.Weekly_Calories) / new decimal(3000) * new decimal(100);
 
                 userGeneral_Calories_Weekly = BeatSaberUI.CreateText(this.rectTransform, "Weekly Calories              | " + Plugin.userData.userGameData.Weekly_Calories.ToString() +
-                                                                                      "  |  " + calories.ToString("n1") + "% Completed"
+                                                                                      "  |  " + weeklyGoalPercent.ToString("n1") + "% Completed"
                                                                                       , Vector2.zero);
                 userGeneral_Calories_Weekly.fontSize = 6;
                 userGeneral_Calories_Weekly.alignment = TextAlignmentOptions.Left;

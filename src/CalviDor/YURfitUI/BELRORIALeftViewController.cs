@@ -54,7 +54,7 @@ namespace CalviDor.YURfitUI
             rect = _this.rectTransform;
 
 
-            container = new SubMenu((Transform) _this.rectTransform);
+            container = new SubMenu(_this.rectTransform);
 
 
             // Anchors are fractions of the parent. x and y are the lower-left corner and w and h
@@ -142,9 +142,9 @@ namespace CalviDor.YURfitUI
             // and customary under 50 becomes 132. This happens after the button text above was
             // built, so the button shows the old value until the next update.
             if (Plugin.userData.userBiometrics.metric.Weight < 15.0f)
-                Plugin.userData.userBiometrics.metric.Weight = (int) 60;
+                Plugin.userData.userBiometrics.metric.Weight = 60;
             if (Plugin.userData.userBiometrics.customary.Weight < 50.0f)
-                Plugin.userData.userBiometrics.customary.Weight = (int) 132;
+                Plugin.userData.userBiometrics.customary.Weight = 132;
             setUserWeight.onClick.AddListener(() =>
             {
                 if (units)
@@ -205,7 +205,7 @@ namespace CalviDor.YURfitUI
             if (Plugin.userData.userBiometrics.metric.Height < 0.00)
                 Plugin.userData.userBiometrics.metric.Height = (float) 0.6;
             if (Plugin.userData.userBiometrics.customary.Height < 30)
-                Plugin.userData.userBiometrics.customary.Height = (float) 55;
+                Plugin.userData.userBiometrics.customary.Height = 55;
             setUserHeight.onClick.AddListener(() =>
             {
                 if (units)
@@ -486,8 +486,7 @@ namespace CalviDor.YURfitUI
             // TotalHours is cast to int before the division, so this is integer division and
             // rounds down to whole years. 8766 is the number of hours in an average year (365.25 ×
             // 24). For example, 175,320 hours is exactly 20 years, and 175,319 hours gives 19.
-            var asint = (int) age.TotalHours / 8766;
-            Plugin.userData.userBiometrics.Age = asint;
+            Plugin.userData.userBiometrics.Age = (int) age.TotalHours / 8766;
         }
 
         public static void RefreshSettings()
@@ -530,8 +529,7 @@ namespace CalviDor.YURfitUI
                 {
                     // In metric mode, height is stored in metres while the user types centimetres.
                     // For example, 175 becomes 1.75.
-                    var i = (float) value * 0.01f;
-                    Plugin.userData.userBiometrics.metric.Height = i;
+                    Plugin.userData.userBiometrics.metric.Height = value * 0.01f;
                 }
                 else
                     Plugin.userData.userBiometrics.customary.Height = value;

@@ -89,7 +89,7 @@ namespace CalviDor.YURfitUI
             SceneManager.sceneLoaded -= SceneManager_sceneLoaded;
         }
 
-        private void SceneManager_sceneLoaded(Scene arg0, LoadSceneMode arg1)
+        private void SceneManager_sceneLoaded(Scene scene, LoadSceneMode mode)
         {
             if (!enabled)
             {
@@ -98,7 +98,7 @@ namespace CalviDor.YURfitUI
 
             // Entering the tutorial sets the flag once; any later tutorial load returns early
             // while it is still set.
-            if (arg0.name == "TutorialEnvironment")
+            if (scene.name == "TutorialEnvironment")
             {
                 if (Plugin.safetyEnabled)
                 {
@@ -111,7 +111,7 @@ namespace CalviDor.YURfitUI
                 // The flag is cleared before the MenuCore test, so the second half of that
                 // condition is always true here.
                 Plugin.safetyEnabled = false;
-                if (arg0.name == "MenuCore" && !Plugin.safetyEnabled)
+                if (scene.name == "MenuCore" && !Plugin.safetyEnabled)
                 {
 
                     Plugin.Log("Adding Menu Button");

@@ -57,9 +57,9 @@ namespace CalviDor.YURfitUI
                 // button with that name is loaded.
                 BELRORIA_Profile = UnityEngine.Object.Instantiate(Resources.FindObjectsOfTypeAll<Button>().First(x => x.name == "PlayButton"), base.rectTransform, false);
                 BELRORIA_Profile.SetButtonBackground(Sprite.Create(Texture2D.blackTexture, new Rect(), Vector2.zero ));
-                // leftPOsx 0.325 plus width 0.35 gives x 0.325–0.675, centred on 0.5. The rows sit
+                // fieldColumnX 0.325 plus width 0.35 gives x 0.325–0.675, centred on 0.5. The rows sit
                 // at y 0.75, 0.55, 0.35 and 0.05, each 0.15 high.
-                assign.Invoke(BELRORIA_Profile.transform as RectTransform, leftPOsx, 0.75f, 0.35f, 0.15f, 0);
+                assign.Invoke(BELRORIA_Profile.transform as RectTransform, fieldColumnX, 0.75f, 0.35f, 0.15f, 0);
                 BELRORIA_Profile.SetButtonText("View BELRORIA Profile");
                 BeatSaberUI.AddHintText(BELRORIA_Profile.transform as RectTransform, "View/ Edit BELRORIA profile");
                 BELRORIA_Profile.onClick.AddListener(delegate ()
@@ -70,7 +70,7 @@ namespace CalviDor.YURfitUI
 
                 Login = UnityEngine.Object.Instantiate(Resources.FindObjectsOfTypeAll<Button>().First(x => x.name == "PlayButton"), base.rectTransform, false);
                 Login.SetButtonBackground(Sprite.Create(Texture2D.blackTexture, new Rect(), Vector2.zero));
-                assign.Invoke(Login.transform as RectTransform, leftPOsx, 0.55f, 0.35f, 0.15f, 0);
+                assign.Invoke(Login.transform as RectTransform, fieldColumnX, 0.55f, 0.35f, 0.15f, 0);
                 Login.SetButtonText("Login to BELRORIA Account");
                 BeatSaberUI.AddHintText(Login.transform as RectTransform, "Enter BELRORIA email and password to login to BELRORIA");
                 Login.onClick.AddListener(delegate ()
@@ -81,7 +81,7 @@ namespace CalviDor.YURfitUI
 
                 Create_New_Account = UnityEngine.Object.Instantiate(Resources.FindObjectsOfTypeAll<Button>().First(x => x.name == "PlayButton"), base.rectTransform, false);
                 Create_New_Account.SetButtonBackground(Sprite.Create(Texture2D.blackTexture, new Rect(), Vector2.zero));
-                assign.Invoke(Create_New_Account.transform as RectTransform, leftPOsx, 0.35f, 0.35f, 0.15f, 0);
+                assign.Invoke(Create_New_Account.transform as RectTransform, fieldColumnX, 0.35f, 0.35f, 0.15f, 0);
                 Create_New_Account.SetButtonText("Create BELRORIA New Account");
                 BeatSaberUI.AddHintText(Create_New_Account.transform as RectTransform, "Create a new BELRORIA account");
                 Create_New_Account.onClick.AddListener(delegate ()
@@ -92,7 +92,7 @@ namespace CalviDor.YURfitUI
 
                 Sign_Out = UnityEngine.Object.Instantiate(Resources.FindObjectsOfTypeAll<Button>().First(x => x.name == "PlayButton"), base.rectTransform, false);
                 Sign_Out.SetButtonBackground(Sprite.Create(Texture2D.blackTexture, new Rect(), Vector2.zero));
-                assign.Invoke(Sign_Out.transform as RectTransform, leftPOsx, 0.05f, 0.35f, 0.15f, 0);
+                assign.Invoke(Sign_Out.transform as RectTransform, fieldColumnX, 0.05f, 0.35f, 0.15f, 0);
                 Sign_Out.SetButtonText("Sign Out");
                 BeatSaberUI.AddHintText(Sign_Out.transform as RectTransform, "Sign out of BELRORIA Account");
                 Sign_Out.onClick.AddListener(delegate ()
@@ -123,7 +123,7 @@ namespace CalviDor.YURfitUI
             else
                 base.DidActivate(firstActivation, type);
         }
-        private float leftPOsx = .325f;
+        private float fieldColumnX = .325f;
 
         /// <summary>
         /// Static, so it can refresh the buttons without an instance. It dereferences all four

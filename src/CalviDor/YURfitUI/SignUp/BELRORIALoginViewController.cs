@@ -28,7 +28,7 @@ namespace CalviDor.YURfitUI.SignUp
         Button Password_Button;
         Button Submit_Button;
 
-        float leftPOsx = 0.325f;
+        float fieldColumnX = 0.325f;
         protected string email = String.Empty;
         protected string password = String.Empty;
 
@@ -60,12 +60,12 @@ namespace CalviDor.YURfitUI.SignUp
                     email_label.fontSize = 6f;
                     email_label.alignment = TextAlignmentOptions.Center;
 
-                    RectangleSize(email_label.transform as RectTransform, leftPOsx, .68f, 0.35f, 0.15f, 0f);
+                    RectangleSize(email_label.transform as RectTransform, fieldColumnX, .68f, 0.35f, 0.15f, 0f);
 
                     // Reuses the game's existing button prefab found by name; First throws if no
                     // such button is loaded, which the catch below only logs.
                     Email_Button = GameObject.Instantiate(Resources.FindObjectsOfTypeAll<Button>().First(x => x.name == "QuitButton"), rectTransform, false);
-                    RectangleSize((Email_Button).transform as RectTransform, leftPOsx, .575f, 0.35f, 0.15f, 0f);
+                    RectangleSize((Email_Button).transform as RectTransform, fieldColumnX, .575f, 0.35f, 0.15f, 0f);
 
                     Email_Button.SetButtonText("");
                     Email_Button.onClick.AddListener(() =>
@@ -89,10 +89,10 @@ namespace CalviDor.YURfitUI.SignUp
                     password_labels = BeatSaberUI.CreateText(rectTransform, "Password", Vector2.zero);
                     password_labels.fontSize = 6f;
                     password_labels.alignment = TextAlignmentOptions.Center;
-                    RectangleSize(password_labels.transform as RectTransform, leftPOsx, .45f, 0.35f, 0.15f, 0f);
+                    RectangleSize(password_labels.transform as RectTransform, fieldColumnX, .45f, 0.35f, 0.15f, 0f);
 
                     Password_Button = GameObject.Instantiate(Resources.FindObjectsOfTypeAll<Button>().First(x => x.name == "QuitButton"), rectTransform, false);
-                    RectangleSize(Password_Button.transform as RectTransform, leftPOsx, .345f, 0.35f, 0.15f, 0f);
+                    RectangleSize(Password_Button.transform as RectTransform, fieldColumnX, .345f, 0.35f, 0.15f, 0f);
 
                     Password_Button.SetButtonText("");
                     Password_Button.onClick.AddListener(() =>
@@ -111,7 +111,7 @@ namespace CalviDor.YURfitUI.SignUp
 
                     Submit_Button = GameObject.Instantiate(Resources.FindObjectsOfTypeAll<Button>().First(x => x.name == "QuitButton"), rectTransform, false);
                     Submit_Button.SetButtonBackground(Sprite.Create(Texture2D.blackTexture, new Rect(), new Vector2(0, 0)));
-                    RectangleSize(Submit_Button.transform as RectTransform, leftPOsx, .05f, 0.35f, 0.15f, 0f);
+                    RectangleSize(Submit_Button.transform as RectTransform, fieldColumnX, .05f, 0.35f, 0.15f, 0f);
                     Submit_Button.SetButtonText("Submit");
                     Submit_Button.interactable = false;
 

@@ -27,7 +27,7 @@ namespace CalviDor.YURfitUI.SignUp
 
         private Button Submit_Button;
 
-        private float leftPOsx = 0.325f;
+        private float fieldColumnX = 0.325f;
 
         protected string email = string.Empty;
         protected string password = string.Empty;
@@ -56,14 +56,14 @@ namespace CalviDor.YURfitUI.SignUp
                     label_email.fontSize = 6f;
                     label_email.alignment = TextAlignmentOptions.Center;
 
-                    layoutAction(label_email.transform as RectTransform, leftPOsx, 0.8f, 0.35f, 0.15f, 0);
+                    layoutAction(label_email.transform as RectTransform, fieldColumnX, 0.8f, 0.35f, 0.15f, 0);
 
                     // Clones an existing game button by name, so First throws if no "QuitButton"
                     // is loaded yet. The catch below then logs the error and leaves the rest of
                     // the view unbuilt.
                     Email_Button = UnityEngine.Object.Instantiate(Resources.FindObjectsOfTypeAll<Button>().First(x => x.name == "QuitButton"), this.rectTransform, false);
 
-                    layoutAction(Email_Button.transform as RectTransform, leftPOsx, 0.7f, 0.35f, 0.15f, 0);
+                    layoutAction(Email_Button.transform as RectTransform, fieldColumnX, 0.7f, 0.35f, 0.15f, 0);
                     Email_Button.SetButtonText("");
                     // Every field button opens the keyboard pre-filled with the current value, so
                     // reopening it edits the text rather than clearing it.
@@ -86,11 +86,11 @@ namespace CalviDor.YURfitUI.SignUp
                     label_password.fontSize = 6f;
                     label_password.alignment = TextAlignmentOptions.Center;
 
-                    layoutAction(label_password.transform as RectTransform, leftPOsx, 0.55f, 0.35f, 0.15f, 0);
+                    layoutAction(label_password.transform as RectTransform, fieldColumnX, 0.55f, 0.35f, 0.15f, 0);
 
                     Password_Button = UnityEngine.Object.Instantiate(Resources.FindObjectsOfTypeAll<Button>().First(x => x.name == "QuitButton"), this.rectTransform, false);
 
-                    layoutAction(Password_Button.transform as RectTransform, leftPOsx, 0.45f, 0.35f, 0.15f, 0);
+                    layoutAction(Password_Button.transform as RectTransform, fieldColumnX, 0.45f, 0.35f, 0.15f, 0);
                     Password_Button.SetButtonText("");
                     Password_Button.onClick.AddListener(delegate ()
                     {
@@ -110,13 +110,13 @@ namespace CalviDor.YURfitUI.SignUp
                     label_name.fontSize = 6f;
                     label_name.alignment = TextAlignmentOptions.Center;
 
-                    layoutAction(label_name.transform as RectTransform, leftPOsx, 0.3f, 0.35f, 0.15f, 0);
+                    layoutAction(label_name.transform as RectTransform, fieldColumnX, 0.3f, 0.35f, 0.15f, 0);
 
                     // Each field gets its own clone, so the three listeners and labels stay
                     // independent.
                     Name_Button = UnityEngine.Object.Instantiate(Resources.FindObjectsOfTypeAll<Button>().First(x => x.name == "QuitButton"), this.rectTransform, false);
 
-                    layoutAction(Name_Button.transform as RectTransform, leftPOsx, 0.2f, 0.35f, 0.15f, 0);
+                    layoutAction(Name_Button.transform as RectTransform, fieldColumnX, 0.2f, 0.35f, 0.15f, 0);
                     Name_Button.SetButtonText("");
                     Name_Button.onClick.AddListener(delegate ()
                     {
@@ -135,7 +135,7 @@ namespace CalviDor.YURfitUI.SignUp
                     // is then replaced with a sprite built from an empty Rect.
                     Submit_Button = UnityEngine.Object.Instantiate(Resources.FindObjectsOfTypeAll<Button>().First(x => x.name == "PlayButton"), this.rectTransform, false);
                     Submit_Button.SetButtonBackground(Sprite.Create(Texture2D.blackTexture, new Rect(), Vector2.zero));
-                    layoutAction(Submit_Button.transform as RectTransform, leftPOsx, 0.05f, 0.35f, 0.15f, 0);
+                    layoutAction(Submit_Button.transform as RectTransform, fieldColumnX, 0.05f, 0.35f, 0.15f, 0);
                     Submit_Button.SetButtonText("Create Account");
                     // Set after the field listeners are wired. The keyboard callbacks only run
                     // later, so Submit_Button is assigned by the time they touch it.
