@@ -26,6 +26,9 @@ namespace BELRORIA.Tests
         public const string Bio = "{\"metric_units\":true,\"last_modified\":1,\"birthdate\":[1990,1,1],\"age\":35,\"sex\":1,\"name\":\"Player\",\"metric\":{\"height\":180,\"weight\":80}}";
 
         public volatile bool FinalizeUnreachable;
+        /// <summary>Served by levels/all, and by workout/get filtered by its last_modified.</summary>
+        public JArray Levels = new JArray();
+        public readonly List<JObject> DayWorkouts = new List<JObject>();
         private readonly ConcurrentQueue<(string Path, JObject Body)> _posts = new ConcurrentQueue<(string, JObject)>();
         private int _tokens;
 
@@ -33,8 +36,12 @@ namespace BELRORIA.Tests
 
         public Task<WebRequestorResponse> Get(string uri, Dictionary<string, string> headers, bool preferDirectStream = false)
         {
+            if (uri == Root + "/api/v2/open/levels/all") return Reply(Levels);
             Authorize(headers);
             if (uri == Root + "/api/v2/secure/user/biometrics/retrieve") return Reply(JObject.Parse(Bio));
+            var since = System.Text.RegularExpressions.Regex.Match(uri, "^" + Root + @"/api/v2/secure/workout/get\?.*?(?:last_modified=(\d+)|$)");
+            if (since.Success)
+                return Reply(new JObject { ["documents"] = new JArray(DayWorkouts.Where(w => !since.Groups[1].Success || (long)w["last_modified"] > long.Parse(since.Groups[1].Value))) });
             throw new WebRequestorException(404);
         }
 
@@ -61,7 +68,7 @@ namespace BELRORIA.Tests
             if (!headers.TryGetValue("Authorization", out var a) || !a.StartsWith("Bearer ")) throw new WebRequestorException(401);
         }
 
-        private static Task<WebRequestorResponse> Reply(JObject json) =>
+        private static Task<WebRequestorResponse> Reply(JToken json) =>
             Task.FromResult(new WebRequestorResponse(200, new Dictionary<string, string>(), new MemoryStream(Encoding.UTF8.GetBytes(json.ToString()))));
     }
 

@@ -545,6 +545,8 @@ namespace BELRORIA.Fit.Core.Services
                 }
                 else
                 {
+                    _offlineCache.Levels.SetItem(newLevels);
+                    SaveCache();
                     return newLevels;
                 }
             }
@@ -967,11 +969,12 @@ namespace BELRORIA.Fit.Core.Services
                             workouts = await _api.GetWorkouts(dayStartStamp, dayEndStamp, cacheLastModified);
                             // cacheLastModified is set only when a cache for the same day exists.
                             // In that case the API returns only workouts changed since then, and
-                            // they are merged one by one. Without it the returned list replaces
-                            // the day's list.
+                            // they are merged one by one into the cached day, which stays the
+                            // day's cache. Without it the returned list replaces the day's list.
                             if (cacheLastModified.HasValue)
                             {
                                 //incremental caching update, we're going to merge in the new values to any existing
+                                workoutCache = _offlineCache.TodaysWorkouts.Item;
                                 foreach (var newWo in workouts)
                                 {
                                     UpdateCacheWithWorkout(newWo);
@@ -1050,6 +1053,11 @@ namespace BELRORIA.Fit.Core.Services
         {
             ClearCache();
             _logger.LogInformation($"Checking for any offline cahched workouts that need to be deleted on reset...");
+            if (!Directory.Exists(_pathProvider.GetOfflineWorkoutPath()))
+            {
+                _logger.LogInformation($"There is no OfflineWorkout directory, therefore no workouts to delete");
+                return;
+            }
             string[] files = Directory.GetFiles(_pathProvider.GetOfflineWorkoutPath());
             if (files.Length < 1)
             {
