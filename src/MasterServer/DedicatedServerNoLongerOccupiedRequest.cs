@@ -17,9 +17,10 @@ namespace MasterServer
         public override void Serialize(NetDataWriter writer)
         {
             base.Serialize(writer);
-            // Only the server id and room id go on the wire, in this order. Deserialize reads them
-            // the same way.
+            // The server id, its creation time and the room id go on the wire, in this order.
+            // Deserialize reads them the same way.
             writer.Put(dedicatedServerId!);
+            writer.Put(dedicatedServerCreationTime);
             writer.Put(id);
         }
 
@@ -27,14 +28,16 @@ namespace MasterServer
         {
             base.Deserialize(reader);
             dedicatedServerId = reader.GetString();
+            dedicatedServerCreationTime = reader.GetLong();
             id = reader.GetString();
         }
 
         public override void Release() => pool.Release(this!);
 
-        public DedicatedServerNoLongerOccupiedRequest Init(string dedicatedServerId, string id)
+        public DedicatedServerNoLongerOccupiedRequest Init(string dedicatedServerId, long dedicatedServerCreationTime, string id)
         {
             this.dedicatedServerId = dedicatedServerId;
+            this.dedicatedServerCreationTime = dedicatedServerCreationTime;
             this.id = id;
             return this;
         }
