@@ -80,6 +80,35 @@ namespace BELRORIA.Tests
         }
 
         [Fact]
+        public void A_switch_during_a_song_keeps_the_desktop_services_while_the_old_ones_wait_on_the_server()
+        {
+            using (var server = new StubServer())
+            using (var host = new HostRun())
+            {
+                host.Play(LoginTests.LogInAndQuit, server.Url);
+                var logs = Path.Combine(host.ServiceData, "logs");
+                // The switch comes within 15 s of the client's start; the in-process services'
+                // last workout update then waits on the server until it runs again.
+                var desktop = Task.Run(() =>
+                {
+                    StandIns.WaitFor(() => StandIns.Logs(logs).Contains("Set workout metadata to Believer - Hard"), TimeSpan.FromSeconds(30));
+                    var client = new DesktopClient(server.Url);
+                    server.Suspend(true);
+                    Thread.Sleep(25000);
+                    server.Suspend(false);
+                    return client;
+                });
+                host.Play("menu\nwait 2\nsong Believer Hard\nswing 55\nmenu\nwait 5\nquit\n", server.Url);
+                using (var client = desktop.Result)
+                {
+                    Assert.Contains("UseIPC: True, FirstRun: False", host.Output);
+                    Assert.DoesNotContain("UseIPC: False, FirstRun: False", host.Output);
+                    Assert.Contains("Set workout metadata to Main Menu", client.Log);
+                }
+            }
+        }
+
+        [Fact]
         public void An_email_login_and_the_scene_label_go_over_the_pipe_to_the_desktop_client()
         {
             using (var server = new StubServer())

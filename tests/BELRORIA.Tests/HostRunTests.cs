@@ -142,6 +142,9 @@ namespace BELRORIA.Tests
 
         public string Post(string path, string json = "{}") => Client.PostAsync(path, new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
 
+        /// <summary>Stops the server's process, so requests to it hang, or lets it run on.</summary>
+        public void Suspend(bool suspended) => Process.Start("kill", new[] { suspended ? "-STOP" : "-CONT", _process.Id.ToString() }).WaitForExit();
+
         public void Dispose()
         {
             try { _process.Kill(true); } catch { }

@@ -729,13 +729,12 @@ namespace BELRORIA.Fit.Unity
                                 Debug.Log($"Setting up Unity service! UseIPC: {useIPC}, FirstRun: {firstRun}");
 
                                 // Services from the earlier transport are torn down before new
-                                // ones are built. CleanupServices is not awaited here, so it returns
-                                // once PreDispose yields. The 2 s cancellable delay then runs
-                                // while that teardown may still be in progress.
+                                // ones are built. CleanupServices is awaited, so its late steps
+                                // can't drop the new services; the 2 s cancellable delay follows.
                                 if(Initialized)
                                 {
                                     Initialized = false;
-                                    CleanupServices();
+                                    await CleanupServices();
                                     await Task.Delay(2000, _cancellationToken.Token);
                                 }
 
@@ -1002,7 +1001,7 @@ namespace BELRORIA.Fit.Unity
         /// Order: detach the pipe handler, cancel any pending login, await PreDispose with the
         /// immediately flag from StopServices, then drop the manager and dispose the provider. The
         /// main-thread scheduler keeps running, as the next services and the shutdown event need
-        /// it. The service loop awaits it when it ends; the rebuild on a transport switch does not.
+        /// it. The service loop awaits it when it ends and before the rebuild on a transport switch.
         /// </summary>
         private static async Task CleanupServices()
         {
