@@ -256,6 +256,7 @@ namespace BELRORIA.Fit.Unity
             catch (Exception ex)
             {
                 Debug.LogError($"An exception was thrown during BELRORIA Google login. {ex}");
+                OnFailure?.InvokeOnMainThread("UNKNOWN_LOGIN_ERROR");
             }
         }
 
@@ -290,6 +291,7 @@ namespace BELRORIA.Fit.Unity
                     catch (Exception ex)
                     {
                         Debug.LogError($"An exception was thrown during BELRORIA Shortcode login. {ex}");
+                        OnFailure?.InvokeOnMainThread("UNKNOWN_LOGIN_ERROR");
                     }                    
                 });
             });
@@ -328,6 +330,7 @@ namespace BELRORIA.Fit.Unity
             catch (Exception ex)
             {
                 Debug.LogError($"An exception was thrown during BELRORIA Email login. {ex}");
+                OnFailure?.InvokeOnMainThread("UNKNOWN_LOGIN_ERROR");
             }
         }
 
@@ -541,6 +544,10 @@ namespace BELRORIA.Fit.Unity
             {
                 Debug.LogError($"Failed while downloading or getting cached file: {task.Exception.Message} {task.Exception.StackTrace}");
                 callback(false, null);
+                lock(_inProgressBundles)
+                {
+                    _inProgressBundles.Remove(bundleKey);
+                }
                 inProgress.SetException(task.Exception);
                 yield break;
             }
@@ -555,10 +562,14 @@ namespace BELRORIA.Fit.Unity
             AssetBundle bundle = request.assetBundle;
 
             // A null bundle means the file could not be loaded as an AssetBundle. Waiting callers
-            // then receive a fault.
+            // then receive a fault, and the key is freed so a later request tries again.
             if (bundle == null)
             {
                 callback(false, null);
+                lock(_inProgressBundles)
+                {
+                    _inProgressBundles.Remove(bundleKey);
+                }
                 inProgress.SetException(new Exception("No bundle loaded"));                
                 yield break;
             }
