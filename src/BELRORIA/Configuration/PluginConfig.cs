@@ -67,7 +67,9 @@ namespace BELRORIA.Configuration
             _saveDirectory = Path.Combine(Environment.CurrentDirectory, "UserData");
             _configPath = Path.Combine(_saveDirectory, filename);
 
-            // The FileSystemWatcher constructor throws if UserData does not exist yet.
+            // The FileSystemWatcher constructor throws if UserData does not exist yet, so the
+            // folder is made first.
+            Directory.CreateDirectory(_saveDirectory);
             _watcher = new FileSystemWatcher(_saveDirectory)
             {
                 NotifyFilter = NotifyFilters.LastWrite,
